@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
-using TorleTo.SupportServices;
 using MediaCy.IQL.Operations;
 
 namespace TorleTo.DataProcessing

@@ -1,4 +1,3 @@
-using MediaCy.IQL.Compiler;
 
 namespace TorleTo.DataProcessing
 {

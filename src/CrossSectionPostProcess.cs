@@ -118,7 +118,7 @@ namespace TorleTo.DataProcessing
             var dataModified = xmlDoc.CreateElement("DataModified", "http://instruments.example/spe/2009");
             // Keeps only the account name after the last backslash; with no backslash, LastIndexOf
             // gives -1 and the whole name is kept.
-            string current_user = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+            string current_user = Environment.UserName;
             var lastIndex = current_user.LastIndexOf('\\');
             current_user = current_user.Substring(lastIndex + 1);
             dataModified.SetAttribute("user", current_user);
@@ -498,7 +498,7 @@ namespace TorleTo.DataProcessing
                 return list;
             }
 
-            XNamespace ns = "http://instruments.example/spe/2009";
+            XNamespace ns = "http://www.vendor.example/spe/2009";
             // Only direct FrameMapping children of the calibration element are read; with no
             // calibration the list is empty.
             list = mdElement.Elements(ns + "FrameMapping").ToList();

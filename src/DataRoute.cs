@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using TorleTo.SupportServices.Extensions;
-using TorleTo.SupportServices.Collections;
-using TorleTo.SupportServices.Diagnostics;
 using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
 

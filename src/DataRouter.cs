@@ -1,18 +1,13 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using TorleTo.DataProcessing.RawFile;
 using System.Collections.Concurrent;
-using TorleTo.DataProcessing.Calibration;
 using MediaCy.IQL.Spectral;
 using TorleTo.DataStorage;
-using TorleTo.SupportServices;
 using TorleTo.SupportServices.Threading;
 using MediaCy.IQL.Engine;
-using TorleTo.DataProcessing.Geometry;
 using System.Threading;
 using System.Runtime.InteropServices;
-using TorleTo.DataProcessing.MultiDimensional;
 
 namespace TorleTo.DataProcessing
 {
@@ -200,7 +195,7 @@ namespace TorleTo.DataProcessing
 			foreach (var processer in Route)
 				processer.TearDownWorkspace();
 			
-			Marshal.FinalReleaseComObject(routerEngine_);
+			if (Marshal.IsComObject(routerEngine_)) Marshal.FinalReleaseComObject(routerEngine_);
 			routerEngine_ = null;
 			
 			// When no frame was stored, the raw file is deleted so that an empty file is not left

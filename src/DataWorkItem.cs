@@ -485,7 +485,7 @@ namespace TorleTo.DataProcessing
                   image.Close();
 
                   // reduces the ref count on the Images COM object, allowing it to be released
-                  System.Runtime.InteropServices.Marshal.FinalReleaseComObject(image);
+                  if (System.Runtime.InteropServices.Marshal.IsComObject(image)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(image);
                }
             }
 

@@ -72,7 +72,7 @@ namespace TorleTo.DataProcessing
             RouterEngine = null;
             // FinalReleaseComObject drops every runtime-callable-wrapper reference, so any other
             // holder of this same wrapper can no longer use it.
-            Marshal.FinalReleaseComObject(mcOperations_);
+            if (Marshal.IsComObject(mcOperations_)) Marshal.FinalReleaseComObject(mcOperations_);
             mcOperations_ = null;
             OnTearDownWorkspace();
         }

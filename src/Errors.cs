@@ -86,7 +86,9 @@ namespace TorleTo.DataProcessing
 		/// <summary>
 		/// Formula failed parsing or compiling during validation.
 		/// </summary>
-		FormulaBadSyntax = 1 << 16
+		FormulaBadSyntax = 1 << 16,
+		RotationRegionNotEqual = 1 << 17,
+		RegionBetweenDirectionNotMatch = 1 << 18
   }
 
 }

@@ -26,7 +26,7 @@ namespace TorleTo.DataProcessing
             {
                 items.Add(inputItem);
             }
-            items.Add(new CompiledConstant(ROI));
+            items.Add(new CompiledConstant(ROI, 0));
             if (!lastSpecifier)
             {
                 return new CompiledHistoricalProcessItem(-1);
@@ -42,7 +42,7 @@ namespace TorleTo.DataProcessing
         {
             items.Push(new CompiledFunction("extract", 0, 2, false));
             items.Push(new CompiledHistoricalProcessItem(-1));
-            items.Push(new CompiledConstant(ROI));
+            items.Push(new CompiledConstant(ROI, 0));
         }
     }
 }

@@ -206,7 +206,7 @@ namespace TorleTo.DataProcessing
                                     supplementaryOffset, roi);
                                 results = mcFourierTransform_.Inverse(supplement, workItem.Images[roi]);
                                 supplement.Close();
-                                Marshal.FinalReleaseComObject(supplement);
+                                if (Marshal.IsComObject(supplement)) Marshal.FinalReleaseComObject(supplement);
                             }
                             else
                             {
@@ -251,7 +251,7 @@ namespace TorleTo.DataProcessing
                             McImageToWorkItem(results, workItem, workItemOffset + regionOffset,
                                 OutputFormat.FrameFormat.RegionFormats[roi].Size, offset);
                             results.Close();
-                            Marshal.FinalReleaseComObject(results);
+                            if (Marshal.IsComObject(results)) Marshal.FinalReleaseComObject(results);
                         }
                         else
                         {
@@ -357,7 +357,7 @@ namespace TorleTo.DataProcessing
                 offset += 4;
             }
             Marshal.Copy(scratchBuffer_, 0, ptrLine, matrixSize*floatSize_*2);
-            Marshal.FinalReleaseComObject(access);
+            if (Marshal.IsComObject(access)) Marshal.FinalReleaseComObject(access);
             return image;
         }
 
@@ -385,7 +385,7 @@ namespace TorleTo.DataProcessing
                 currentSrcOffset += 8;
             }
 
-            Marshal.FinalReleaseComObject(mcAccess);
+            if (Marshal.IsComObject(mcAccess)) Marshal.FinalReleaseComObject(mcAccess);
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace TorleTo.DataProcessing
                 Buffer.BlockCopy(scratchBuffer_, currentOffset, supplementalBuffer_, supplementOffset + (4 * i), 4);
                 currentOffset += 8;
             }
-            Marshal.FinalReleaseComObject(mcAccess);
+            if (Marshal.IsComObject(mcAccess)) Marshal.FinalReleaseComObject(mcAccess);
         }
 
         /// <summary>

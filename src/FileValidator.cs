@@ -5,7 +5,6 @@ namespace TorleTo.DataProcessing
     using System.Text.RegularExpressions;
 
     using TorleTo.SensingDevices;
-    using TorleTo.SupportServices;
     using TorleTo.SupportServices.Validation;
     using TorleTo.DataStorage;
 
@@ -138,7 +137,7 @@ namespace TorleTo.DataProcessing
 
         private long GetFileSize(string filename)
         {
-            FileInfo fi = new FileInfo(filename);
+            System.IO.FileInfo fi = new System.IO.FileInfo(filename);
             return fi.Length;
         }
     }

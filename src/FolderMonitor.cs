@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using MediaCy.Engine;
 
 namespace TorleTo.DataProcessing
 {

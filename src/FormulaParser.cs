@@ -5,6 +5,7 @@ namespace TorleTo.DataProcessing {
     using System.Linq;
     using System.Text.RegularExpressions;
     using TorleTo.DataStorage;
+    using TorleTo.SensingDevices;
     using TorleTo.SupportServices.Validation;
 
     /// <summary>

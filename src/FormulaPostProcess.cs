@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Security.Principal;
 using System.Xml;
-using LightField.Externals.TCM;
 using MediaCy.IQL.Engine;
 using TorleTo.DataProcessing.Setting;
 using TorleTo.DataStorage;
-using TorleTo.SupportServices;
 using TorleTo.SupportServices.Validation;
 using TorleTo.SensingDevices;
 
@@ -191,7 +188,7 @@ namespace TorleTo.DataProcessing
     	string[] formulaLines = Variables.FormulaString.Split(new[] { "\\n", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
       XmlDocument document = new XmlDocument();
       XmlElement modified = document.CreateElement("DataModified", "http://www.instrument-vendor.example/spe/2009");
-      string user = WindowsIdentity.GetCurrent().Name;
+      string user = Environment.UserName;
       // Strips any domain prefix; with no backslash, LastIndexOf gives -1 and the whole name is
       // kept.
       int slashIndex = user.LastIndexOf('\\');

@@ -2,7 +2,6 @@ namespace TorleTo.DataProcessing
 {
     using System;
 
-    using TorleTo.CoreDataProcessing;
     using TorleTo.DataStorage;
 
     /// <summary>

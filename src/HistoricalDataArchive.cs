@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using TorleTo.SupportServices.Collections;
 using TorleTo.SupportServices.Extensions;
 
 using TorleTo.DataStorage;

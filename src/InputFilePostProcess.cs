@@ -11,8 +11,6 @@ namespace TorleTo.DataProcessing
     using TorleTo.DataStorage;
     using TorleTo.SupportServices.Threading;
     using TorleTo.SensingDevices;
-    using TorleTo.SupportServices.Caching;
-    using TorleTo.DataProcessing.Defect_Correction;
     #endregion
 
     #region InputFilePostProcess
@@ -418,8 +416,8 @@ namespace TorleTo.DataProcessing
 
             // When the orientation swaps dimensions, regions are checked against the transposed
             // active area.
-            var boundingWidth  = (this.ReadFileInfo.Orientation & Orientation.SwapDimensions) == 0 ? this.ReadFileInfo.ActiveAreaWidth : this.ReadFileInfo.ActiveAreaHeight;
-            var boundingHeight = (this.ReadFileInfo.Orientation & Orientation.SwapDimensions) == 0 ? this.ReadFileInfo.ActiveAreaHeight : this.ReadFileInfo.ActiveAreaWidth;
+            var boundingWidth  = (this.ReadFileInfo.Orientation & ImageOrientation.TransposeFlag) == 0 ? this.ReadFileInfo.ActiveAreaWidth : this.ReadFileInfo.ActiveAreaHeight;
+            var boundingHeight = (this.ReadFileInfo.Orientation & ImageOrientation.TransposeFlag) == 0 ? this.ReadFileInfo.ActiveAreaHeight : this.ReadFileInfo.ActiveAreaWidth;
             if (this.Regions.All(r => r.IsInBounds(boundingWidth, boundingHeight)))
             {
                 this.sensorDataFormat = new SensorDataFormat(

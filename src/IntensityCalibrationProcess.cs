@@ -4,9 +4,6 @@ using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
 using TorleTo.SupportServices.Validation;
 using MediaCy.IQL.Operations;
-using TorleTo.DataProcessing.Measurements;
-using TorleTo.DataProcessing.Utilities;
-using TorleTo.SensingDevices.CalibrationProfiles;
 using MediaCy.IQL.Engine;
 
 namespace TorleTo.DataProcessing

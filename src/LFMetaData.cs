@@ -82,7 +82,7 @@ namespace TorleTo.DataProcessing
 
         XElement xMetaFormats;
         List<XElement> xMetaBlocks;
-        XNamespace xn = "http://www.galsalix.com/spe/2009";
+        XNamespace xn = "http://www.vendor.example/spe/2009";
 
         public List<TrackingComponent> GateTrackingComponents, ModulationTrackingComponents;
 
@@ -120,7 +120,7 @@ namespace TorleTo.DataProcessing
         /// </summary>
         private bool frameProcessor(Stream s, FrameSetInfo fsi, Int64 currentFrame)
         {
-            XNamespace xn = "http://www.galsalix.com/spe/2009";
+            XNamespace xn = "http://www.vendor.example/spe/2009";
 
             FrameSetInfo fsinfo = fsi;
             var frameSize = fsinfo.Size;
@@ -272,7 +272,7 @@ namespace TorleTo.DataProcessing
         /// </summary>
         internal bool FeaturePresent(SpeReader spr, Int64 frame, Int32 region, string property) {
             string nodeName = (property == "FrameTrackingNumber") ? property : "TimeStamp" ;
-            XNamespace xn = "http://www.galsalix.com/spe/2009";
+            XNamespace xn = "http://www.vendor.example/spe/2009";
 
             // for descending frame id we need a little extra
             foreach (FrameSetInfo fsi in spr.FrameSets)

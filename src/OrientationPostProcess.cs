@@ -1,5 +1,4 @@
 using TorleTo.SensingDevices;
-using TorleTo.SupportServices.File;
 using TorleTo.SupportServices.Utilities;
 using System.ComponentModel;
 
@@ -26,12 +25,12 @@ namespace TorleTo.DataProcessing
         /// </summary>
         public PostProcessOrientation Orientation
         {
-            get { return outputOrientation_; }
+            get { return (PostProcessOrientation)outputOrientation_; }
             set
             {
-                orientationWorker_.OrientationApplied = value;
-                outputOrientation_ = value;
-                base.outputFilePostProcess_.OrientationAppliedFromPostProcess = value;
+                orientationWorker_.OrientationApplied = (ImageOrientation)value;
+                outputOrientation_ = (ImageOrientation)value;
+                base.outputFilePostProcess_.OrientationAppliedFromPostProcess = (ImageOrientation)value;
             }
         }
 
@@ -42,7 +41,7 @@ namespace TorleTo.DataProcessing
         protected override void OnLoad()
         {
             // Rotate Trigger
-            if ((Orientation & PostProcessOrientation.Rotate90ClockWise) == PostProcessOrientation.Rotate90ClockWise)
+            if ((Orientation & PostProcessOrientation.RotatedClockwise) == PostProcessOrientation.RotatedClockwise)
             {
                 rotate_ = true;
                 base.outputFilePostProcess_.Rotate = true;
@@ -87,7 +86,7 @@ namespace TorleTo.DataProcessing
             int height = ReadFileInfo_.ActiveAreaHeight;
             // A source that was already rotated stores its active area transposed, so width and
             // height are swapped back before converting.
-            if (((PostProcessOrientation)ReadFileInfo_.Orientation & PostProcessOrientation.Rotate90ClockWise) == PostProcessOrientation.Rotate90ClockWise)
+            if (((PostProcessOrientation)ReadFileInfo_.Orientation & PostProcessOrientation.RotatedClockwise) == PostProcessOrientation.RotatedClockwise)
             {
                 width = ReadFileInfo_.ActiveAreaHeight;
                 height = ReadFileInfo_.ActiveAreaWidth;

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Xml;
 using System.Xml.Linq;
 using System.Globalization;
-using System.Security.Principal;
 
 using TorleTo.SensingDevices;
 using TorleTo.DataStorage;
@@ -135,7 +134,7 @@ namespace TorleTo.DataProcessing
     
     private string GetUserName()
     {
-      string name = WindowsIdentity.GetCurrent().Name;
+      string name = Environment.UserName;
 
       int i = name.LastIndexOf('\\');
       string nameToReturn = name.Substring((i + 1));
@@ -148,7 +147,7 @@ namespace TorleTo.DataProcessing
 
       XmlElement written = customSection.CreateElement(
           "DataModified", "http://www.vendor.example/spe/2009");
-      string USER_STRING = WindowsIdentity.GetCurrent().Name;
+      string USER_STRING = Environment.UserName;
 
       int i = USER_STRING.LastIndexOf('\\');
       USER_STRING = USER_STRING.Substring(i + 1);

@@ -6,9 +6,6 @@ using MediaCy.IQL.Engine;
 using MediaCy.IQL.Operations;
 using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
-using TorleTo.SensingDevices.Setting;
-using TorleTo.Setting;
-using TorleTo.Utility;
 
 namespace TorleTo.DataProcessing
 {

@@ -455,7 +455,7 @@ namespace TorleTo.DataProcessing
                     GetMetadataBlockFormat(metaDataTrackingComponents_);
 
                 PostProcessEngine_.Router.Route.InputFormat =
-                    PostProcessEngine_.Router.Route.InputFormat.With(metadataBlockFormat: metadataBlockFormat);
+                    PostProcessEngine_.Router.Route.InputFormat.With(metadataFormat: metadataBlockFormat);
             }
 
             ChangeRouteInputForSelectedRoi();

@@ -61,7 +61,7 @@ namespace TorleTo.DataProcessing
 
             // Only the frame and sensor formats are replaced, and the other fields of the route
             // format are kept.
-            return format.With(FrameFormat: outFrameFormat, SensorFormat: outSensorFormat);
+            return format.With(frameFormat: outFrameFormat, sensorFormat: outSensorFormat);
         }
     }
 }

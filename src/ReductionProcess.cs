@@ -51,9 +51,9 @@ namespace TorleTo.DataProcessing
         /// <param name="regionOffset">Offset of region in frame.</param>
         private double ComputeStatistics(DataWorkItem workItem, int frame, int region, int regionOffset)
         {
-            // Index in pixels, not bytes: the frame stride is taken as a pixel count and
-            // regionOffset is added to it. E.g. frame 2, stride 1000, offset 300 gives 2300.
-            int startFramePixelIndex = (frame * workItem.RouteFormat.FrameFormat.Stride) + regionOffset;
+            // Byte offset of the region: the frame's start plus the strides of the input regions
+            // before it (regionOffset counts output regions).
+            int startFramePixelIndex = (frame * workItem.RouteFormat.FrameFormat.Stride) + workItem.RouteFormat.FrameFormat.RegionFormats.Take(region).Sum(r => r.Stride);
             int totalPixels = workItem.RouteFormat.FrameFormat.RegionFormats[region].Height * 
                                     workItem.RouteFormat.FrameFormat.RegionFormats[region].Width;
 

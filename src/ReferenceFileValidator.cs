@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
-using TorleTo.SupportServices;
 using FileInfo = TorleTo.DataStorage.FileInfo;
 
 namespace TorleTo.DataProcessing
@@ -284,8 +283,8 @@ namespace TorleTo.DataProcessing
         {
             if (!OrientationEqual()) 
             {
-                if( ( Info.Orientation & Orientation.Rotate ) == Orientation.Rotate ||
-                    ( Orientation & Orientation.Rotate ) == Orientation.Rotate ) 
+                if( ( Info.Orientation & ImageOrientation.Rotate ) == ImageOrientation.Rotate ||
+                    ( Orientation & ImageOrientation.Rotate ) == ImageOrientation.Rotate ) 
                 {
                     return true;
                 }

@@ -54,7 +54,7 @@ namespace TorleTo.DataProcessing
 
         private DateTimeOffset timeStampOrigin_ = DateTimeOffset.MinValue;
         private MetaDataTrackingComponents metaDataTrackingComponents_;
-        private Metadata.Update RegsDelegate_;
+        private TorleTo.DataStorage.Metadata.Update RegsDelegate_;
         private string inputFileName_ = string.Empty;
         private bool isRawFileWorker_;
         private DataWorkItem finalWorkItem_;
@@ -101,7 +101,7 @@ namespace TorleTo.DataProcessing
             }
         }
 
-        public ResultantWorker(DataRouter router, Metadata.Update regsDelegate, string name)
+        public ResultantWorker(DataRouter router, TorleTo.DataStorage.Metadata.Update regsDelegate, string name)
             : base(router, name)
         {
             RegsDelegate_ = regsDelegate;
@@ -661,7 +661,7 @@ namespace TorleTo.DataProcessing
                     // seriously make sure this is terminated no matter what.
                     // the goal is to allow FILE CLOSE if nothing else.
                     //
-                    System.Diagnostics.Debug.Print(this.Name + ".Save(): thread WS index = " + WorkspaceIndex.ToString());
+                    System.Diagnostics.Debug.Print(this.Name + ".Save()");
                     OnTearDownWorkspace();
                     resultItemCollection_ = null;
                 }

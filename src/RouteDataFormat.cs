@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
-using TorleTo.SupportServices;
 
 namespace TorleTo.DataProcessing
 {

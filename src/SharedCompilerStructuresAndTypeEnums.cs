@@ -9,7 +9,7 @@ namespace TorleTo.DataProcessing
   /// The trailing numbers are the ordinal values, so reordering changes every stored or compared
   /// token.
   /// </summary>
-  internal enum TOKENS
+  internal enum NT_TOKENS
   {
     NT_ASSIGNMENT,                  //	0
     NT_CLOSE_BRACE,                 //	1

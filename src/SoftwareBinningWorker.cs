@@ -255,9 +255,9 @@ namespace TorleTo.DataProcessing
 
                         // COM objects are released each pass so that native images do not pile up
                         // over many frames.
-                        Marshal.FinalReleaseComObject(mcAccess);
+                        if (Marshal.IsComObject(mcAccess)) Marshal.FinalReleaseComObject(mcAccess);
                         mcBin.Close();
-                        Marshal.FinalReleaseComObject(mcBin);
+                        if (Marshal.IsComObject(mcBin)) Marshal.FinalReleaseComObject(mcBin);
                     }
                     else
                     {

@@ -110,5 +110,16 @@ namespace TorleTo.DataProcessing
         /// </summary>
         TKN_EOL = -1314,
         TKN_END = -1313,
+
+        /// <summary>
+        /// The names the compiler gives the predefined-word and reserved-parameter bands; the
+        /// image-operator band is empty.
+        /// </summary>
+        TKN_KEYWORD_VAR = TKN_PREDEFINED,
+        TKN_KEYWORD_VAR_COUNT = TKN_PREDEFINED_END,
+        TKN_BUILTIN_OP = TKN_RESERVED_PARM,
+        TKN_BUILTIN_OP_COUNT = TKN_RESERVED_PARM_END,
+        TKN_BUILTIN_IMAGE_OP = -2048,
+        TKN_BUILTIN_IMAGE_OP_COUNT = -2047,
     }
 }

@@ -17,6 +17,7 @@ namespace TorleTo.DataProcessing
       OrientationNotEqual = 32,
       NoBinning = 64,
       BadData = 128,
-      NoRegions = 256
+      NoRegions = 256,
+      SoftwareBinningCanNotUsedInLastFrame = 512
     }
 }

@@ -19,9 +19,9 @@ namespace TorleTo.DataProcessing.Setting
 		/// <param name="updater">Route information update. It comes from user ui setting or objects. If user input the path or object file exports path this structure manage the object. </param>
 		/// <param name="width">Width setting from Resulatnt common</param>
 		/// <param name="height">Height setting from Resultant common</param>
-		internal AcquisitionOutputFileInfoImpl(CollectionSetting<bool> enable, CollectionSetting<bool> enableSetting
-			, ConstraintManager<StringConstraint, string> constraintManager, ResultantImageFileWriter<ushort> resultantWorker
-			, RouteUpdater updater, Setting<int> width, Setting<int> height)
+		internal AcquisitionOutputFileInfoImpl(RouteUpdater updater, ResultantWorker resultantWorker
+			, ConstraintManager<StringConstraint, string> constraintManager, CollectionSetting<bool> enable
+			, CollectionSetting<bool> enableSetting, Setting<int> width, Setting<int> height)
 		{
 
 			// Value validation relies on the constraint manager, so a missing one fails at
@@ -30,12 +30,12 @@ namespace TorleTo.DataProcessing.Setting
 			constraintManager_ = constraintManager;
 
 			CorrectionEnable_ = enable;
-			// Both flags feed IsRelevant, so a relevance change in either one triggers the
+			// Both flags feed IsRelevant, so a value change in either one triggers the
 			// recomputation.
-			CorrectionEnable_.IsRelevantChanged += OnRelevantChanged;
+			CorrectionEnable_.TypedValueChangedForDependence += OnRelevantChanged;
 
 			EnableSetting_ = enableSetting;
-			EnableSetting_.IsRelevantChanged += OnRelevantChanged;
+			EnableSetting_.TypedValueChangedForDependence += OnRelevantChanged;
 
 			DataWorker_ = resultantWorker;
 			RouteUpdater_ = updater;
@@ -185,6 +185,13 @@ namespace TorleTo.DataProcessing.Setting
 			if (resultantWorker == null) { throw new InvalidCastException("AcquisitionOutputFileImpl::DataWorker is incorrect"); }
 
 			resultantWorker.IsRelevant = IsRelevant;
+		}
+		public void Dispose()
+		{
+			CorrectionEnable_.TypedValueChangedForDependence -= OnRelevantChanged;
+			EnableSetting_.TypedValueChangedForDependence -= OnRelevantChanged;
+			Width_.TypedValueChangedForDependence -= WidthTypedValueChangedForDependence;
+			Height_.TypedValueChangedForDependence -= HeightTypedValueChangedForDependence;
 		}
 		private void OnValueChanged(string value)
 		{

@@ -1,8 +1,6 @@
 using System;
-using LightField.DataProcessing.Operations;
 using MediaCy.IQL.Engine;
 using TorleTo.DataStorage;
-using TorleTo.SupportServices;
 
 namespace TorleTo.DataProcessing.Setting
 {
@@ -22,6 +20,21 @@ namespace TorleTo.DataProcessing.Setting
 		private CollectionSetting<bool> CorrectionEnable_;
 		private CollectionSetting<bool> EnableSetting_;
 		private DataWorkerAsync DataWorker_;
+
+		internal AcquisitionOutputTempFilenameImpl(ResultantWorker resultantWorker, CollectionSetting<bool> correctionEnable, CollectionSetting<bool> enableSetting)
+		{
+			DataWorker_ = resultantWorker;
+			CorrectionEnable_ = correctionEnable;
+			CorrectionEnable_.TypedValueChangedForDependence += OnRelevantChanged;
+			EnableSetting_ = enableSetting;
+			EnableSetting_.TypedValueChangedForDependence += OnRelevantChanged;
+		}
+
+		public void Dispose()
+		{
+			CorrectionEnable_.TypedValueChangedForDependence -= OnRelevantChanged;
+			EnableSetting_.TypedValueChangedForDependence -= OnRelevantChanged;
+		}
 
 		#region Implement VT_UKYES_TypedImplementation
 

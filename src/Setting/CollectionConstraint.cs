@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using TorleTo.Utility;
 
 namespace TorleTo.DataProcessing.Setting
 {

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using TorleTo.DataProcessing.Base.Setting;
 using TorleTo.DataProcessing.Setting;
 using TorleTo.SensingDevices;
 

@@ -1,5 +1,4 @@
 using System;
-using TorleTo.SupportServices;
 using MediaCy.IQL.ObjectManager;
 
 namespace TorleTo.DataProcessing.Setting

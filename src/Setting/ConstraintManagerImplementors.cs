@@ -21,7 +21,7 @@ namespace TorleTo.DataProcessing.Setting
         protected CollectionSetting<bool> settingEnable_;
         protected StringSetting filenameSetting_;
         private RegionsOfInterestSetting sourceRegions_;
-        private CollectionSetting<DataStorage.ImageOrientation> OrientationSetting_;
+        private CollectionSetting<ImageOrientation> OrientationSetting_;
         private Setting<int> activeAreaHeightSetting_;
         private Setting<int> activeAreaWidthSetting_;
 

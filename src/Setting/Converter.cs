@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 
-using TorleTo.DataProcessing.DataProcessingTypes;
 using TorleTo.SensingDevices;
 
 using CCI = TorleTo.ControlSystem.Primitives;

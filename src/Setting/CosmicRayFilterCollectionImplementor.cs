@@ -1,4 +1,3 @@
-using TorleTo.SupportServices;
 using System;
 using System.Collections.ObjectModel;
 
@@ -17,6 +16,18 @@ namespace TorleTo.DataProcessing.Setting
        
         private CosmicRayCorrectionMethod filterType_;
         private CollectionSetting<bool> CosmicRayEnable_;
+
+        public CosmicRayFilterCollectionImplementor(ReadOnlyCollection<CosmicRayCorrectionMethod> values, CollectionSetting<bool> cosmicRayEnable)
+        {
+            valueCollection_ = values;
+            CosmicRayEnable_ = cosmicRayEnable;
+            CosmicRayEnable_.TypedValueChangedForDependence += CosmicRayEnableTypedValueChangedForDependence;
+        }
+
+        public void Dispose()
+        {
+            CosmicRayEnable_.TypedValueChangedForDependence -= CosmicRayEnableTypedValueChangedForDependence;
+        }
 
         public CosmicRayCorrectionMethod Value
         {

@@ -27,6 +27,19 @@ namespace TorleTo.DataProcessing.Setting
 
         private CollectionSetting<CosmicRayCorrectionMethod> CorrectionMethod_;
 
+        public CosmicRayFilterWidthCollectionImplementor(RouteUpdater routeUpdater, DataWorker dataWorker, ReadOnlyCollection<int> values,
+            CollectionSetting<bool> cosmicRayEnable, CollectionSetting<CosmicRayCorrectionMethod> correctionMethod)
+        {
+            RouteUpdater_ = routeUpdater;
+            DataWorker_ = dataWorker;
+            dataCollection_ = values;
+            cosmicRayEnable_ = cosmicRayEnable;
+            CorrectionMethod_ = correctionMethod;
+            DataWorker_.InputFormatChanged += DataWorkerInputFormatChanged;
+            cosmicRayEnable_.TypedValueChangedForDependence += CosmicRayEnableTypedValueChangedForDependence;
+            CorrectionMethod_.TypedValueChangedForDependence += CorrectionMethodTypedValueChangedForDependence;
+        }
+
         public int Value
         {
             get
@@ -95,6 +108,9 @@ namespace TorleTo.DataProcessing.Setting
 
         public void Dispose()
         {
+            DataWorker_.InputFormatChanged -= DataWorkerInputFormatChanged;
+            cosmicRayEnable_.TypedValueChangedForDependence -= CosmicRayEnableTypedValueChangedForDependence;
+            CorrectionMethod_.TypedValueChangedForDependence -= CorrectionMethodTypedValueChangedForDependence;
         }
 
         private void DataWorkerInputFormatChanged(object sender, PropertyChangedEventArgs<RouteDataFormat> e)

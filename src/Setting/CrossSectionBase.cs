@@ -1,5 +1,4 @@
 using System;
-using MediaCy.SupportServices.Settings;
 
 namespace TorleTo.DataProcessing.Setting
 {

@@ -20,6 +20,19 @@ namespace TorleTo.DataProcessing.Setting
         CollectionSetting<bool> crossSectionEnable_;
         private CrossSectionWorker crossSectionWorker_;
 
+        public CrossSectionDirectionCollectionImplementor(ReadOnlyCollection<CrossSectionDirection> values, CollectionSetting<bool> crossSectionEnable, CrossSectionWorker crossSectionWorker)
+        {
+            valueCollection_ = values;
+            crossSectionEnable_ = crossSectionEnable;
+            crossSectionWorker_ = crossSectionWorker;
+            crossSectionEnable_.TypedValueChangedForDependence += CrossSectionEnableTypedValueChangedForDependence;
+        }
+
+        public void Dispose()
+        {
+            crossSectionEnable_.TypedValueChangedForDependence -= CrossSectionEnableTypedValueChangedForDependence;
+        }
+
         /// <summary>
         /// 設定値が変更されたときに発生する。
         /// ここに登録する <see cref="EventHandler"/> デリゲートは

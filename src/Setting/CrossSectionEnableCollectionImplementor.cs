@@ -1,7 +1,5 @@
 using System;
 using TorleTo.SensingDevices;
-using MediaCy.SupportServices;
-using MediaCy.SupportServices.Settings;
 
 namespace TorleTo.DataProcessing.Setting
 {

@@ -16,6 +16,23 @@ namespace TorleTo.DataProcessing.Setting
 
         private int frameCount_;
 
+        public CrossSectionFramesImplementor(int frameCount, CollectionSetting<bool> crossSectionEnable,
+            CollectionSetting<CrossSectionDirection> crossSectionDirection, CrossSectionWorker crossSectionWorker)
+        {
+            frameCount_ = frameCount;
+            crossSectionEnable_ = crossSectionEnable;
+            crossSectionDirection_ = crossSectionDirection;
+            crossSectionWorker_ = crossSectionWorker;
+            crossSectionDirection_.TypedValueChangedForDependence += crossSectionDirection__TypedValueChangedForDependence;
+            crossSectionEnable_.TypedValueChangedForDependence += CrossSectionEnableTypedValueChangedForDependence;
+        }
+
+        public void Dispose()
+        {
+            crossSectionDirection_.TypedValueChangedForDependence -= crossSectionDirection__TypedValueChangedForDependence;
+            crossSectionEnable_.TypedValueChangedForDependence -= CrossSectionEnableTypedValueChangedForDependence;
+        }
+
         /// <summary>
         /// 設定値が変更されたときに発生する。
         /// ここに登録する <see cref="EventHandler"/> デリゲートは

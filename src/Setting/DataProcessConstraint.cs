@@ -1,4 +1,3 @@
-using TorleTo.SupportServices.Collections;
 using TorleTo.SupportServices.Validation;
 
 using TorleTo.DataStorage;

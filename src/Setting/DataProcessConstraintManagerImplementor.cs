@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
-using TorleTo.DataProcessing.ProcessManager.WorkerFlow;
-using TorleTo.DataProcessing.DataProcessingTypes;
 
 using TorleTo.SupportServices.Validation;
 
-using CCI = TorleTo.ControlSystem.Primitives;
 
 namespace TorleTo.DataProcessing.Setting
 {
@@ -26,7 +23,39 @@ namespace TorleTo.DataProcessing.Setting
 
     # region Initialization
 
-    public void InitializeValues( Dictionary<String, Setting> DPSettings, DataProcessingTypes.RouteDataFormat inputFormat )
+    public DataProcessConstraintManagerImplementor( DataProcessFormulaImplementor dataProcessImpl, RangeSetting<Int64> framesToStore, RangeSetting<Int32> crossSectionSize, DataProcessingSettingManager settingManager )
+    {
+      dataProcessImpl_ = dataProcessImpl;
+      framesToStore_ = framesToStore;
+      crossSectionSize_ = crossSectionSize;
+      settingManager_ = settingManager;
+      settingManager_.BobHackEvent += settingManager__BobHackEvent;
+      crossSectionSize_.IsRelevantChanged += crossSectionSize__IsRelevantChanged;
+      crossSectionSize_.TypedValueChangedForDependence += crossSectionSize__TypedValueChangedForDependence;
+      framesToStore_.IsRelevantChanged += framesToStore__IsRelevantChanged;
+      framesToStore_.TypedValueChangedForDependence += framesToStore__TypedValueChangedForDependence;
+      dataProcessImpl_.TypedValueChangedForDependence += DataProcessTypedValueChangedForDependence;
+      dataProcessImpl_.Worker.InputFormatChanged += Worker_InputFormatChanged;
+      BuildIndependentError();
+    }
+
+    public void Dispose()
+    {
+      settingManager_.BobHackEvent -= settingManager__BobHackEvent;
+      crossSectionSize_.IsRelevantChanged -= crossSectionSize__IsRelevantChanged;
+      crossSectionSize_.TypedValueChangedForDependence -= crossSectionSize__TypedValueChangedForDependence;
+      framesToStore_.IsRelevantChanged -= framesToStore__IsRelevantChanged;
+      framesToStore_.TypedValueChangedForDependence -= framesToStore__TypedValueChangedForDependence;
+      dataProcessImpl_.TypedValueChangedForDependence -= DataProcessTypedValueChangedForDependence;
+      dataProcessImpl_.Worker.InputFormatChanged -= Worker_InputFormatChanged;
+      if ( formulaInformation_ != null )
+      {
+        formulaInformation_.IsRelevantChanged -= formulaInformation__IsRelevantChanged;
+        formulaInformation_.TypedValueChangedForDependence -= formulaInformation__TypedValueChangedForDependence;
+      }
+    }
+
+    public void InitializeValues( Dictionary<String, Setting> DPSettings, RouteDataFormat inputFormat )
     {
       // Guards against a second call. That call would subscribe the handlers again, and each
       // change would then rebuild twice.
@@ -66,7 +95,7 @@ namespace TorleTo.DataProcessing.Setting
 
     # region Methods
 
-    private void settingManager__BobHackEvent( Object sender, Experiment.BobHackEventArgs e )
+    private void settingManager__BobHackEvent( Object sender, BobHackEventArgs e )
     {
       isSequenceMode_ = e.IsSequenceMode;
       maxSequenceSize_ = e.MaxSequenceSteps;
@@ -75,37 +104,37 @@ namespace TorleTo.DataProcessing.Setting
       RaiseDependentConstraintChange();
     }
 
-    private void crossSectionSize__IsRelevantChanged( object sender, CCI.PropertyChangedEventArgs<Boolean> e )
+    private void crossSectionSize__IsRelevantChanged( object sender, PropertyChangedEventArgs<Boolean> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();
     }
 
-    private void crossSectionSize__TypedValueChangedForDependence( object sender, CCI.PropertyChangedEventArgs<Int32> e )
+    private void crossSectionSize__TypedValueChangedForDependence( object sender, PropertyChangedEventArgs<Int32> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();
     }
 
-    private void framesToStore__IsRelevantChanged( object sender, CCI.PropertyChangedEventArgs<Boolean> e )
+    private void framesToStore__IsRelevantChanged( object sender, PropertyChangedEventArgs<Boolean> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();
     }
 
-    private void framesToStore__TypedValueChangedForDependence( object sender, CCI.PropertyChangedEventArgs<Int64> e )
+    private void framesToStore__TypedValueChangedForDependence( object sender, PropertyChangedEventArgs<Int64> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();
     }
 
-    private void formulaInformation__IsRelevantChanged( object sender, CCI.PropertyChangedEventArgs<Boolean> e )
+    private void formulaInformation__IsRelevantChanged( object sender, PropertyChangedEventArgs<Boolean> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();
     }
 
-    private void formulaInformation__TypedValueChangedForDependence( object sender, CCI.PropertyChangedEventArgs<DataProcessFormulaInfo> e )
+    private void formulaInformation__TypedValueChangedForDependence( object sender, PropertyChangedEventArgs<DataProcessFormulaInfo> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();
@@ -382,7 +411,7 @@ namespace TorleTo.DataProcessing.Setting
       }
     }
 
-    private void DataProcessTypedValueChangedForDependence( Object sender, CCI.PropertyChangedEventArgs<String> e )
+    private void DataProcessTypedValueChangedForDependence( Object sender, PropertyChangedEventArgs<String> e )
     {
       // An unchanged formula string does not trigger a rebuild.
       if ( formulaString_ == e.Value )
@@ -396,7 +425,7 @@ namespace TorleTo.DataProcessing.Setting
       RaiseDependentConstraintChange();
     }
 
-    private void Worker_InputFormatChanged( Object sender, CCI.PropertyChangedEventArgs<DataProcessingTypes.RouteDataFormat> e )
+    private void Worker_InputFormatChanged( Object sender, PropertyChangedEventArgs<RouteDataFormat> e )
     {
       BuildConstraints();
       RaiseDependentConstraintChange();

@@ -1,8 +1,6 @@
 using System;
 
-using TorleTo.DataProcessing.Resources;
 using TorleTo.SensingDevices;
-using TorleTo.SupportServices.Geometry;
 
 namespace TorleTo.DataProcessing.Setting
 {
@@ -147,8 +145,20 @@ namespace TorleTo.DataProcessing.Setting
             get { return false; }
         }
 
+        public DataProcessFormulaImplementor(RouteUpdater routeUpdater, CollectionSetting<bool> formulaEnable, DataProcessWorker worker)
+        {
+            RouteUpdater = routeUpdater;
+            Worker = worker;
+            parser_ = new FormulaParser();
+            formulaEnable_ = formulaEnable;
+            formulaEnable_.IsRelevantChanged += formulaEnable__IsRelevantChanged;
+            formulaEnable_.TypedValueChangedForDependence += formulaEnable__TypedValueChangedForDependence;
+        }
+
         public void Dispose()
         {
+            formulaEnable_.IsRelevantChanged -= formulaEnable__IsRelevantChanged;
+            formulaEnable_.TypedValueChangedForDependence -= formulaEnable__TypedValueChangedForDependence;
         }
 
         #endregion

@@ -1,6 +1,7 @@
 namespace TorleTo.DataProcessing.Setting
 {
     using System;
+    using System.Collections.ObjectModel;
 
     using TorleTo.SupportServices.Validation;
 
@@ -12,6 +13,14 @@ namespace TorleTo.DataProcessing.Setting
         private Func<string, DataProcessValidationFailure> validator_;
 
         private bool dependentWarning_;
+
+        public DataProcessInputFileConstraintImplementor(ReadOnlyCollection<char> invalidCharacters, PathValidator pathValidator,
+            Func<string, DataProcessValidationFailure> validator, bool canBeEmpty, bool dependentWarning)
+            : base(canBeEmpty, invalidCharacters, pathValidator)
+        {
+            validator_ = validator;
+            dependentWarning_ = dependentWarning;
+        }
 
         public DataProcessValidationFailure ValidateInputFile(string fullPath)
         {

@@ -5,14 +5,8 @@ namespace TorleTo.DataProcessing.Setting
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
-    using TorleTo.DataProcessing.RegionsOfInterestWorkerHelpers;
     using TorleTo.DataStorage;
     using TorleTo.SensingDevices;
-    using TorleTo.SensingDevices.RegionOfInterestHelper;
-    using TorleTo.SupportServices.IQLService;
-    using TorleTo.ZeusDataProcess;
-    using TorleTo.ZeusDataProcess.Intensity_Calibration;
-    using TorleTo.DataProcessing.SoftwareBinningHelpers;
 
     #endregion
 
@@ -129,7 +123,7 @@ namespace TorleTo.DataProcessing.Setting
         /// </summary>
         /// <param name="defaultWorkingDirectoryValue">The default working directory value.</param>
         /// <param name="regsDelegate">The regs delegate.</param>
-        public void BuildSystem(string defaultWorkingDirectoryValue, Metadata.Update regsDelegate)
+        public void BuildSystem(string defaultWorkingDirectoryValue, TorleTo.DataStorage.Metadata.Update regsDelegate)
         {
             // Disposes any file-date implementors left by an earlier build, so calling BuildSystem
             // again does not leave old ones subscribed to their settings.
@@ -325,7 +319,7 @@ namespace TorleTo.DataProcessing.Setting
             this.Settings_.Add(cosmicRayEnable, cosmicRayEnableCollectionSetting);
 
             // COSMIC RAY FILTER ON/OFF
-            var cosmicRayEnableFilterList = new ReadOnlyCollection<NewZeusData.CosmicRayCorrectionMethod>(new List<NewZeusData.CosmicRayCorrectionMethod> { NewZeusData.CosmicRayCorrectionMethod.Median, NewZeusData.CosmicRayCorrectionMethod.Slider });
+            var cosmicRayEnableFilterList = new ReadOnlyCollection<CosmicRayCorrectionMethod>(new List<CosmicRayCorrectionMethod> { CosmicRayCorrectionMethod.Median, CosmicRayCorrectionMethod.Slider });
             var cosmicRayEnableFilterImpl = new CosmicRayFilterCollectionImplementor(cosmicRayEnableFilterList, cosmicRayEnableCollectionSetting);
             // The same local is reused for the next setting name, so each Settings_ key must be
             // read from the value set just above it.
@@ -701,7 +695,7 @@ namespace TorleTo.DataProcessing.Setting
 
             // The default file sits under the working directory; an empty directory gives a path
             // that starts with a backslash.
-            var tempFileName = defaultWorkingDirectoryValue + "\\Correction Files\\BlemishCorrection.CSV";
+            var tempFileName = System.IO.Path.Combine(defaultWorkingDirectoryValue, "Correction Files", "BlemishCorrection.CSV");
 
             var blemishCorrectionProcess = new BlemishCorrectionWorker();
             this.RouteUpdater_.AddWorker(WorkerPriority.BlemishCorrectionProcess, blemishCorrectionProcess);
@@ -742,7 +736,7 @@ namespace TorleTo.DataProcessing.Setting
             settings.Add(backGroundSubtractionCollectionSetting);
 
             backGroundSubtraction = "Camera.Experiment.OnlineCorrections.BackgroundCorrection.ReferenceFile";
-            var tempFileName = defaultWorkingDirectoryValue + "\\Correction files\\BackgroundReference.spe";
+            var tempFileName = System.IO.Path.Combine(defaultWorkingDirectoryValue, "Correction files", "BackgroundReference.spe");
 
             var backGroundSubtractionWorker = new BackGroundSubtractionWorker();
             this.RouteUpdater_.AddWorker(WorkerPriority.BackGroundSubtractionProcess, backGroundSubtractionWorker);
@@ -780,7 +774,7 @@ namespace TorleTo.DataProcessing.Setting
             settings.Add(flatFieldCollectionSetting);
 
             flatFieldSetting = "Camera.Experiment.OnlineCorrections.FlatfieldCorrection.ReferenceFile";
-            var tempFileName = defaultWorkingDirectoryValue + "\\Correction files\\FlatfieldReference.spe";
+            var tempFileName = System.IO.Path.Combine(defaultWorkingDirectoryValue, "Correction files", "FlatfieldReference.spe");
 
             var flatFieldWorker = new FlatFieldWorker();
             this.RouteUpdater_.AddWorker(WorkerPriority.FlatFieldProcess, flatFieldWorker);
@@ -1209,7 +1203,7 @@ namespace TorleTo.DataProcessing.Setting
 
         #region FILE MANAGER
 
-        private void CreateFileWriter(Collection<Setting> settings, Metadata.Update regsDelegate, ResultantWorker fileWorker)
+        private void CreateFileWriter(Collection<Setting> settings, TorleTo.DataStorage.Metadata.Update regsDelegate, ResultantWorker fileWorker)
         {
             //" Create the SaveData dropbox
             var values = new List<bool> { true, false };
@@ -1262,7 +1256,7 @@ namespace TorleTo.DataProcessing.Setting
 
         #region ZeusRawDataFileManager
 
-        private void CreateRawFileWriter(Collection<Setting> settings, Metadata.Update regsDelegate, ResultantWorker rawFileWorker)
+        private void CreateRawFileWriter(Collection<Setting> settings, TorleTo.DataStorage.Metadata.Update regsDelegate, ResultantWorker rawFileWorker)
         {
             //" Create the SaveRawData dropbox
             var values = new List<bool> { true, false };

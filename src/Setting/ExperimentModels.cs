@@ -1,6 +1,5 @@
 using System;
 using TorleTo.SensingDevices;
-using MediaCy.IQL.Expressions;
 
 namespace TorleTo.DataProcessing.Setting
 {

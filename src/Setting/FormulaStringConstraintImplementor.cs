@@ -1,5 +1,6 @@
 namespace TorleTo.DataProcessing.Setting
 {
+    using System.Collections.ObjectModel;
     using TorleTo.DataStorage;
     using TorleTo.SupportServices.Validation;
 
@@ -9,6 +10,15 @@ namespace TorleTo.DataProcessing.Setting
     public class FormulaStringConstraintImplementor : StringConstraintImplementor, IFormulaConstraintImplementor
     {
         private FormulaValidator formulaValidator_;
+
+        public FormulaStringConstraintImplementor(bool canBeEmpty, ReadOnlyCollection<char> invalidCharacters, FormulaValidator formulaValidator,
+            ConstraintScope scope, ConstraintSeverity severity)
+            : base(canBeEmpty, invalidCharacters)
+        {
+            formulaValidator_ = formulaValidator;
+            Scope = scope;
+            Severity = severity;
+        }
 
         public FrameDataFormat InputFormat
         {

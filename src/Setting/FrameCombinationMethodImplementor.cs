@@ -1,7 +1,5 @@
 using System;
-using TorleTo.DataProcessing.DataProcessingTypes;
 
-using CCI = TorleTo.ControlSystem.Primitives;
 
 namespace TorleTo.DataProcessing.Setting
 {
@@ -17,10 +15,10 @@ namespace TorleTo.DataProcessing.Setting
     public event EventHandler<PropertyChangedEventArgs<Boolean>> IsRelevantChanged;
 
     /// <see cref="ICollectionImplementor{T}"/>
-    public event EventHandler<CCI.PropertyChangedEventArgs<FrameCombinationMethod>> TypedValueChanged;
+    public event EventHandler<PropertyChangedEventArgs<FrameCombinationMethod>> TypedValueChanged;
 
     /// <see cref="ICollectionImplementor{T}"/>
-    public event EventHandler<CCI.PropertyChangedEventArgs<FrameCombinationMethod>> TypedValueChangedForDependence;
+    public event EventHandler<PropertyChangedEventArgs<FrameCombinationMethod>> TypedValueChangedForDependence;
 
     # endregion Events
 
@@ -171,11 +169,11 @@ namespace TorleTo.DataProcessing.Setting
       //Raise the value changed events, for the data processing framework and vmod classes.
       if ( TypedValueChanged != null )
       {
-        TypedValueChanged( this, new CCI.PropertyChangedEventArgs<FrameCombinationMethod>( value_ ) );
+        TypedValueChanged( this, new PropertyChangedEventArgs<FrameCombinationMethod>( value_ ) );
       }
       if ( TypedValueChangedForDependence != null )
       {
-        TypedValueChangedForDependence( this, new CCI.PropertyChangedEventArgs<FrameCombinationMethod>( value_ ) );
+        TypedValueChangedForDependence( this, new PropertyChangedEventArgs<FrameCombinationMethod>( value_ ) );
       }
 
       //Tell the actual process about the change.
@@ -197,7 +195,7 @@ namespace TorleTo.DataProcessing.Setting
     /// A count of 1 or less turns the setting off, for example 1 gives false and 4 gives true. The
     /// worker gets the raw count either way.
     /// </summary>
-    void FrameAccumulations_TypedValueChangedForDependence(object sender, CCI.PropertyChangedEventArgs<Int64> e)
+    void FrameAccumulations_TypedValueChangedForDependence(object sender, PropertyChangedEventArgs<Int64> e)
     {
       IsRelevant = (e.Value > 1);
 

@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using MediaCy.Data;
-using TorleTo.DataProcessing.Base.Setting;
 using TorleTo.DataProcessing.Setting;
 using TorleTo.SensingDevices;
 
@@ -161,8 +159,8 @@ namespace TorleTo.DataProcessing.Setting
     {
       regionErrorValidator_ = new RegionErrorValidator( sourceRegions_ );
 
-      // Both error constraints share one validator list, copied into each ReadOnlyCollection
-      // before row is cleared and reused for the warning constraint.
+      // Both error constraints wrap the same validator list; the warning constraint gets a list
+      // of its own.
       List<ISettingValidator> row = new List<ISettingValidator>() { regionErrorValidator_ };
       List<CollectionConstraint<T>> constraints = new List<CollectionConstraint<T>>();
       TightestErrorConstraint_ = new GenericCollectionConstraint<T>(
@@ -175,7 +173,7 @@ namespace TorleTo.DataProcessing.Setting
         dataTypeCollection,
         new ReadOnlyCollection<ISettingValidator>( row ) );
       constraints.Add( LoosestErrorConstraint_ );
-      row.Clear();
+      row = new List<ISettingValidator>();
 
       regionWarningValidator_ =
         new RegionWarningValidator( targetRegions_, false, false );

@@ -1,8 +1,6 @@
 using System;
 using TorleTo.DataProcessing;
-using MediaCy.SupportServices;
 using TorleTo.DataStorage;
-using MediaCy.SupportServices.Settings;
 
 namespace TorleTo.DataProcessing.Setting
 {
@@ -21,6 +19,24 @@ namespace TorleTo.DataProcessing.Setting
         CollectionSetting<bool> CorrectionEnable_;
         private RouteUpdater RouteUpdater_;
         private DataWorker DataWorker_;
+
+        public GenericCorrectionFileNameStringImplementor(RouteUpdater routeUpdater, DataWorker dataWorker,
+            CollectionSetting<bool> correctionEnable, string defaultFileName)
+        {
+            RouteUpdater_ = routeUpdater;
+            DataWorker_ = dataWorker;
+            CorrectionEnable_ = correctionEnable;
+            baseFileNameValue_ = defaultFileName;
+            DefaultValue = defaultFileName;
+            CorrectionEnable_.TypedValueChangedForDependence += OnRelevantChanged;
+        }
+
+        public void Dispose()
+        {
+            if (disposed_) return;
+            CorrectionEnable_.TypedValueChangedForDependence -= OnRelevantChanged;
+            disposed_ = true;
+        }
 
         public string Value
         {

@@ -104,7 +104,7 @@ namespace TorleTo.DataProcessing.Setting
 
             // Passes the hook worker and its new on/off state to the route updater, so the
             // processing route follows the switch.
-            RouteUpdater_.UpdateRoute<bool>(GenericHookProcess_, value);
+            RouteUpdater_.UpdateRoute(GenericHookProcess_, value);
         }
     }
 }

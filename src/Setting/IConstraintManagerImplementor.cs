@@ -1,13 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
-using MediaCy.IQL.Expressions;
 using TorleTo.SensingDevices;
 using TorleTo.SupportServices.Validation;
-using MediaCy.IQL.Parser;
 using MediaCy.IQL.Engine;
-using MediaCy.IQL.Iql2dCamera.Operators;
-using MediaCy.IQL.Iql2dCamera;
-using MediaCy.IQL.Iql2dCamera.Kernels;
 using TorleTo.DataStorage;
 
 namespace TorleTo.DataProcessing.Setting

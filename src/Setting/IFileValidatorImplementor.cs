@@ -1,12 +1,7 @@
 using System.Collections.Generic;
-using MediaCy.IQL.Expressions;
 using TorleTo.SensingDevices;
 using TorleTo.SupportServices.Validation;
-using MediaCy.IQL.Parser;
 using MediaCy.IQL.Engine;
-using MediaCy.IQL.Iql2dCamera.Operators;
-using MediaCy.IQL.Iql2dCamera;
-using MediaCy.IQL.Iql2dCamera.Kernels;
 using TorleTo.DataStorage;
 
 namespace TorleTo.DataProcessing.Setting

@@ -1,4 +1,3 @@
-using TorleTo.SupportServices;
 using System;
 
 namespace TorleTo.DataProcessing.Setting

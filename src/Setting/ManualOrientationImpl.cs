@@ -1,9 +1,6 @@
 using System;
 using System.ComponentModel;
-using MediaCy.SupportServices;
-using TorleTo.DataStorage.BasicDataType;
 using TorleTo.SensingDevices;
-using MediaCy.SupportServices.Settings;
 using TorleTo.DataStorage;
 
 namespace TorleTo.DataProcessing.Setting
@@ -27,6 +24,29 @@ namespace TorleTo.DataProcessing.Setting
         /// relevance differs from this.
         /// </summary>
         private bool cachedIsRelevant_;
+
+        public ManualOrientationImpl(RouteUpdater routeUpdater, OrientationWorker orientationProcess,
+            CollectionSetting<ImageOrientation> resultantOrientation, CollectionSetting<bool> orientationEnable,
+            CollectionSetting<bool> normalizeOrientationEnable, CollectionSetting<ImageOrientation> inputOrientation,
+            RegionsOfInterestSetting regions)
+        {
+            RouteUpdater_ = routeUpdater;
+            OrientationProcess_ = orientationProcess;
+            ResultantOrientation_ = resultantOrientation;
+            OrientationEnable_ = orientationEnable;
+            NormalizeOrientationEnable_ = normalizeOrientationEnable;
+            InputOrientation_ = inputOrientation;
+            OrientationEnable_.TypedValueChangedForDependence += OrientationEnableChanged;
+            NormalizeOrientationEnable_.TypedValueChangedForDependence += NormalizeOrientationEnableChanged;
+            InputOrientation_.TypedValueChangedForDependence += InputOrientationChanged;
+        }
+
+        public void Dispose()
+        {
+            OrientationEnable_.TypedValueChangedForDependence -= OrientationEnableChanged;
+            NormalizeOrientationEnable_.TypedValueChangedForDependence -= NormalizeOrientationEnableChanged;
+            InputOrientation_.TypedValueChangedForDependence -= InputOrientationChanged;
+        }
 
         private void NormalizeOrientationEnableChanged(object sender, PropertyChangedEventArgs<bool> e)
         {

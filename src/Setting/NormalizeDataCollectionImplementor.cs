@@ -1,7 +1,5 @@
 using System;
 using TorleTo.DataStorage;
-using MediaCy.SupportServices;
-using MediaCy.SupportServices.Settings;
 
 namespace TorleTo.DataProcessing.Setting
 {
@@ -14,6 +12,23 @@ namespace TorleTo.DataProcessing.Setting
     {
         private CollectionSetting<bool> intensityCalibrationEnabled_;
         private IntensityCalibrationProcess intensityCalibrationProcess_;
+
+        public NormalizeDataCollectionImplementor(CollectionSetting<bool> intensityCalibrationEnabled, IntensityCalibrationProcess intensityCalibrationProcess)
+        {
+            intensityCalibrationEnabled_ = intensityCalibrationEnabled;
+            intensityCalibrationProcess_ = intensityCalibrationProcess;
+            intensityCalibrationEnabled_.IsRelevantChanged += intensityCalibrationEnabled__IsRelevantChanged;
+            intensityCalibrationEnabled_.TypedValueChangedForDependence += intensityCalibrationEnabled__TypedValueChangedForDependence;
+            intensityCalibrationEnabled_.ValueChanged += intensityCalibrationEnabled__ValueChanged;
+        }
+
+        public void Dispose()
+        {
+            intensityCalibrationEnabled_.IsRelevantChanged -= intensityCalibrationEnabled__IsRelevantChanged;
+            intensityCalibrationEnabled_.TypedValueChangedForDependence -= intensityCalibrationEnabled__TypedValueChangedForDependence;
+            intensityCalibrationEnabled_.ValueChanged -= intensityCalibrationEnabled__ValueChanged;
+        }
+
         /// <summary>
         /// Relevance is forwarded with the enable flag's value as the new relevance. The original
         /// sender is kept rather than this object.

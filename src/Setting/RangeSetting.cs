@@ -2,7 +2,6 @@
 
 using System;
 using TorleTo.DataStorage;
-using TorleTo.SupportServices;
 
 #endregion
 

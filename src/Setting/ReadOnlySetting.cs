@@ -1,5 +1,4 @@
 using System;
-using TorleTo.SupportServices;
 
 namespace TorleTo.DataProcessing.Setting
 {

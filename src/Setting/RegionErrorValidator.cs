@@ -9,7 +9,7 @@ namespace TorleTo.DataProcessing.Setting
 	/// This class is validator to check if Source RegionsOfInterestSetting is appropriate for target RegionOfInterestCollection
 	/// </summary>
 	/// <strong>history: 2016-11-29	this class is created.</strong>
-	internal class RegionErrorValidator : TorleTo.DataProcessing.ISettingValidator, IDisposable
+	internal class RegionErrorValidator : ISettingValidator, IDisposable
 	{
 		/// <summary>
 		/// This class is constructor

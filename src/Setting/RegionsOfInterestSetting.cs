@@ -1,7 +1,6 @@
 using System;
 
 using TorleTo.SensingDevices;
-using TorleTo.SupportServices;
 
 namespace TorleTo.DataProcessing.Setting
 {

@@ -1,6 +1,6 @@
 using System;
 
-using TorleTo.SupportServices.Collections;
+using TorleTo.SensingDevices;
 using TorleTo.SupportServices.Validation;
 using TorleTo.SupportServices.Extensions;
 

@@ -1,8 +1,6 @@
 using System.Linq;
 using TorleTo.SensingDevices;
 using TorleTo.DataStorage;
-using TorleTo.SupportServices.Geometry;
-using TorleTo.DataProcessing.Resources;
 
 namespace TorleTo.DataProcessing.Setting
 {

@@ -1,0 +1,26 @@
+using System;
+
+namespace TorleTo.SupportServices.Validation
+{
+    /// <summary>
+    /// What a <see cref="PathValidator"/> asks of a path.
+    /// </summary>
+    [Flags]
+    public enum PathValidationRules
+    {
+        /// <summary>
+        /// The path must be a full (rooted) path.
+        /// </summary>
+        FullPath = 1,
+
+        /// <summary>
+        /// Where existence is checked, only the folder the path lies in must exist.
+        /// </summary>
+        Directory = 2,
+
+        /// <summary>
+        /// A relative path is accepted, even with <see cref="FullPath"/>.
+        /// </summary>
+        AllowRelativePath = 4,
+    }
+}

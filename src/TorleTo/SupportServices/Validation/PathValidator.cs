@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+
+namespace TorleTo.SupportServices.Validation
+{
+    /// <summary>
+    /// Checks paths, folders and file names against a set of rules, an extension (with or without
+    /// its dot; null or empty for any) and, optionally, that what they name exists. The checks
+    /// return the errors found, or null when there are none.
+    /// </summary>
+    public class PathValidator
+    {
+        readonly PathValidationRules rules_;
+        readonly string extension_;
+        readonly bool checkExists_;
+
+        /// <param name="checkFileExistImplicility">Whether the file (or with <see cref="PathValidationRules.Directory"/> its folder) must exist.</param>
+        public PathValidator(PathValidationRules rules, string extension, bool checkFileExistImplicility)
+        {
+            rules_ = rules;
+            extension_ = string.IsNullOrEmpty(extension) || extension.StartsWith(".") ? extension : "." + extension;
+            checkExists_ = checkFileExistImplicility;
+        }
+
+        /// <summary>
+        /// Any well-formed path.
+        /// </summary>
+        public static PathValidator Default { get; } = new PathValidator(default(PathValidationRules), null, false);
+
+        /// <summary>
+        /// An existing frame file (.spe).
+        /// </summary>
+        public static PathValidator DefaultDataFile { get; } = new PathValidator(default(PathValidationRules), "spe", true);
+
+        /// <summary>
+        /// Characters that may be typed but are not allowed in a path.
+        /// </summary>
+        public static ReadOnlyCollection<char> InvalidVisibleCharacters { get; } =
+            new ReadOnlyCollection<char>(new[] { '"', '<', '>', '|', '?', '*' });
+
+        static readonly char[] invalidFileNameCharacters_ = InvalidVisibleCharacters
+            .Concat(new[] { ':', '\\', '/' }).Concat(Enumerable.Range(0, 32).Select(c => (char)c)).ToArray();
+
+        /// <summary>
+        /// True when both paths name the same place (both empty counts as a match). Letter case
+        /// matters where the file system minds it.
+        /// </summary>
+        public static bool PathsMatch(string path1, string path2)
+        {
+            if (string.IsNullOrEmpty(path1) || string.IsNullOrEmpty(path2))
+                return string.IsNullOrEmpty(path1) && string.IsNullOrEmpty(path2);
+            return string.Equals(Normalize(path1), Normalize(path2),
+                OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// Checks a path to a file: the folder part as <see cref="ValidateDirectory"/> does, then the
+        /// file name as <see cref="ValidateFileName"/> does, then that the file exists.
+        /// </summary>
+        public IEnumerable<PathError> ValidateFullPath(string path)
+        {
+            var errors = new List<PathError>();
+            if (CheckPath(path, errors))
+            {
+                CheckFileName(path, Path.GetFileName(path), errors);
+                if (checkExists_ && (rules_ & PathValidationRules.Directory) == 0 && errors.Count == 0 && !File.Exists(path))
+                    errors.Add(new PathError(path, "The file does not exist"));
+            }
+            return Result(errors);
+        }
+
+        /// <summary>
+        /// Checks the folder a path lies in: a well-formed path, rooted where the rules ask, and an
+        /// existing folder where existence is checked.
+        /// </summary>
+        public IEnumerable<PathError> ValidateDirectory(string path)
+        {
+            var errors = new List<PathError>();
+            CheckPath(path, errors);
+            return Result(errors);
+        }
+
+        /// <summary>
+        /// Checks a file name alone: not empty, none of the characters a file name may not hold, and
+        /// the extension where one is asked for.
+        /// </summary>
+        public IEnumerable<PathError> ValidateFileName(string fileName)
+        {
+            var errors = new List<PathError>();
+            CheckFileName(fileName, fileName, errors);
+            return Result(errors);
+        }
+
+        bool CheckPath(string path, List<PathError> errors)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                errors.Add(new PathError(path, "The path is empty"));
+            else if (path.IndexOfAny(InvalidVisibleCharacters.Concat(Path.GetInvalidPathChars()).ToArray()) >= 0)
+                errors.Add(new PathError(path, "The path holds a character that is not allowed"));
+            else if ((rules_ & (PathValidationRules.FullPath | PathValidationRules.AllowRelativePath)) == PathValidationRules.FullPath &&
+                     !Path.IsPathRooted(path))
+                errors.Add(new PathError(path, "The path is not a full path"));
+            else if (checkExists_)
+            {
+                var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+                if (!string.IsNullOrEmpty(folder) && !System.IO.Directory.Exists(folder))
+                    errors.Add(new PathError(path, "The folder does not exist"));
+            }
+            return errors.Count == 0;
+        }
+
+        void CheckFileName(string path, string fileName, List<PathError> errors)
+        {
+            if (string.IsNullOrWhiteSpace(fileName))
+                errors.Add(new PathError(path, "The file name is empty"));
+            else if (fileName.IndexOfAny(invalidFileNameCharacters_) >= 0)
+                errors.Add(new PathError(path, "The file name holds a character that is not allowed"));
+            else if (!string.IsNullOrEmpty(extension_) &&
+                     !string.Equals(Path.GetExtension(fileName), extension_, StringComparison.OrdinalIgnoreCase))
+                errors.Add(new PathError(path, "The file name does not end in " + extension_));
+        }
+
+        static IEnumerable<PathError> Result(List<PathError> errors)
+        {
+            return errors.Count == 0 ? null : errors.AsReadOnly();
+        }
+
+        static string Normalize(string path)
+        {
+            return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        }
+    }
+}

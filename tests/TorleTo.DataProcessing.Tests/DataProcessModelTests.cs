@@ -1,0 +1,155 @@
+using System.Linq;
+using TorleTo.DataStorage;
+using TorleTo.SensingDevices;
+using TorleTo.SupportServices.Validation;
+using Xunit;
+
+namespace TorleTo.DataProcessing.Tests
+{
+    /// <summary>
+    /// The data-process model: formulas compiled into steps, the formats and frame flows the
+    /// steps imply, and their validation.
+    /// </summary>
+    public class DataProcessModelTests
+    {
+        // Two regions on an 8 x 8 sensor, the second binned 2 x 1: 8x4 and 4x4 data pixels of
+        // 2 bytes (96 bytes), then a 16-byte trailer.
+        private static readonly RegionOfInterestCollection regions_ = new RegionOfInterestCollection(new[]
+        {
+            new RegionOfInterest(0, 8, 1, 0, 4, 1),
+            new RegionOfInterest(0, 8, 2, 4, 4, 1),
+        });
+        private static readonly FrameDataFormat frame_ = new FrameDataFormat(PixelDataFormat.UInt16, regions_, 112);
+        private static readonly SensorDataFormat sensor_ = new SensorDataFormat(8, 8, ImageOrientation.Normal, regions_);
+
+        private static StringFormulaValidationFailure Validate(string formula, bool useInputConstraints, long? inputFrameCount = null)
+        {
+            var validator = new DataProcessValidator { InputFrameFormat = frame_, InputSensorFormat = sensor_, InputFrameCount = inputFrameCount };
+            validator.Seal();
+            return new FormulaValidator(validator).Validate(formula, false, useInputConstraints);
+        }
+
+        [Fact]
+        public void GoodFormulaValidatesToNull()
+        {
+            Assert.Null(Validate("a = input + 1\noutput = log(a)", true));
+        }
+
+        [Fact]
+        public void SyntaxErrorIsReportedWithItsLine()
+        {
+            var failure = Validate("a = input + 1\noutput = foo(a)", true);
+
+            Assert.Null(failure.DataProcessFailure);
+            var error = Assert.Single(failure.SyntaxFailure.Errors);
+            Assert.Equal(StringFormulaSyntaxError.BadFunctionCall, error.Error);
+            Assert.Equal(2, error.LineNumber);
+        }
+
+        [Fact]
+        public void StepThatDoesNotFitTheInputIsReportedWithItsLineOnlyUnderInputConstraints()
+        {
+            // the crop is 10 pixels wide, the regions 8 and 4; the blank line still counts
+            const string formula = "a = input + 1\n\noutput = a[0,10,0,2]";
+
+            var failure = Validate(formula, true);
+
+            Assert.Null(failure.SyntaxFailure);
+            Assert.False(failure.DataProcessWarningsOnly);
+            var step = Assert.Single(failure.DataProcessFailure.Errors);
+            Assert.Equal(3, step.LineNumber);
+            Assert.Equal(new[] { DataProcessError.InputFrameRegionOutOfBounds }, step.Errors);
+            Assert.Null(Validate(formula, false));
+        }
+
+        [Fact]
+        public void CompiledFormulaHoldsItsStepsInOrderAndTheRunnerReachesTheFormatTheyImply()
+        {
+            var formula = new FormulaParser().CompileToFormula("a = as32bit(input)\nb = a[1,2,1,3]\noutput = reduce(b, maximum)");
+
+            Assert.Equal(new[] { "Data Promotion", "Crop Process", "Reduction" }, formula.Select(p => p.Name));
+            Assert.Equal(FrameFlow.Normal, formula.FrameFlow);
+            var output = formula.GetOutputInfo(frame_, sensor_);
+            Assert.Equal(PixelDataFormat.UInt32, output.Item1.PixelFormat);
+            Assert.All(output.Item1.RegionFormats, r => Assert.Equal((1, 1), (r.Width, r.Height)));
+            Assert.Equal(16, output.Item1.Stride - output.Item1.Size);
+            Assert.Equal(new[] { new RegionOfInterest(1, 2, 2, 1, 3, 3), new RegionOfInterest(2, 4, 4, 5, 3, 3) }, output.Item2.Regions);
+
+            var runner = new DataProcessWorker { Value = formula };
+            runner.InputFormat = new RouteDataFormat(frame_, FrameFlow.Normal, sensor_);
+            Assert.Equal(new RouteDataFormat(output.Item1, FrameFlow.Normal, output.Item2), runner.OutputFormat);
+        }
+
+        [Theory]
+        [InlineData("as16bit", PixelDataFormat.UInt16)]
+        [InlineData("as32bit", PixelDataFormat.UInt32)]
+        [InlineData("as32bitfloat", PixelDataFormat.Float32)]
+        public void PromotionChangesOnlyThePixelFormat(string function, PixelDataFormat expected)
+        {
+            var input = new FrameDataFormat(PixelDataFormat.UInt32, regions_, 208);
+
+            var output = new FormulaParser().CompileToFormula("output = " + function + "(input)").GetOutputInfo(input, sensor_);
+
+            Assert.Equal(expected, output.Item1.PixelFormat);
+            Assert.Equal(input.RegionFormats.Select(r => (r.Width, r.Height)), output.Item1.RegionFormats.Select(r => (r.Width, r.Height)));
+            Assert.Equal(16, output.Item1.Stride - output.Item1.Size);
+            Assert.Same(sensor_, output.Item2);
+        }
+
+        [Fact]
+        public void OneCroppingAreaCropsEveryRegionAndMovesTheSensorRegionsByTheirBinning()
+        {
+            var areas = new[] { new CroppingArea(1, 1, 2, 3) };
+
+            var frame = CropDataProcess.GetOutputFrameFormat(areas, frame_);
+            var sensor = CropDataProcess.GetOutputSensorFormat(areas, sensor_);
+
+            Assert.Equal(new[] { (2, 3), (2, 3) }, frame.RegionFormats.Select(r => (r.Width, r.Height)));
+            Assert.Equal(new[] { new RegionOfInterest(1, 2, 1, 1, 3, 1), new RegionOfInterest(2, 4, 2, 5, 3, 1) }, sensor.Regions);
+            Assert.NotNull(new RouteDataFormat(frame, FrameFlow.Normal, sensor));
+        }
+
+        [Fact]
+        public void OneSoftwareBinningBinsEveryRegionDroppingPartialBlocks()
+        {
+            var binning = new[] { new SoftwareBinning(3, 2) };
+
+            var frame = SoftwareBinningDataProcess.GetOutputFrameFormat(binning, frame_);
+            var sensor = SoftwareBinningDataProcess.GetOutputSensorFormat(binning, sensor_);
+
+            Assert.Equal(new[] { (2, 2), (1, 2) }, frame.RegionFormats.Select(r => (r.Width, r.Height)));
+            Assert.Equal(PixelDataFormat.UInt16, frame.PixelFormat);
+            Assert.Equal(new[] { new RegionOfInterest(0, 8, 3, 0, 4, 2), new RegionOfInterest(0, 8, 6, 4, 4, 2) }, sensor.Regions);
+            Assert.NotNull(new RouteDataFormat(frame, FrameFlow.Normal, sensor));
+        }
+
+        [Fact]
+        public void FrameCombinationFlowCarriesIntoLaterStepsAndTheFrameCountCheck()
+        {
+            // each combined frame takes 3 input frames; the one before it needs 3 more
+            const string formula = "a = combineframes(input, sum, 3)\noutput = a{t-1}";
+
+            var compiled = new FormulaParser().CompileToFormula(formula);
+
+            Assert.Equal(new FrameFlow(3, 3, 3), compiled.FrameFlow);
+            Assert.Equal(PixelDataFormat.UInt32, compiled.GetOutputInfo(frame_, sensor_).Item1.PixelFormat);
+            Assert.Null(Validate(formula, true, 6));
+            var step = Assert.Single(Validate(formula, true, 5).DataProcessFailure.Errors);
+            Assert.Equal(2, step.LineNumber);
+            Assert.Equal(new[] { DataProcessError.InputFrameCountTooSmall }, step.Errors);
+        }
+
+        [Fact]
+        public void ReducedOperandIsAppliedToTheOtherOperandsLayout()
+        {
+            var formula = new FormulaParser().CompileToFormula("a = reduce(input, maximum)\noutput = a - input");
+            var difference = (PointwiseBinaryDataProcess)formula[1];
+
+            Assert.False(PointwiseBinaryDataProcess.IsOutputBasedOnPrimaryInputSource(difference.Operation, difference.PrimaryInputSource,
+                difference.SecondaryInputSource, difference.PreviousProcesses, frame_, sensor_));
+            var output = formula.GetOutputInfo(frame_, sensor_);
+            Assert.Equal(frame_.RegionFormats.Select(r => (r.Width, r.Height)), output.Item1.RegionFormats.Select(r => (r.Width, r.Height)));
+            Assert.Equal(PixelDataFormat.Float32, output.Item1.PixelFormat);
+        }
+    }
+}

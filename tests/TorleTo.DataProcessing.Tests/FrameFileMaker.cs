@@ -1,0 +1,176 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using TorleTo.DataStorage;
+using TorleTo.SensingDevices;
+using Xunit;
+using FileInfo = TorleTo.DataStorage.FileInfo;
+
+namespace TorleTo.DataProcessing.Tests
+{
+    /// <summary>
+    /// The post-process tests' files, in a temporary folder deleted on Dispose: makes 16-bit frame
+    /// files on an 8x6 sensor through the library's SpeWriter, runs a post-process to its end and
+    /// reads frame files back (pixels, regions, footer).
+    /// </summary>
+    internal sealed class FrameFileMaker : IDisposable
+    {
+        public const int Width = 8, Height = 6;
+
+        /// <summary>Two regions on the sensor: 8x2 at (0,0) and 4x3 at (1,3).</summary>
+        public static readonly RegionOfInterest[] TwoRegions =
+        {
+            new RegionOfInterest(0, 8, 1, 0, 2, 1),
+            new RegionOfInterest(1, 4, 1, 3, 3, 1),
+        };
+
+        /// <summary>One region over the whole sensor.</summary>
+        public static readonly RegionOfInterest[] FullSensor = { new RegionOfInterest(0, Width, 1, 0, Height, 1) };
+
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "PostProcess-" + Guid.NewGuid().ToString("N"));
+
+        public FrameFileMaker()
+        {
+            Directory.CreateDirectory(Folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Folder, true);
+        }
+
+        /// <summary>
+        /// Writes <paramref name="frames"/> frames of the regions into the folder and returns the
+        /// path; <paramref name="value"/>(frame, pixel) gives each pixel, counted region after
+        /// region. With <paramref name="tracking"/>, each frame carries its 64-bit frame-tracking
+        /// number (frame + 1) in its trailer.
+        /// </summary>
+        public string Make(string name, RegionOfInterest[] regions, int frames, Func<int, int, int> value, bool tracking = false)
+        {
+            string path = Path.Combine(Folder, name);
+            int pixels = regions.Sum(r => (r.Width / r.XBinning) * (r.Height / r.YBinning));
+            int size = pixels * sizeof(ushort);
+            int stride = size + (tracking ? sizeof(long) : 0);
+            var info = new FrameInfo
+            {
+                RegionsOfInterest = new RegionOfInterestCollection(regions),
+                Size = size,
+                Stride = stride,
+                ReadoutStride = stride,
+                Count = frames,
+                PixelFormat = PixelDataFormat.UInt16,
+            };
+            info.CCDInformation.Width = Width;
+            info.CCDInformation.Height = Height;
+            info.Tracking.Enabled = tracking;
+            info.Tracking.BitDepth = 64;
+
+            var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+            var fileStruct = new DataFileStruct(FileType.Created, Path.GetDirectoryName(path), path, Path.GetFileName(path),
+                PixelDataFormat.UInt16, false, null, null);
+            var writer = new SpeWriter(stream, info, fileStruct, 3.0f, null);
+            writer.PrepareDataWorkSpace();
+            var data = new byte[stride];
+            for (int frame = 0; frame < frames; frame++)
+            {
+                for (int pixel = 0; pixel < pixels; pixel++)
+                    BitConverter.TryWriteBytes(data.AsSpan(pixel * sizeof(ushort)), (ushort)value(frame, pixel));
+                if (tracking)
+                    BitConverter.TryWriteBytes(data.AsSpan(size), (long)(frame + 1));
+                writer.Write(data, 0, stride, 1);
+            }
+            writer.TearDownDataWorkSpace();
+            return path;
+        }
+
+        /// <summary>
+        /// Runs DoIt from <paramref name="input"/> into a new output file, waits for
+        /// PostProcessCompletedEvent, checks that the run finished and reported progress, and
+        /// returns the output's frames, its regions and its last history entry.
+        /// </summary>
+        public double[][] RunToEnd(PostProcessBase postProcess, string input, out RegionOfInterest[] regions, out XElement history)
+        {
+            string output = Path.Combine(Folder, postProcess.Name + "-out.spe");
+            if (postProcess.InputFileToRead != input)
+                postProcess.InputFileToRead = input;
+            postProcess.OutputFileToWrite = output;
+            var done = new ManualResetEventSlim();
+            AsyncCompletedEventArgs completion = null;
+            int progress = 0;
+            postProcess.ProgressChanged += (s, e) => progress = Math.Max(progress, e.ProgressPercentage);
+            postProcess.PostProcessCompletedEvent += (s, e) => { completion = e; done.Set(); };
+
+            Assert.True(postProcess.DoIt());
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Null(completion.Error);
+            Assert.False(completion.Cancelled);
+            Assert.Equal(PostProcessingState.CompletedPostProcess, postProcess.PostProcessState);
+            Assert.True(progress > 0);
+            history = History(output);
+            return Read(output, out regions);
+        }
+
+        /// <summary>
+        /// Reads every frame's pixels (regions one after another, trailer left out) as doubles,
+        /// with the file's regions.
+        /// </summary>
+        public static double[][] Read(string path, out RegionOfInterest[] regions)
+        {
+            var info = new FileInfo(path);
+            regions = info.RegionOfInterests.ToArray();
+            var reader = (SpeReader)info.OpenRead(path);
+            int size = reader.FrameSets[0].Size;
+            int pixelSize = PixelDataFormatInfo.Get(info.DataType).Size;
+            var frames = new double[info.Frames][];
+            var data = new byte[info.FrameStride];
+            for (int frame = 0; frame < frames.Length; frame++)
+            {
+                reader.Read(data, 4100 + (long)frame * info.FrameStride, info.FrameStride);
+                frames[frame] = Enumerable.Range(0, size / pixelSize).Select(p => Pixel(data, p, info.DataType)).ToArray();
+            }
+            reader.Close();
+            info.Close();
+            return frames;
+        }
+
+        /// <summary>Pixels of a work item's first frame (region data only), as doubles.</summary>
+        public static double[] Pixels(DataWorkItem item)
+        {
+            Assert.NotNull(item);
+            FrameDataFormat format = item.RouteFormat.FrameFormat;
+            int pixelSize = PixelDataFormatInfo.Get(format.PixelFormat).Size;
+            return Enumerable.Range(0, format.Size / pixelSize).Select(p => Pixel(item.Data, p, format.PixelFormat)).ToArray();
+        }
+
+        private static double Pixel(byte[] data, int index, PixelDataFormat format)
+        {
+            switch (format)
+            {
+                case PixelDataFormat.UInt16: return BitConverter.ToUInt16(data, index * 2);
+                case PixelDataFormat.UInt32: return BitConverter.ToUInt32(data, index * 4);
+                default: return BitConverter.ToSingle(data, index * 4);
+            }
+        }
+
+        /// <summary>The footer of a frame file.</summary>
+        public static XElement Footer(string path)
+        {
+            var reader = new SpeReader(path);
+            XElement root = XDocument.Parse(reader.SpeDocument.GetXmlDocument().OuterXml).Root;
+            reader.Close();
+            return root;
+        }
+
+        /// <summary>
+        /// The post-process element of the file's last DataModified history entry (the entry's
+        /// single child, named after the post-process).
+        /// </summary>
+        public static XElement History(string path)
+        {
+            return Footer(path).Descendants().Last(e => e.Name.LocalName == "DataModified").Elements().Single();
+        }
+    }
+}

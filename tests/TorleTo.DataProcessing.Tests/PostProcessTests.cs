@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using TorleTo.SensingDevices;
+using Xunit;
+using static TorleTo.DataProcessing.Tests.FrameFileMaker;
+
+namespace TorleTo.DataProcessing.Tests
+{
+    /// <summary>
+    /// Post-processing of stored frame files, part 1 (reference corrections): input files made
+    /// through the library, DoIt run to completion, the output file read back.
+    /// </summary>
+    public class PostProcessTests : IDisposable
+    {
+        private readonly FrameFileMaker files_ = new FrameFileMaker();
+
+        public void Dispose()
+        {
+            files_.Dispose();
+        }
+
+        [Fact]
+        public void BackgroundSubtractionTakesTheReferenceFromEveryFrame()
+        {
+            string input = files_.Make("in.spe", TwoRegions, 3, (f, p) => 100 + 10 * f + p);
+            string reference = files_.Make("dark.spe", TwoRegions, 1, (f, p) => p % 5);
+            var background = new BackGroundPostProcess();
+            background.InputFileToRead = input;
+            background.ReferenceFileName = reference;
+
+            Assert.True(background.Validate().IsValid);
+            double[] tried = Pixels(background.TryIt());
+            double[][] frames = files_.RunToEnd(background, input, out RegionOfInterest[] regions, out XElement history);
+
+            Assert.Equal(3, frames.Length);
+            for (int f = 0; f < 3; f++)
+                Assert.Equal(Enumerable.Range(0, 28).Select(p => (double)(100 + 10 * f + p - p % 5)), frames[f]);
+            Assert.Equal(frames[0], tried);
+            Assert.Equal(TwoRegions, regions);
+            Assert.Equal("BackgroundCorrection", history.Name.LocalName);
+            Assert.Equal(reference, (string)history.Attribute("reference"));
+        }
+
+        [Fact]
+        public void FlatFieldDividesEveryFrameByTheReference()
+        {
+            string input = files_.Make("in.spe", TwoRegions, 2, (f, p) => 12 * (p + 1) * (f + 1));
+            string reference = files_.Make("flat.spe", TwoRegions, 1, (f, p) => 1 + p % 4);
+            var flatField = new FlatFieldPostProcess();
+            flatField.InputFileToRead = input;
+            flatField.ReferenceFileName = reference;
+
+            double[][] frames = files_.RunToEnd(flatField, input, out RegionOfInterest[] regions, out XElement history);
+
+            for (int f = 0; f < 2; f++)
+                Assert.Equal(Enumerable.Range(0, 28).Select(p => 12.0 * (p + 1) * (f + 1) / (1 + p % 4)), frames[f]);
+            Assert.Equal(TwoRegions, regions);
+            Assert.Equal("FlatfieldCorrection", history.Name.LocalName);
+            Assert.Equal(reference, (string)history.Attribute("reference"));
+        }
+
+        [Fact]
+        public void BlemishCorrectionReplacesTheMappedDefectsFromGoodNeighbours()
+        {
+            // Rows of constant value 100 + 10*y; column 6 and pixel (3,2) are hot.
+            string input = files_.Make("in.spe", FullSensor, 2, (f, p) => p % Width == 6 || p == 2 * Width + 3 ? 4000 : 100 + 10 * (p / Width));
+            string map = Path.Combine(files_.Folder, "defects.csv");
+            File.WriteAllLines(map, new[]
+            {
+                "Version,2,1", "ActiveArea,8,6",
+                "Cluster Defects", "ID,Type,Column,Row,Length",
+                "Column Defects", "Column,Row,Length", "6,0,6",
+                "Row Defects", "Column,Row,Length",
+                "Pixel Defects", "Column,Row", "3,2",
+            });
+            var blemish = new BlemishPostProcess();
+            blemish.InputFileToRead = input;
+            blemish.ReferenceFileName = map;
+
+            Assert.True(blemish.Validate().IsValid);
+            double[][] frames = files_.RunToEnd(blemish, input, out RegionOfInterest[] regions, out XElement history);
+
+            foreach (double[] frame in frames)
+            {
+                for (int p = 0; p < Width * Height; p++)
+                {
+                    if (p != 2 * Width + 3)
+                        Assert.Equal(100 + 10 * (p / Width), frame[p]);
+                }
+                Assert.InRange(frame[2 * Width + 3], 110, 130);
+            }
+            Assert.Equal(FullSensor, regions);
+            Assert.Equal("BlemishCorrection", history.Name.LocalName);
+            Assert.Equal(map, (string)history.Attribute("definition"));
+        }
+
+        [Fact]
+        public void CosmicRayCorrectionRemovesASpike()
+        {
+            // A smooth ramp x + y with a spike at (4,3) in the second frame.
+            string input = files_.Make("in.spe", FullSensor, 2, (f, p) => f == 1 && p == 3 * Width + 4 ? 60000 : 100 + p % Width + p / Width);
+            var cosmicRay = new CosmicRayCorrectionPostProcess { KernalSize = 3, FilterType = CosmicRayCorrectionMethod.Median };
+            cosmicRay.InputFileToRead = input;
+
+            double[][] frames = files_.RunToEnd(cosmicRay, input, out RegionOfInterest[] regions, out XElement history);
+
+            Assert.Equal(107, frames[1][3 * Width + 4]);
+            for (int p = 0; p < Width * Height; p++)
+            {
+                int x = p % Width, y = p / Width;
+                if (x > 0 && x < Width - 1 && y > 0 && y < Height - 1)
+                    Assert.Equal(100 + x + y, frames[1][p]);
+            }
+            Assert.Equal(FullSensor, regions);
+            Assert.Equal("CosmicRayCorrection", history.Name.LocalName);
+            Assert.Equal("Median", (string)history.Attribute("method"));
+            Assert.Equal("3", (string)history.Attribute("kernelSize"));
+        }
+    }
+}
