@@ -1,5 +1,3 @@
-using TorleTo.DataStorage;
-
 namespace TorleTo.DataProcessing
 {
     /// <summary>

@@ -28,6 +28,7 @@ namespace TorleTo.DataProcessing.Setting
     {
       RouteUpdater_ = routeUpdater;
       DataWorker_ = dataWorker;
+      ( (FrameCombinationWorker) DataWorker_ ).Method = value_;
       // Set before the subscription below, so the starting relevance comes from the current
       // accumulation count. Assigning here raises IsRelevantChanged and updates the route at once.
       IsRelevant = frameAccumulations.Value > 1;

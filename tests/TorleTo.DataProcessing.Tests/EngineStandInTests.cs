@@ -79,40 +79,56 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void CosmicRayFiltersRemoveASpikeAndKeepAnEdge()
+        public void FourierTransformForwardThenInverseGivesTheFrameBack()
         {
-            var format = Format(PixelDataFormat.UInt16, new RegionOfInterest(0, Width, 1, 0, Height, 1));
-            // a step edge between columns 3 and 4, and one hot pixel at (1, 2) in frame 1 only
-            Func<int, int, double> value = (f, p) => (f == 1 && p == 2 * Width + 1) ? 5000 : (p % Width < 4 ? 100 : 900);
-
-            foreach (var method in new[] { CosmicRayCorrectionMethod.Median, CosmicRayCorrectionMethod.Despeckle })
+            // a 5x3 region goes through the image transform, an 8x1 row through the 1-D one
+            foreach (var region in new[] { new RegionOfInterest(1, 5, 1, 2, 3, 1), new RegionOfInterest(0, 8, 1, 4, 1, 1) })
             {
-                var worker = new CosmicRayCorrectionWorker { Method = method, KernelSize = 3 };
-                var result = Step(worker, Item(format, 2, value));
-                for (int f = 0; f < 2; f++)
-                    Assert.Equal(Enumerable.Range(0, Width * Height).Select(p => p % Width < 4 ? 100d : 900d), Pixels(result, f));
+                var format = Format(PixelDataFormat.UInt16, region);
+                Func<int, int, double> value = (f, p) => 10 + (p * p) % 7 + 3 * p;
+
+                var transformed = Step(new FastFourierTransformProcess { Output = FastFourierTransformOutput.InPhase }, Item(format, 1, value));
+                // the output is the magnitude: its zero frequency is the sum of the pixels
+                Assert.Equal(Enumerable.Range(0, region.Width * region.Height).Sum(p => value(0, p)), Pixels(transformed, 0)[0], 3);
+                var back = Step(new FastFourierTransformProcess { Output = FastFourierTransformOutput.InverseOnly }, transformed);
+
+                var pixels = Pixels(back, 0);
+                for (int p = 0; p < pixels.Length; p++)
+                    Assert.Equal(value(0, p), pixels[p], 3);
             }
         }
 
         [Fact]
-        public void ReferenceStepsSubtractAndDivideEachFrameByTheReference()
+        public void DerivativesRunAlongEachRow()
+        {
+            var format = Format(PixelDataFormat.UInt16, new RegionOfInterest(0, Width, 1, 0, 2, 1));
+            // row 0 is x*x, row 1 is x*x + 100
+            Func<int, int, double> value = (f, p) => (p % Width) * (p % Width) + 100 * (p / Width);
+
+            var forward = Pixels(Step(new DerivationWorker { Method = DerivativeMethod.Forward }, Item(format, 1, value)), 0);
+            var reverse = Pixels(Step(new DerivationWorker { Method = DerivativeMethod.Reverse }, Item(format, 1, value)), 0);
+            var average = Pixels(Step(new DerivationWorker { Method = DerivativeMethod.Average }, Item(format, 1, value)), 0);
+
+            // a row's end repeats its end value, so the last forward and first reverse difference are 0
+            var row = new double[] { 1, 3, 5, 7, 9, 11, 13, 0 };
+            Assert.Equal(row.Concat(row), forward);
+            row = new double[] { 0, 1, 3, 5, 7, 9, 11, 13 };
+            Assert.Equal(row.Concat(row), reverse);
+            // the 7-point smoothed derivative of x*x is 2x wherever the window lies in the row
+            Assert.Equal(new double[] { 6, 8, 6, 8 }, new[] { 3, 4, Width + 3, Width + 4 }.Select(p => average[p]));
+        }
+
+        [Fact]
+        public void CrossSectionOverRowsAveragesEachColumnRoundedDown()
         {
             var format = Format(PixelDataFormat.UInt16, FrameFileMaker.TwoRegions);
-            string reference = files_.Make("reference.spe", FrameFileMaker.TwoRegions, 1, (f, p) => 2 + p % 5);
-            // frame 0 pixel 0 lies below the reference
-            Func<int, int, double> input = (f, p) => f == 0 && p == 0 ? 1 : 100 * (f + 1) + p;
+            var worker = new CrossSectionWorker { Direction = CrossSectionDirection.OverRows, Method = CrossSectionMethod.Average };
 
-            var subtracted = Step(new BackGroundSubtractionWorker { ReferenceFullPath = reference }, Item(format, 2, input));
-            var divided = Step(new FlatFieldWorker { ReferenceFullPath = reference }, Item(format, 2, input));
+            // pixels counted from 0, plus 1 in the second row of region 0
+            var result = Step(worker, Item(format, 1, (f, p) => p / 8 == 1 ? p + 1 : p));
 
-            Assert.Equal(PixelDataFormat.Float32, divided.RouteFormat.FrameFormat.PixelFormat);
-            for (int f = 0; f < 2; f++)
-            {
-                var pixels = Enumerable.Range(0, 28);
-                // a U16 difference below zero wraps round the pixel range
-                Assert.Equal(pixels.Select(p => (double)(ushort)(input(f, p) - (2 + p % 5))), Pixels(subtracted, f));
-                Assert.Equal(pixels.Select(p => (double)(float)(input(f, p) / (2 + p % 5))), Pixels(divided, f));
-            }
+            // region 0 (8x2): (x + x + 9) / 2 rounded down; region 1 (4x3 from pixel 16): (3x + 60) / 3
+            Assert.Equal(Enumerable.Range(0, 8).Select(x => x + 4d).Concat(Enumerable.Range(0, 4).Select(x => x + 20d)), Pixels(result, 0));
         }
     }
 }

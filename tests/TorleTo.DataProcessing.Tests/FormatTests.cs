@@ -136,7 +136,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void FormulaFilePathsMustBeWellFormedExistingFilesOfTheirKind()
+        public void FormulaFilePathsMustBeWellFormedFilesOfTheirKindInExistingFolders()
         {
             var folder = Path.Combine(Path.GetTempPath(), "FormatTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -151,7 +151,7 @@ namespace TorleTo.DataProcessing.Tests
                 Assert.Null(parser.ValidatePath(reference, "correctbackground", 1));
                 Assert.Null(parser.ValidatePath(map, "correctblemishes", 1));
                 Assert.NotNull(parser.ValidatePath(Path.Combine(folder, "ref|erence.spe"), "correctbackground", 1));
-                Assert.NotNull(parser.ValidatePath(Path.Combine(folder, "missing.spe"), "correctbackground", 1));
+                Assert.NotNull(parser.ValidatePath(Path.Combine(folder, "missing", "reference.spe"), "correctbackground", 1));
                 Assert.NotNull(parser.ValidatePath(reference, "correctblemishes", 1));
 
                 // the workers reload a reference only when its path really changes

@@ -43,14 +43,25 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         /// <summary>
-        /// Writes <paramref name="frames"/> frames of the regions into the folder and returns the
-        /// path; <paramref name="value"/>(frame, pixel) gives each pixel, counted region after
-        /// region. With <paramref name="tracking"/>, each frame carries its 64-bit frame-tracking
-        /// number (frame + 1) in its trailer.
+        /// Writes <paramref name="frames"/> frames of the regions on the 8x6 sensor into the folder
+        /// and returns the path (see <see cref="Write"/>).
         /// </summary>
         public string Make(string name, RegionOfInterest[] regions, int frames, Func<int, int, int> value, bool tracking = false)
         {
             string path = Path.Combine(Folder, name);
+            Write(path, Width, Height, regions, frames, value, tracking);
+            return path;
+        }
+
+        /// <summary>
+        /// Writes <paramref name="frames"/> frames of the regions on a sensor of the given size;
+        /// <paramref name="value"/>(frame, pixel) gives each pixel, counted region after region.
+        /// With <paramref name="tracking"/>, each frame carries its 64-bit frame-tracking number
+        /// (frame + 1) in its trailer.
+        /// </summary>
+        public static void Write(string path, int sensorWidth, int sensorHeight, RegionOfInterest[] regions, int frames,
+            Func<int, int, int> value, bool tracking = false)
+        {
             int pixels = regions.Sum(r => (r.Width / r.XBinning) * (r.Height / r.YBinning));
             int size = pixels * sizeof(ushort);
             int stride = size + (tracking ? sizeof(long) : 0);
@@ -63,8 +74,8 @@ namespace TorleTo.DataProcessing.Tests
                 Count = frames,
                 PixelFormat = PixelDataFormat.UInt16,
             };
-            info.CCDInformation.Width = Width;
-            info.CCDInformation.Height = Height;
+            info.CCDInformation.Width = sensorWidth;
+            info.CCDInformation.Height = sensorHeight;
             info.Tracking.Enabled = tracking;
             info.Tracking.BitDepth = 64;
 
@@ -83,7 +94,6 @@ namespace TorleTo.DataProcessing.Tests
                 writer.Write(data, 0, stride, 1);
             }
             writer.TearDownDataWorkSpace();
-            return path;
         }
 
         /// <summary>
@@ -119,17 +129,33 @@ namespace TorleTo.DataProcessing.Tests
         /// </summary>
         public static double[][] Read(string path, out RegionOfInterest[] regions)
         {
+            byte[][] frames = RawFrames(path, out regions, out PixelDataFormat format, out int size);
+            int pixels = size / PixelDataFormatInfo.Get(format).Size;
+            return frames.Select(data => Enumerable.Range(0, pixels).Select(p => Pixel(data, p, format)).ToArray()).ToArray();
+        }
+
+        /// <summary>The frame-tracking number at the end of each frame's trailer.</summary>
+        public static long[] TrackingNumbers(string path)
+        {
+            return RawFrames(path, out _, out _, out _).Select(data => BitConverter.ToInt64(data, data.Length - sizeof(long))).ToArray();
+        }
+
+        /// <summary>
+        /// Every frame's bytes (a whole stride each), with the file's regions, pixel format and
+        /// size of a frame's region data.
+        /// </summary>
+        private static byte[][] RawFrames(string path, out RegionOfInterest[] regions, out PixelDataFormat format, out int size)
+        {
             var info = new FileInfo(path);
             regions = info.RegionOfInterests.ToArray();
+            format = info.DataType;
             var reader = (SpeReader)info.OpenRead(path);
-            int size = reader.FrameSets[0].Size;
-            int pixelSize = PixelDataFormatInfo.Get(info.DataType).Size;
-            var frames = new double[info.Frames][];
-            var data = new byte[info.FrameStride];
+            size = reader.FrameSets[0].Size;
+            var frames = new byte[info.Frames][];
             for (int frame = 0; frame < frames.Length; frame++)
             {
-                reader.Read(data, 4100 + (long)frame * info.FrameStride, info.FrameStride);
-                frames[frame] = Enumerable.Range(0, size / pixelSize).Select(p => Pixel(data, p, info.DataType)).ToArray();
+                frames[frame] = new byte[info.FrameStride];
+                reader.Read(frames[frame], 4100 + (long)frame * info.FrameStride, info.FrameStride);
             }
             reader.Close();
             info.Close();

@@ -24,7 +24,7 @@ namespace TorleTo.DataProcessing.Tests
         [Fact]
         public void BackgroundSubtractionTakesTheReferenceFromEveryFrame()
         {
-            string input = files_.Make("in.spe", TwoRegions, 3, (f, p) => 100 + 10 * f + p);
+            string input = files_.Make("in.spe", TwoRegions, 3, (f, p) => 100 + 10 * f + p, tracking: true);
             string reference = files_.Make("dark.spe", TwoRegions, 1, (f, p) => p % 5);
             var background = new BackGroundPostProcess();
             background.InputFileToRead = input;
@@ -39,8 +39,71 @@ namespace TorleTo.DataProcessing.Tests
                 Assert.Equal(Enumerable.Range(0, 28).Select(p => (double)(100 + 10 * f + p - p % 5)), frames[f]);
             Assert.Equal(frames[0], tried);
             Assert.Equal(TwoRegions, regions);
+            Assert.Equal(new long[] { 1, 2, 3 }, TrackingNumbers(background.OutputFileToWrite));
             Assert.Equal("BackgroundCorrection", history.Name.LocalName);
             Assert.Equal(reference, (string)history.Attribute("reference"));
+        }
+
+        [Fact]
+        public void ValidateReportsAWrongReference()
+        {
+            string input = files_.Make("in.spe", TwoRegions, 1, (f, p) => p);
+            var background = new BackGroundPostProcess();
+            background.InputFileToRead = input;
+
+            // Other regions: an error, and DoIt refuses to start.
+            background.ReferenceFileName = files_.Make("regions.spe", FullSensor, 1, (f, p) => 0);
+            ValidationResults result = background.Validate();
+            Assert.False(result.IsValid);
+            Assert.Equal(Errors.RegionNotEqual, result.FailedError);
+            background.OutputFileToWrite = Path.Combine(files_.Folder, "out.spe");
+            Assert.False(background.DoIt());
+            Assert.False(File.Exists(background.OutputFileToWrite));
+
+            // The same regions on another sensor: warnings only.
+            string other = Path.Combine(files_.Folder, "sensor.spe");
+            FrameFileMaker.Write(other, Width + 2, Height + 1, TwoRegions, 1, (f, p) => 0);
+            background.ReferenceFileName = other;
+            result = background.Validate();
+            Assert.False(result.IsValid);
+            Assert.Equal(Errors.None, result.FailedError);
+            Assert.Equal(Warnings.SensorHeightDoNotMatch | Warnings.SensorWidthtDoNotMatch, result.FailedWarning);
+
+            // A reference removed after it was chosen.
+            File.Delete(other);
+            result = background.Validate();
+            Assert.False(result.IsValid);
+            Assert.Equal(Errors.FileDoesNotExist, result.FailedError);
+        }
+
+        [Fact]
+        public void CancelledRunLeavesNoOutputFile()
+        {
+            // Enough 1 MB frames that the run is still busy when the first frame is stored.
+            var large = new[] { new RegionOfInterest(0, 1024, 1, 0, 512, 1) };
+            string input = Path.Combine(files_.Folder, "large.spe");
+            FrameFileMaker.Write(input, 1024, 512, large, 40, (f, p) => p);
+            string reference = Path.Combine(files_.Folder, "dark.spe");
+            FrameFileMaker.Write(reference, 1024, 512, large, 1, (f, p) => 1);
+            var background = new BackGroundPostProcess();
+            background.InputFileToRead = input;
+            background.ReferenceFileName = reference;
+            background.OutputFileToWrite = Path.Combine(files_.Folder, "out.spe");
+            var done = new System.Threading.ManualResetEventSlim();
+            System.ComponentModel.AsyncCompletedEventArgs completion = null;
+            bool cancelled = false;
+            background.ProgressChanged += (s, e) => cancelled |= background.CancelIt();
+            background.PostProcessCompletedEvent += (s, e) => { completion = e; done.Set(); };
+
+            Assert.True(background.DoIt());
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+
+            File.WriteAllText("/tmp/pp-cancel.txt", $"{cancelled} {completion.Cancelled} {completion.Error} {background.PostProcessState} {File.Exists(background.OutputFileToWrite)}");
+            Assert.True(cancelled);
+            Assert.True(completion.Cancelled);
+            Assert.Equal(PostProcessingState.CancelDone, background.PostProcessState);
+            // The partial output is deleted right after the completion event.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !File.Exists(background.OutputFileToWrite), TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

@@ -80,6 +80,129 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Null(history.Attribute("type"));
         }
 
+        [Fact]
+        public void SoftwareBinningSumsBlocksIntoTheBinnedLayout()
+        {
+            string input = files_.Make("in.spe", FullSensor, 2, (f, p) => 10 * f + p);
+            var binned = new RegionOfInterest(0, Width, 2, 0, Height, 3);
+            var binning = new SoftwareBinningPostProcess();
+            binning.InputFileToRead = input;
+            binning.Regions = new RegionOfInterestCollection(new[] { binned });
+
+            double[][] frames = files_.RunToEnd(binning, input, out RegionOfInterest[] regions, out XElement history);
+
+            // 4x2 blocks of 2x3 pixels: block (bx,by) sums x 2bx..2bx+1, y 3by..3by+2.
+            for (int f = 0; f < 2; f++)
+            {
+                var expected = Enumerable.Range(0, 8).Select(b => Enumerable.Range(0, 6)
+                    .Sum(i => 10.0 * f + (3 * (b / 4) + i / 2) * Width + 2 * (b % 4) + i % 2));
+                Assert.Equal(expected, frames[f]);
+            }
+            Assert.Equal(binned, regions.Single());
+            Assert.Equal("SoftwareBinning", history.Name.LocalName);
+            Assert.Equal("XYBinningValues", (string)history.Attribute("format"));
+            Assert.Equal("2,3", history.Value);
+        }
+
+        [Fact]
+        public void OrientationTurnsThePixelsAndTheRegionsAQuarterClockwise()
+        {
+            // A quarter turn clockwise is the transpose plus the horizontal flip.
+            string input = files_.Make("in.spe", TwoRegions, 1, (f, p) => p);
+            var orientation = new OrientationPostProcess { Orientation = PostProcessOrientation.RotatedClockwise | PostProcessOrientation.FlippedHorizontally };
+            orientation.InputFileToRead = input;
+
+            double[][] frames = files_.RunToEnd(orientation, input, out RegionOfInterest[] regions, out XElement history);
+
+            // On the turned 6x8 sensor, pixel (x, y) of a turned region w wide comes from pixel
+            // (y, w - 1 - x) of the input region.
+            Assert.Equal(new[] { new RegionOfInterest(4, 2, 1, 0, 8, 1), new RegionOfInterest(0, 3, 1, 1, 4, 1) }, regions);
+            var region0 = Enumerable.Range(0, 16).Select(p => (double)(p / 2 + 8 * (1 - p % 2)));
+            var region1 = Enumerable.Range(0, 12).Select(p => (double)(16 + p / 3 + 4 * (2 - p % 3)));
+            Assert.Equal(region0.Concat(region1), frames.Single());
+            var info = new TorleTo.DataStorage.FileInfo(orientation.OutputFileToWrite);
+            Assert.Equal(ImageOrientation.RotateFlipH, info.Orientation);
+            info.Close();
+            Assert.Equal("OrientationCorrection", history.Name.LocalName);
+            Assert.Equal("FlippedHorizontally, RotatedClockwise", (string)history.Attribute("method"));
+        }
+
+        [Fact]
+        public void FrameCombinationSumsEveryThreeFrames()
+        {
+            string input = files_.Make("in.spe", TwoRegions, 7, (f, p) => 1000 * f + p);
+            var accumulation = new AccumulationPostProcess { FrameCount = 7, Accumulations = 3, FrameCombination = FrameCombinationMethod.Sum };
+            accumulation.InputFileToRead = input;
+            accumulation.TryFrame = 4;
+
+            double[] tried = Pixels(accumulation.TryIt());
+            double[][] frames = files_.RunToEnd(accumulation, input, out RegionOfInterest[] regions, out XElement history);
+
+            // Frames 0-2 and 3-5; the seventh makes no full group.
+            Assert.Equal(2, frames.Length);
+            for (int n = 0; n < 2; n++)
+                Assert.Equal(Enumerable.Range(0, 28).Select(p => 3000.0 * (3 * n + 1) + 3 * p), frames[n]);
+            Assert.Equal(frames[1], tried);
+            Assert.Equal(TwoRegions, regions);
+            Assert.Equal("FrameCombination", history.Name.LocalName);
+            Assert.Equal("Sum", (string)history.Attribute("method"));
+            Assert.Equal("3", (string)history.Attribute("framesCombined"));
+        }
+
+        [Fact]
+        public void FormulaRunsOverTheFrameRange()
+        {
+            string input = files_.Make("in.spe", TwoRegions, 4, (f, p) => 10 * f + p);
+            var formula = new FormulaPostProcess();
+            formula.InputFileToRead = input;
+            var frameFormat = new TorleTo.DataStorage.FrameDataFormat(TorleTo.DataStorage.PixelDataFormat.UInt16, new RegionOfInterestCollection(TwoRegions));
+            formula.SetInputFormat(frameFormat, new TorleTo.DataStorage.SensorDataFormat(Width, Height, ImageOrientation.Normal, new RegionOfInterestCollection(TwoRegions)));
+            formula.Variables.FormulaString = "output = input * 2 + 1";
+            formula.Variables.StartingFrame = 1;
+            formula.Variables.EndingFrame = 2;
+            formula.Variables.PreviewFrame = 2;
+
+            Assert.NotNull(formula.Validate("output = inpt * 2"));
+            Assert.Null(formula.Validate(formula.Variables.FormulaString));
+            double[] tried = Pixels(formula.TryIt());
+            double[][] frames = files_.RunToEnd(formula, input, out RegionOfInterest[] regions, out XElement history);
+
+            Assert.Equal(2, frames.Length);
+            for (int f = 1; f <= 2; f++)
+                Assert.Equal(Enumerable.Range(0, 28).Select(p => 2.0 * (10 * f + p) + 1), frames[f - 1]);
+            Assert.Equal(frames[1], tried);
+            Assert.Equal(TwoRegions, regions);
+            Assert.Equal("FormulaCalculation", history.Name.LocalName);
+            Assert.Equal("output = input * 2 + 1", history.Descendants().Single(e => e.Name.LocalName == "FormulaLine").Value);
+            XElement selection = history.Elements().Single(e => e.Name.LocalName == "DataSelection");
+            Assert.Equal("2", (string)selection.Attribute("frameStart"));
+            Assert.Equal("3", (string)selection.Attribute("frameEnd"));
+        }
+
+        [Fact]
+        public void RegistryHoldsOneReadyInstanceOfEachPostProcessByName()
+        {
+            var registry = new AtariPostProcessor();
+
+            Assert.Equal(new[] { "FrameCombination", "BackgroundCorrection", "BlemishCorrection", "CrossSection", "FlatfieldCorrection", "OrientationCorrection", "SoftwareBinning" },
+                registry.PostProcessList.Select(p => p.Name));
+            Assert.IsType<AccumulationPostProcess>(registry.PostProcessMap["FrameCombination"]);
+            Assert.IsType<BackGroundPostProcess>(registry.PostProcessMap["BackgroundCorrection"]);
+            Assert.IsType<BlemishPostProcess>(registry.PostProcessMap["BlemishCorrection"]);
+            Assert.IsType<CrossSectionPostProcess>(registry.PostProcessMap["CrossSection"]);
+            Assert.IsType<FlatFieldPostProcess>(registry.PostProcessMap["FlatfieldCorrection"]);
+            Assert.IsType<OrientationPostProcess>(registry.PostProcessMap["OrientationCorrection"]);
+            Assert.IsType<SoftwareBinningPostProcess>(registry.PostProcessMap["SoftwareBinning"]);
+            Assert.All(registry.PostProcessList, p => Assert.Equal(PostProcessingState.Ready, p.PostProcessState));
+
+            // An instance taken from the registry runs like any other.
+            var orientation = (OrientationPostProcess)registry.PostProcessMap["OrientationCorrection"];
+            orientation.Orientation = PostProcessOrientation.FlippedVertically;
+            string input = files_.Make("in.spe", FullSensor, 1, (f, p) => p);
+            double[][] frames = files_.RunToEnd(orientation, input, out RegionOfInterest[] regions, out XElement history);
+            Assert.Equal(Enumerable.Range(0, 48).Select(p => (double)((5 - p / Width) * Width + p % Width)), frames.Single());
+        }
+
         private static string Mapping(string path)
         {
             return Footer(path).Descendants().Single(e => e.Name.LocalName == "FrameTrackingNumberInformation").Value;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace TorleTo.DataStorage
@@ -11,20 +10,20 @@ namespace TorleTo.DataStorage
     /// </summary>
     public sealed class MetadataBlockFormat
     {
+        readonly List<MetadataFormat> formats_;
+
         public MetadataBlockFormat(IEnumerable<MetadataFormat> formats)
         {
             if (formats == null)
                 throw new ArgumentNullException("formats");
-            Formats = new ReadOnlyCollection<MetadataFormat>(formats.ToList());
-            Size = Formats.Sum(f => f.Size);
+            formats_ = formats.ToList();
+            Size = formats_.Sum(f => f.Size);
         }
 
         /// <summary>
         /// A block with no fields.
         /// </summary>
         public static MetadataBlockFormat Empty { get; } = new MetadataBlockFormat(Enumerable.Empty<MetadataFormat>());
-
-        public ReadOnlyCollection<MetadataFormat> Formats { get; }
 
         /// <summary>
         /// Bytes of the fields.
@@ -42,13 +41,13 @@ namespace TorleTo.DataStorage
         public override bool Equals(object obj)
         {
             var other = obj as MetadataBlockFormat;
-            return other != null && Formats.SequenceEqual(other.Formats);
+            return other != null && formats_.SequenceEqual(other.formats_);
         }
 
         public override int GetHashCode()
         {
             var hash = new HashCode();
-            foreach (var format in Formats)
+            foreach (var format in formats_)
                 hash.Add(format);
             return hash.ToHashCode();
         }
@@ -65,7 +64,7 @@ namespace TorleTo.DataStorage
 
         public override string ToString()
         {
-            return "[" + string.Join(", ", Formats) + "]";
+            return "[" + string.Join(", ", formats_) + "]";
         }
     }
 }

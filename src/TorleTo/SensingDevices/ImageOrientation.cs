@@ -3,11 +3,11 @@ using System;
 namespace TorleTo.SensingDevices
 {
     /// <summary>
-    /// How an image lies relative to the sensor: a horizontal flip (1), a vertical flip (2) and a
-    /// quarter turn clockwise (4), the flips applied first (as PostProcessOrientation, which the
-    /// code casts to and from this type). The callers use several spellings of each of the eight
-    /// combinations; they are members with equal values. <see cref="Unknown"/> and
-    /// <see cref="Unprocessed"/> lie outside 0..7.
+    /// How an image lies relative to the sensor: a transpose (4, swapping the axes), then a
+    /// horizontal flip (1) and a vertical flip (2) of the result, so that a quarter turn clockwise
+    /// is <see cref="RotateFlipH"/>. The callers use several spellings of each of the eight
+    /// combinations; they are members with equal values (a compound name lists its steps in the
+    /// order they are applied). <see cref="Unknown"/> and <see cref="Unprocessed"/> lie outside 0..7.
     /// </summary>
     [Flags]
     public enum ImageOrientation
@@ -33,28 +33,31 @@ namespace TorleTo.SensingDevices
         Down = FlipHV,
         YDown_XLeft = FlipHV,
 
-        /// <summary>
-        /// The quarter turn; it swaps width and height.
-        /// </summary>
         Transposed = 4,
         TransposeFlag = Transposed,
         DiagonalFlip = Transposed,
         Rotate = Transposed,
-        Rotate90 = Transposed,
-        Right = Transposed,
+        VerticalFlipRotate90 = Transposed,
         YUp = Transposed,
 
-        RotateFlipH = Rotate | FlipH,
-        HorizontalFlipRotate90 = RotateFlipH,
+        /// <summary>
+        /// A quarter turn clockwise.
+        /// </summary>
+        RotateFlipH = Transposed | FlipH,
+        Rotate90 = RotateFlipH,
+        Right = RotateFlipH,
         XLeft_YUp = RotateFlipH,
 
-        RotateFlipV = Rotate | FlipV,
-        VerticalFlipRotate90 = RotateFlipV,
+        /// <summary>
+        /// A quarter turn counterclockwise.
+        /// </summary>
+        RotateFlipV = Transposed | FlipV,
+        Rotate270 = RotateFlipV,
+        Left = RotateFlipV,
         YUp_XLeft = RotateFlipV,
 
-        RotateFlipHV = Rotate | FlipHV,
-        Rotate270 = RotateFlipHV,
-        Left = RotateFlipHV,
+        RotateFlipHV = Transposed | FlipHV,
+        HorizontalFlipRotate90 = RotateFlipHV,
         XLeft_YDown = RotateFlipHV,
 
         /// <summary>

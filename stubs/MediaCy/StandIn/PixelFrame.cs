@@ -135,7 +135,7 @@ namespace MediaCy.StandIn
         internal static void CheckReserved(object reserved)
         {
             if (reserved == null || reserved == Missing.Value || reserved is DBNull ||
-                (reserved is ValueType && reserved is IConvertible && Convert.ToDouble(reserved) == 0d))
+                (reserved is int && (int)reserved == 0) || (reserved is double && (double)reserved == 0d))
             {
                 return;
             }

@@ -9,12 +9,14 @@ namespace TorleTo.SupportServices.Validation
     public enum PathValidationRules
     {
         /// <summary>
-        /// The path must be a full (rooted) path.
+        /// The path must be a full (rooted) path, and where existence is checked the file itself
+        /// must exist.
         /// </summary>
         FullPath = 1,
 
         /// <summary>
-        /// Where existence is checked, only the folder the path lies in must exist.
+        /// Where existence is checked, only the folder the path lies in must exist (so too without
+        /// <see cref="FullPath"/>).
         /// </summary>
         Directory = 2,
 

@@ -8,8 +8,9 @@ namespace TorleTo.SupportServices.Validation
 {
     /// <summary>
     /// Checks paths, folders and file names against a set of rules, an extension (with or without
-    /// its dot; null or empty for any) and, optionally, that what they name exists. The checks
-    /// return the errors found, or null when there are none.
+    /// its dot; null or empty for any) and, optionally, that the folder a file path lies in exists
+    /// (and with <see cref="PathValidationRules.FullPath"/> the file). The checks return the errors
+    /// found, or null when there are none.
     /// </summary>
     public class PathValidator
     {
@@ -17,7 +18,7 @@ namespace TorleTo.SupportServices.Validation
         readonly string extension_;
         readonly bool checkExists_;
 
-        /// <param name="checkFileExistImplicility">Whether the file (or with <see cref="PathValidationRules.Directory"/> its folder) must exist.</param>
+        /// <param name="checkFileExistImplicility">Whether the folder a file path lies in must exist, and with <see cref="PathValidationRules.FullPath"/> the file.</param>
         public PathValidator(PathValidationRules rules, string extension, bool checkFileExistImplicility)
         {
             rules_ = rules;
@@ -31,7 +32,7 @@ namespace TorleTo.SupportServices.Validation
         public static PathValidator Default { get; } = new PathValidator(default(PathValidationRules), null, false);
 
         /// <summary>
-        /// An existing frame file (.spe).
+        /// A frame file (.spe) in an existing folder.
         /// </summary>
         public static PathValidator DefaultDataFile { get; } = new PathValidator(default(PathValidationRules), "spe", true);
 
@@ -57,8 +58,9 @@ namespace TorleTo.SupportServices.Validation
         }
 
         /// <summary>
-        /// Checks a path to a file: the folder part as <see cref="ValidateDirectory"/> does, then the
-        /// file name as <see cref="ValidateFileName"/> does, then that the file exists.
+        /// Checks a path to a file: the path as <see cref="ValidateDirectory"/> does, the file name
+        /// as <see cref="ValidateFileName"/> does, then, where existence is checked, that its folder
+        /// (and with <see cref="PathValidationRules.FullPath"/> the file) exists.
         /// </summary>
         public IEnumerable<PathError> ValidateFullPath(string path)
         {
@@ -66,15 +68,15 @@ namespace TorleTo.SupportServices.Validation
             if (CheckPath(path, errors))
             {
                 CheckFileName(path, Path.GetFileName(path), errors);
-                if (checkExists_ && (rules_ & PathValidationRules.Directory) == 0 && errors.Count == 0 && !File.Exists(path))
-                    errors.Add(new PathError(path, "The file does not exist"));
+                if (checkExists_ && errors.Count == 0)
+                    CheckExists(path, errors);
             }
             return Result(errors);
         }
 
         /// <summary>
-        /// Checks the folder a path lies in: a well-formed path, rooted where the rules ask, and an
-        /// existing folder where existence is checked.
+        /// Checks the form of a path, whatever it names: not empty, none of the characters a path
+        /// may not hold, and rooted where the rules ask.
         /// </summary>
         public IEnumerable<PathError> ValidateDirectory(string path)
         {
@@ -103,13 +105,16 @@ namespace TorleTo.SupportServices.Validation
             else if ((rules_ & (PathValidationRules.FullPath | PathValidationRules.AllowRelativePath)) == PathValidationRules.FullPath &&
                      !Path.IsPathRooted(path))
                 errors.Add(new PathError(path, "The path is not a full path"));
-            else if (checkExists_)
-            {
-                var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-                if (!string.IsNullOrEmpty(folder) && !System.IO.Directory.Exists(folder))
-                    errors.Add(new PathError(path, "The folder does not exist"));
-            }
             return errors.Count == 0;
+        }
+
+        void CheckExists(string path, List<PathError> errors)
+        {
+            var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (!string.IsNullOrEmpty(folder) && !System.IO.Directory.Exists(folder))
+                errors.Add(new PathError(path, "The folder does not exist"));
+            else if ((rules_ & (PathValidationRules.FullPath | PathValidationRules.Directory)) == PathValidationRules.FullPath && !File.Exists(path))
+                errors.Add(new PathError(path, "The file does not exist"));
         }
 
         void CheckFileName(string path, string fileName, List<PathError> errors)

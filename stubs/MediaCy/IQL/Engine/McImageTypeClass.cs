@@ -1,6 +1,5 @@
 // Stand-in for the outside image engine: the type of a new image, and pointer access to its rows.
 using System;
-using MediaCy.StandIn;
 
 namespace MediaCy.IQL.Engine
 {

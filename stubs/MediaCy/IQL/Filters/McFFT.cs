@@ -41,7 +41,7 @@ namespace MediaCy.IQL.Filters
             {
                 samples[i] = input[i];
             }
-            Fourier.Forward2D(samples, image.Height, image.Width, FourierOptions.Matlab);
+            Transform2D(samples, image.Width, image.Height, Fourier.Forward);
             var values = new double[2 * samples.Length];
             for (int i = 0; i < samples.Length; i++)
             {
@@ -69,7 +69,7 @@ namespace MediaCy.IQL.Filters
             {
                 samples[i] = FromPair(values[2 * i], values[2 * i + 1], true);
             }
-            Fourier.Inverse2D(samples, transform.Height, transform.Width, FourierOptions.Matlab);
+            Transform2D(samples, transform.Width, transform.Height, Fourier.Inverse);
             var destination = vDestImg == null || vDestImg == Missing.Value
                 ? images_.Create(transform.Width, transform.Height, 1, PixelFrame.Kind.F32, 1)
                 : McImageClass.Of(vDestImg);
@@ -105,6 +105,34 @@ namespace MediaCy.IQL.Filters
             var samples = FromRows((float[,])vArrayIn, IsPolar(ForwardOutput));
             Fourier.Inverse(samples, FourierOptions.Matlab);
             vArrayOut = ToRows(samples, false);
+        }
+
+        /// <summary>
+        /// Applies a 1-D transform (forward or inverse) to every row of a row-major width x height
+        /// array, then to every column: the 2-D transform, as it is separable.
+        /// </summary>
+        private static void Transform2D(Complex[] samples, int width, int height, Action<Complex[], FourierOptions> transform)
+        {
+            var row = new Complex[width];
+            for (int y = 0; y < height; y++)
+            {
+                Array.Copy(samples, y * width, row, 0, width);
+                transform(row, FourierOptions.Matlab);
+                Array.Copy(row, 0, samples, y * width, width);
+            }
+            var column = new Complex[height];
+            for (int x = 0; x < width; x++)
+            {
+                for (int y = 0; y < height; y++)
+                {
+                    column[y] = samples[y * width + x];
+                }
+                transform(column, FourierOptions.Matlab);
+                for (int y = 0; y < height; y++)
+                {
+                    samples[y * width + x] = column[y];
+                }
+            }
         }
 
         private static bool IsPolar(mcFFTForwardOutput output)

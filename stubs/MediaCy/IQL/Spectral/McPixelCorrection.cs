@@ -126,10 +126,10 @@ namespace MediaCy.IQL.Spectral
                 throw new ArgumentException("The defect maps are for another image size.", "target");
             }
             var mask = Mask(width, height);
+            Func<int, int, bool> good = (x, y) => x >= 0 && y >= 0 && x < width && y < height && mask[y * width + x] == Defect.None;
             return image.ForEachActiveFrame((values, frame) =>
             {
                 var before = (double[])values.Clone();
-                Func<int, int, bool> good = (x, y) => x >= 0 && y >= 0 && x < width && y < height && mask[y * width + x] == Defect.None;
                 for (int y = 0; y < height; y++)
                 {
                     for (int x = 0; x < width; x++)

@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.Linq;
+using TorleTo.DataProcessing.Setting;
+using TorleTo.DataStorage;
+using Xunit;
+
+namespace TorleTo.DataProcessing.Tests
+{
+    /// <summary>
+    /// Online processing in the live route (jobs L10, L11, L15 and F1's live path): the host sets
+    /// the settings, feeds frames and reads the result file back. The host's sensor has region 0
+    /// (8x2 at 0,0; pixels 0..15, row after row) and region 1 (4x3 at 2,3; pixels 16..27).
+    /// </summary>
+    public class OnlineProcessingTests
+    {
+        private const string CrossSection = "Camera.Experiment.OnlineProcessing.CrossSection.";
+        private const string FrameCombination = "Camera.Experiment.OnlineProcessing.FrameCombination.";
+        private const string Formulas = "Camera.Experiment.OnlineProcessing.Formulas.";
+
+        /// <summary>Frames whose pixel p of frame k is value(k, p).</summary>
+        private static ushort[][] Frames(int count, Func<int, int, int> value)
+        {
+            return Enumerable.Range(0, count)
+                .Select(k => Enumerable.Range(0, LiveRouteHost.FramePixels).Select(p => (ushort)value(k, p)).ToArray()).ToArray();
+        }
+
+        /// <summary>Acquires the frames into result.spe and reads it back.</summary>
+        private static LiveRouteHost.StoredFile AcquireAndRead(LiveRouteHost host, ushort[][] frames, long framesToStore)
+        {
+            string path = host.SaveResultTo("result.spe");
+            Assert.False(host.Acquire(frames, framesToStore).Aborted);
+            return LiveRouteHost.Read(path);
+        }
+
+        /// <summary>Frames of the host's two regions whose pixel p of frame k is value(k, p).</summary>
+        private static float[][][] Expected(int frames, Func<int, int, float> value)
+        {
+            var regionStarts = new[] { 0, 16, LiveRouteHost.FramePixels };
+            return Enumerable.Range(0, frames).Select(k => Enumerable.Range(0, 2).Select(r =>
+                Enumerable.Range(regionStarts[r], regionStarts[r + 1] - regionStarts[r]).Select(p => value(k, p)).ToArray()).ToArray()).ToArray();
+        }
+
+        /// <summary>Every stored pixel within 1e-3 of the expected one.</summary>
+        private static void AssertPixels(float[][][] expected, float[][][] actual)
+        {
+            Assert.Equal(expected.Select(f => f.Select(r => r.Length)), actual.Select(f => f.Select(r => r.Length)));
+            for (int k = 0; k < expected.Length; k++)
+                for (int r = 0; r < expected[k].Length; r++)
+                    for (int i = 0; i < expected[k][r].Length; i++)
+                        Assert.True(Math.Abs(expected[k][r][i] - actual[k][r][i]) < 1e-3,
+                            string.Format("frame {0} region {1} pixel {2}: {3} != {4}", k, r, i, expected[k][r][i], actual[k][r][i]));
+        }
+
+        [Theory]
+        [InlineData(CrossSectionDirection.Vertical, CrossSectionMethod.Total)]
+        [InlineData(CrossSectionDirection.Horizontal, CrossSectionMethod.Mean)]
+        [InlineData(CrossSectionDirection.Both, CrossSectionMethod.Mean)]
+        public void L10_CrossSectionCollapsesRowsColumnsOrAWindowOfFrames(CrossSectionDirection direction, CrossSectionMethod method)
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                host.Set(CrossSection + "Enabled", true);
+                host.Set(CrossSection + "Direction", direction);
+                host.Set(CrossSection + "Method", method);
+                host.Set(CrossSection + "FrameCrossSectionSize", 3);
+                bool overFrames = direction == CrossSectionDirection.Both;
+
+                // Frame k, pixel p: 1000 (k + 1) + p.
+                LiveRouteHost.StoredFile file = AcquireAndRead(host, LiveRouteHost.Frames(overFrames ? 4 : 2), 2);
+
+                float[][][] expected;
+                if (direction == CrossSectionDirection.Vertical)
+                    // Row sums: region 0 rows 1000k'+0..7 and +8..15, region 1 rows of 4 from pixel 16.
+                    expected = new[] { new[] { new[] { 8028f, 8092f }, new[] { 4070f, 4086f, 4102f } },
+                                       new[] { new[] { 16028f, 16092f }, new[] { 8070f, 8086f, 8102f } } };
+                else if (direction == CrossSectionDirection.Horizontal)
+                    // Column means: region 0 (p, p + 8) -> 1004 + x, region 1 (16, 20, 24) + x -> 1020 + x.
+                    expected = new[] { new[] { new[] { 1004f, 1005, 1006, 1007, 1008, 1009, 1010, 1011 }, new[] { 1020f, 1021, 1022, 1023 } },
+                                       new[] { new[] { 2004f, 2005, 2006, 2007, 2008, 2009, 2010, 2011 }, new[] { 2020f, 2021, 2022, 2023 } } };
+                else
+                    // A window of 3 frames, one region mean each (1007.5 -> 1007, 1021.5 -> 1021);
+                    // the first two frames only fill the window.
+                    expected = new[] { new[] { new[] { 1007f, 2007, 3007 }, new[] { 1021f, 2021, 3021 } },
+                                       new[] { new[] { 2007f, 3007, 4007 }, new[] { 2021f, 3021, 4021 } } };
+                Assert.Equal(expected, file.Pixels);
+            }
+        }
+
+        [Theory]
+        [InlineData(FrameCombinationMethod.Accumulate, PixelDataFormat.Unsigned32, 3)]
+        [InlineData(FrameCombinationMethod.Average, PixelDataFormat.Float32, 1)]
+        public void L11_EveryNFramesGiveOneCombinedFrameAndAPartialLastGroupIsNotStored(FrameCombinationMethod method, PixelDataFormat type, int divisor)
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                host.Set(FrameCombination + "FramesCombined", 3L);
+                host.Set(FrameCombination + "Method", method);
+                string path = host.SaveResultTo("result.spe");
+                var frames = LiveRouteHost.Frames(7);
+
+                // Three frames are asked for, but the seventh frame only starts a third group.
+                DataProcessingResult result = host.Acquire(frames, 3);
+
+                Assert.True(result.Aborted);
+                LiveRouteHost.StoredFile file = LiveRouteHost.Read(path);
+                Assert.Equal(type, file.DataType);
+                // Frames 1..3 and 4..6: 6000 + 3p and 15000 + 3p summed, 2000 + p and 5000 + p averaged.
+                var sums = new[] { 6000, 15000 }.Select(s => Enumerable.Range(0, LiveRouteHost.FramePixels)
+                    .Select(p => (ushort)((s + 3 * p) * divisor / 3)).ToArray());
+                Assert.Equal(LiveRouteHost.Split(sums), file.Pixels);
+            }
+        }
+
+        /// <summary>Sets the formula, switches formulas on and checks that the settings validate.</summary>
+        private static DataProcessFormulaInfo SetFormula(LiveRouteHost host, string formula)
+        {
+            host.Set(Formulas + "Enabled", true);
+            host.Set(Formulas + "CustomFormula", formula);
+            Assert.Empty(host.Manager.Validate());
+            return host.Get<DataProcessFormulaInfo>(Formulas + "ProcessingInformation");
+        }
+
+        [Fact]
+        public void L15_HistoryFilesConstantsAndTheCorrectionsRunPerFrame()
+        {
+            using (var host = LiveRouteHost.Create())
+            try
+            {
+                string bg = Path.Combine(host.Folder, "bg.spe"), flat = Path.Combine(host.Folder, "flat.spe");
+                string map = Path.Combine(host.Folder, "defects.csv");
+                FrameFileMaker.Write(bg, LiveRouteHost.SensorWidth, LiveRouteHost.SensorHeight, LiveRouteHost.Regions, 1, (k, p) => p);
+                FrameFileMaker.Write(flat, LiveRouteHost.SensorWidth, LiveRouteHost.SensorHeight, LiveRouteHost.Regions, 1, (k, p) => 2);
+                // A two-pixel cluster at sensor (3,0)+(3,1): pixels 3 and 11.
+                File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
+                    "1,P,3,0,1", "1,P,3,1,1" });
+                DataProcessFormulaInfo info = SetFormula(host,
+                    "c = correctcosmicrays(input, despecklefilter, 3)\n" +
+                    "m = correctblemishes(c, \"" + map + "\")\n" +
+                    "b = correctbackground(m, \"" + bg + "\")\n" +
+                    "f = correctflatfield(b, \"" + flat + "\")\n" +
+                    "output = f * 4 - f{t-1} + \"" + bg + "\"");
+                Assert.Equal(new[] { "Cosmic Ray Correction", "Blemish Correction", "Background Correction", "Flatfield Correction" },
+                    info.Formula.Take(4).Select(d => d.Name));
+
+                // Frame k is flat at V = 1000 (k + 1), with the cluster and a lone spike at pixel 14
+                // (sensor 6,1) at 60000: despeckle takes the spike, the blemish map the cluster.
+                // Then (V - p) / 2 after background and flat field, and the output is
+                // 2 (V - p) - (V' - p) / 2 + p = 2 V - V' / 2 - p / 2 with V' of the frame before.
+                var frames = Frames(3, (k, p) => p == 3 || p == 11 || p == 14 ? 60000 : 1000 * (k + 1));
+                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames, 2);
+
+                AssertPixels(Expected(2, (k, p) => (k == 0 ? 3500 : 5000) - p / 2f), file.Pixels);
+            }
+            catch (Exception e) { File.AppendAllText("/tmp/olp.log", e + "\n"); throw; }
+        }
+
+        [Fact]
+        public void ZZ_Probe()
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                string map = Path.Combine(host.Folder, "defects.csv");
+                File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
+                    "1,P,3,0,1", "1,P,3,1,1" });
+                foreach (var formula in File.ReadAllLines("/tmp/formulas.txt"))
+                {
+                    try
+                    {
+                        File.AppendAllText("/tmp/olp.log", "== " + formula + "\n");
+                        host.Set(Formulas + "Enabled", true);
+                        host.Set(Formulas + "CustomFormula", formula.Replace("MAP", map).Replace("\\n", "\n"));
+                        foreach (var v in host.Manager.Validate())
+                            File.AppendAllText("/tmp/olp.log", "validate: " + v.FailedSetting.Name + " " + v + "\n");
+                        var frames = Frames(3, (k, p) => p == 3 || p == 11 || p == 14 ? 60000 : 1000 * (k + 1));
+                        string path = host.SaveResultTo("result.spe");
+                        host.Acquire(frames, 2);
+                        var file = LiveRouteHost.Read(path);
+                        foreach (var f in file.Pixels)
+                            File.AppendAllText("/tmp/olp.log", string.Join(" | ", f.Select(x => string.Join(",", x))) + "\n");
+                    }
+                    catch (Exception e) { File.AppendAllText("/tmp/olp.log", e + "\n"); }
+                }
+            }
+        }
+
+        [Fact]
+        public void ZZ_Probe2()
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                string map = Path.Combine(host.Folder, "defects.csv");
+                File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
+                    "1,P,3,0,1", "1,P,3,1,1" });
+                var w = new DataProcessWorker();
+                w.InputFormat = host.InputFormat;
+                w.Value = new FormulaParser().CompileToFormula("output = correctblemishes(input, \"" + map + "\")");
+                var f = typeof(DataProcessWorker).GetField("formulaRoute_", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var child = ((System.Collections.Generic.List<DataWorker>)f.GetValue(w))[0];
+                File.AppendAllText("/tmp/olp.log", "sensor " + (child.InputFormat.SensorFormat == null) + " " + host.InputFormat.SensorFormat + " path " + ((BlemishCorrectionWorker)child).DefectMapFullPath + "\n");
+            }
+        }
+    }
+}
