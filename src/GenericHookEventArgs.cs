@@ -13,7 +13,7 @@ namespace TorleTo.DataProcessing
             WorkItem = workItem;
             IsBlobModify = false;
         }
-        public DataWorkItem WorkItem { get; private set; }
+        public DataWorkItem WorkItem { get; set; }
         public bool IsBlobModify { get; set; }
     }
 }

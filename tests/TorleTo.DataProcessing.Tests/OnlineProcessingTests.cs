@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using TorleTo.DataProcessing.Setting;
 using TorleTo.DataStorage;
+using TorleTo.SupportServices.Validation;
 using Xunit;
 
 namespace TorleTo.DataProcessing.Tests
@@ -36,7 +37,7 @@ namespace TorleTo.DataProcessing.Tests
         /// <summary>Frames of the host's two regions whose pixel p of frame k is value(k, p).</summary>
         private static float[][][] Expected(int frames, Func<int, int, float> value)
         {
-            var regionStarts = new[] { 0, 16, LiveRouteHost.FramePixels };
+            var regionStarts = new[] { 0, LiveRouteHost.Regions[0].Width * LiveRouteHost.Regions[0].Height, LiveRouteHost.FramePixels };
             return Enumerable.Range(0, frames).Select(k => Enumerable.Range(0, 2).Select(r =>
                 Enumerable.Range(regionStarts[r], regionStarts[r + 1] - regionStarts[r]).Select(p => value(k, p)).ToArray()).ToArray()).ToArray();
         }
@@ -88,8 +89,8 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Theory]
-        [InlineData(FrameCombinationMethod.Accumulate, PixelDataFormat.Unsigned32, 3)]
-        [InlineData(FrameCombinationMethod.Average, PixelDataFormat.Float32, 1)]
+        [InlineData(FrameCombinationMethod.Accumulate, PixelDataFormat.Unsigned32, 1)]
+        [InlineData(FrameCombinationMethod.Average, PixelDataFormat.Float32, 3)]
         public void L11_EveryNFramesGiveOneCombinedFrameAndAPartialLastGroupIsNotStored(FrameCombinationMethod method, PixelDataFormat type, int divisor)
         {
             using (var host = LiveRouteHost.Create())
@@ -107,7 +108,7 @@ namespace TorleTo.DataProcessing.Tests
                 Assert.Equal(type, file.DataType);
                 // Frames 1..3 and 4..6: 6000 + 3p and 15000 + 3p summed, 2000 + p and 5000 + p averaged.
                 var sums = new[] { 6000, 15000 }.Select(s => Enumerable.Range(0, LiveRouteHost.FramePixels)
-                    .Select(p => (ushort)((s + 3 * p) * divisor / 3)).ToArray());
+                    .Select(p => (ushort)((s + 3 * p) / divisor)).ToArray());
                 Assert.Equal(LiveRouteHost.Split(sums), file.Pixels);
             }
         }
@@ -125,7 +126,6 @@ namespace TorleTo.DataProcessing.Tests
         public void L15_HistoryFilesConstantsAndTheCorrectionsRunPerFrame()
         {
             using (var host = LiveRouteHost.Create())
-            try
             {
                 string bg = Path.Combine(host.Folder, "bg.spe"), flat = Path.Combine(host.Folder, "flat.spe");
                 string map = Path.Combine(host.Folder, "defects.csv");
@@ -133,7 +133,8 @@ namespace TorleTo.DataProcessing.Tests
                 FrameFileMaker.Write(flat, LiveRouteHost.SensorWidth, LiveRouteHost.SensorHeight, LiveRouteHost.Regions, 1, (k, p) => 2);
                 // A two-pixel cluster at sensor (3,0)+(3,1): pixels 3 and 11.
                 File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
-                    "1,P,3,0,1", "1,P,3,1,1" });
+                    "1,P,3,0,1", "1,P,3,1,1",
+                    "Column Defects", "Column,Row,Length", "Row Defects", "Column,Row,Length", "Pixel Defects", "Column,Row" });
                 DataProcessFormulaInfo info = SetFormula(host,
                     "c = correctcosmicrays(input, despecklefilter, 3)\n" +
                     "m = correctblemishes(c, \"" + map + "\")\n" +
@@ -152,52 +153,73 @@ namespace TorleTo.DataProcessing.Tests
 
                 AssertPixels(Expected(2, (k, p) => (k == 0 ? 3500 : 5000) - p / 2f), file.Pixels);
             }
-            catch (Exception e) { File.AppendAllText("/tmp/olp.log", e + "\n"); throw; }
         }
 
         [Fact]
-        public void ZZ_Probe()
+        public void L15_PointwiseMathMaxMinThresholdAndReduceRunPerFrame()
         {
             using (var host = LiveRouteHost.Create())
             {
-                string map = Path.Combine(host.Folder, "defects.csv");
-                File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
-                    "1,P,3,0,1", "1,P,3,1,1" });
-                foreach (var formula in File.ReadAllLines("/tmp/formulas.txt"))
+                SetFormula(host,
+                    "r = sqrt(as32bitfloat(input))\n" +
+                    "y = max(min(exp(log(r) * 2), 400), 16)\n" +
+                    "t = threshold(y, reduce(y, average))\n" +
+                    "output = t + log10(r ^ 3)");
+
+                // Pixel p is n^2 with n = p + 1; y = n^2 held within 16..400. The region means of
+                // y are (4 * 16 + 25 + 36 + ... + 256) / 16 = 95.625 and (289 + 324 + 361 + 9 * 400) / 12
+                // = 381.17, so threshold zeroes n <= 9 in region 0 and n <= 19 in region 1.
+                LiveRouteHost.StoredFile file = AcquireAndRead(host, Frames(2, (k, p) => (p + 1) * (p + 1)), 2);
+
+                AssertPixels(Expected(2, (k, p) =>
                 {
-                    try
-                    {
-                        File.AppendAllText("/tmp/olp.log", "== " + formula + "\n");
-                        host.Set(Formulas + "Enabled", true);
-                        host.Set(Formulas + "CustomFormula", formula.Replace("MAP", map).Replace("\\n", "\n"));
-                        foreach (var v in host.Manager.Validate())
-                            File.AppendAllText("/tmp/olp.log", "validate: " + v.FailedSetting.Name + " " + v + "\n");
-                        var frames = Frames(3, (k, p) => p == 3 || p == 11 || p == 14 ? 60000 : 1000 * (k + 1));
-                        string path = host.SaveResultTo("result.spe");
-                        host.Acquire(frames, 2);
-                        var file = LiveRouteHost.Read(path);
-                        foreach (var f in file.Pixels)
-                            File.AppendAllText("/tmp/olp.log", string.Join(" | ", f.Select(x => string.Join(",", x))) + "\n");
-                    }
-                    catch (Exception e) { File.AppendAllText("/tmp/olp.log", e + "\n"); }
-                }
+                    int n = p + 1;
+                    float t = n <= 9 || (n >= 17 && n <= 19) ? 0 : Math.Min(n * n, 400);
+                    return t + 3 * (float)Math.Log10(n);
+                }), file.Pixels);
             }
         }
 
         [Fact]
-        public void ZZ_Probe2()
+        public void L15_FrameCombinationRegionsOrientationFourierDerivativeAndBinningRunPerFrame()
         {
             using (var host = LiveRouteHost.Create())
             {
-                string map = Path.Combine(host.Folder, "defects.csv");
-                File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
-                    "1,P,3,0,1", "1,P,3,1,1" });
-                var w = new DataProcessWorker();
-                w.InputFormat = host.InputFormat;
-                w.Value = new FormulaParser().CompileToFormula("output = correctblemishes(input, \"" + map + "\")");
-                var f = typeof(DataProcessWorker).GetField("formulaRoute_", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var child = ((System.Collections.Generic.List<DataWorker>)f.GetValue(w))[0];
-                File.AppendAllText("/tmp/olp.log", "sensor " + (child.InputFormat.SensorFormat == null) + " " + host.InputFormat.SensorFormat + " path " + ((BlemishCorrectionWorker)child).DefectMapFullPath + "\n");
+                SetFormula(host,
+                    "s = combineframes(as32bit(input), sum, 2)\n" +
+                    "c = correctorientation(s<1>[2,4,0,2], verticalflip)\n" +
+                    "f = inversefft(fft(as32bitfloat(c), magnitude))\n" +
+                    "output = softwarebin(as16bit(f + differentiate(f, forward) * 100), 2, 1)");
+
+                // Frame k, pixel p: 1000 (k + 1) + p; frames 1+2 and 3+4 sum to 3000 + 2p and 7000 + 2p.
+                // Region 0, columns 2..5 of both rows, rows swapped: 3020 3022 3024 3026 / 3004 .. 3010.
+                // Plus 100 times the forward difference (2 2 2 0): 3220 3222 3224 3026 / 3204 3206 3208 3010,
+                // binned by two columns: 6442 6250 / 6410 6218.
+                LiveRouteHost.StoredFile file = AcquireAndRead(host, LiveRouteHost.Frames(4), 2);
+
+                Assert.Equal(PixelDataFormat.Unsigned16, file.DataType);
+                Assert.Equal(new[] { new[] { new[] { 6442f, 6250, 6410, 6218 } }, new[] { new[] { 14442f, 14250, 14410, 14218 } } },
+                    file.Pixels);
+            }
+        }
+
+        [Theory]
+        [InlineData("a = input + 1\noutput = foo(a)", 2, "BadFunctionCall")]
+        [InlineData("a = input + 1\n\noutput = a[0,10,0,2]", 3, "InputFrameRegionOutOfBounds")]
+        public void F1_ValidateReportsABadFormulaWithItsLine(string formula, int line, string error)
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                host.Set(Formulas + "Enabled", true);
+                host.Set(Formulas + "CustomFormula", formula);
+
+                ValidationResult failed = Assert.Single(host.Manager.Validate());
+                Assert.Equal(Formulas + "CustomFormula", failed.FailedSetting.Name);
+                StringFormulaValidationFailure failure = ((DataProcessConstraint)failed.FailedErrorConstraint).ValidateFormula(formula);
+                var reported = failure.SyntaxFailure != null
+                    ? failure.SyntaxFailure.Errors.Select(e => e.Error + "@" + e.LineNumber)
+                    : failure.DataProcessFailure.Errors.SelectMany(step => step.Errors.Select(e => e + "@" + step.LineNumber));
+                Assert.Equal(new[] { error + "@" + line }, reported);
             }
         }
     }

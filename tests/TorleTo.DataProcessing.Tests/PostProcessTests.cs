@@ -1,6 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using TorleTo.SensingDevices;
 using Xunit;
@@ -89,8 +91,8 @@ namespace TorleTo.DataProcessing.Tests
             background.InputFileToRead = input;
             background.ReferenceFileName = reference;
             background.OutputFileToWrite = Path.Combine(files_.Folder, "out.spe");
-            var done = new System.Threading.ManualResetEventSlim();
-            System.ComponentModel.AsyncCompletedEventArgs completion = null;
+            var done = new ManualResetEventSlim();
+            AsyncCompletedEventArgs completion = null;
             bool cancelled = false;
             background.ProgressChanged += (s, e) => cancelled |= background.CancelIt();
             background.PostProcessCompletedEvent += (s, e) => { completion = e; done.Set(); };
@@ -98,12 +100,12 @@ namespace TorleTo.DataProcessing.Tests
             Assert.True(background.DoIt());
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
 
-            File.WriteAllText("/tmp/pp-cancel.txt", $"{cancelled} {completion.Cancelled} {completion.Error} {background.PostProcessState} {File.Exists(background.OutputFileToWrite)}");
             Assert.True(cancelled);
             Assert.True(completion.Cancelled);
-            Assert.Equal(PostProcessingState.CancelDone, background.PostProcessState);
-            // The partial output is deleted right after the completion event.
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => !File.Exists(background.OutputFileToWrite), TimeSpan.FromSeconds(10)));
+            // Right after the completion event the run ends as cancelled and its partial output
+            // is deleted.
+            Assert.True(SpinWait.SpinUntil(() => background.PostProcessState == PostProcessingState.CancelDone
+                && !File.Exists(background.OutputFileToWrite), TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
+using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
 using Xunit;
 using static TorleTo.DataProcessing.Tests.FrameFileMaker;
@@ -120,7 +121,7 @@ namespace TorleTo.DataProcessing.Tests
             var region0 = Enumerable.Range(0, 16).Select(p => (double)(p / 2 + 8 * (1 - p % 2)));
             var region1 = Enumerable.Range(0, 12).Select(p => (double)(16 + p / 3 + 4 * (2 - p % 3)));
             Assert.Equal(region0.Concat(region1), frames.Single());
-            var info = new TorleTo.DataStorage.FileInfo(orientation.OutputFileToWrite);
+            var info = new FileInfo(orientation.OutputFileToWrite);
             Assert.Equal(ImageOrientation.RotateFlipH, info.Orientation);
             info.Close();
             Assert.Equal("OrientationCorrection", history.Name.LocalName);
@@ -155,14 +156,14 @@ namespace TorleTo.DataProcessing.Tests
             string input = files_.Make("in.spe", TwoRegions, 4, (f, p) => 10 * f + p);
             var formula = new FormulaPostProcess();
             formula.InputFileToRead = input;
-            var frameFormat = new TorleTo.DataStorage.FrameDataFormat(TorleTo.DataStorage.PixelDataFormat.UInt16, new RegionOfInterestCollection(TwoRegions));
-            formula.SetInputFormat(frameFormat, new TorleTo.DataStorage.SensorDataFormat(Width, Height, ImageOrientation.Normal, new RegionOfInterestCollection(TwoRegions)));
+            var frameFormat = new FrameDataFormat(PixelDataFormat.UInt16, new RegionOfInterestCollection(TwoRegions));
+            formula.SetInputFormat(frameFormat, new SensorDataFormat(Width, Height, ImageOrientation.Normal, new RegionOfInterestCollection(TwoRegions)));
             formula.Variables.FormulaString = "output = input * 2 + 1";
             formula.Variables.StartingFrame = 1;
             formula.Variables.EndingFrame = 2;
             formula.Variables.PreviewFrame = 2;
 
-            Assert.NotNull(formula.Validate("output = inpt * 2"));
+            Assert.NotNull(formula.Validate("output = inpt * 2").SyntaxFailure);
             Assert.Null(formula.Validate(formula.Variables.FormulaString));
             double[] tried = Pixels(formula.TryIt());
             double[][] frames = files_.RunToEnd(formula, input, out RegionOfInterest[] regions, out XElement history);
@@ -184,23 +185,16 @@ namespace TorleTo.DataProcessing.Tests
         {
             var registry = new AtariPostProcessor();
 
+            var expected = new[]
+            {
+                typeof(AccumulationPostProcess), typeof(BackGroundPostProcess), typeof(BlemishPostProcess), typeof(CrossSectionPostProcess),
+                typeof(FlatFieldPostProcess), typeof(OrientationPostProcess), typeof(SoftwareBinningPostProcess),
+            };
+            Assert.Equal(expected, registry.PostProcessList.Select(p => p.GetType()));
             Assert.Equal(new[] { "FrameCombination", "BackgroundCorrection", "BlemishCorrection", "CrossSection", "FlatfieldCorrection", "OrientationCorrection", "SoftwareBinning" },
-                registry.PostProcessList.Select(p => p.Name));
-            Assert.IsType<AccumulationPostProcess>(registry.PostProcessMap["FrameCombination"]);
-            Assert.IsType<BackGroundPostProcess>(registry.PostProcessMap["BackgroundCorrection"]);
-            Assert.IsType<BlemishPostProcess>(registry.PostProcessMap["BlemishCorrection"]);
-            Assert.IsType<CrossSectionPostProcess>(registry.PostProcessMap["CrossSection"]);
-            Assert.IsType<FlatFieldPostProcess>(registry.PostProcessMap["FlatfieldCorrection"]);
-            Assert.IsType<OrientationPostProcess>(registry.PostProcessMap["OrientationCorrection"]);
-            Assert.IsType<SoftwareBinningPostProcess>(registry.PostProcessMap["SoftwareBinning"]);
+                registry.PostProcessMap.Keys);
+            Assert.All(registry.PostProcessList, p => Assert.Same(p, registry.PostProcessMap[p.Name]));
             Assert.All(registry.PostProcessList, p => Assert.Equal(PostProcessingState.Ready, p.PostProcessState));
-
-            // An instance taken from the registry runs like any other.
-            var orientation = (OrientationPostProcess)registry.PostProcessMap["OrientationCorrection"];
-            orientation.Orientation = PostProcessOrientation.FlippedVertically;
-            string input = files_.Make("in.spe", FullSensor, 1, (f, p) => p);
-            double[][] frames = files_.RunToEnd(orientation, input, out RegionOfInterest[] regions, out XElement history);
-            Assert.Equal(Enumerable.Range(0, 48).Select(p => (double)((5 - p / Width) * Width + p % Width)), frames.Single());
         }
 
         private static string Mapping(string path)

@@ -3,11 +3,13 @@ using System;
 namespace TorleTo.SensingDevices
 {
     /// <summary>
-    /// How an image lies relative to the sensor: a transpose (4, swapping the axes), then a
-    /// horizontal flip (1) and a vertical flip (2) of the result, so that a quarter turn clockwise
-    /// is <see cref="RotateFlipH"/>. The callers use several spellings of each of the eight
-    /// combinations; they are members with equal values (a compound name lists its steps in the
-    /// order they are applied). <see cref="Unknown"/> and <see cref="Unprocessed"/> lie outside 0..7.
+    /// How an image lies relative to the sensor: flipped horizontally (1) and/or vertically (2),
+    /// then turned a quarter clockwise (4). Turning after a flip is turning before the other flip,
+    /// and two quarter turns are both flips, which is how the bits of two orientations combine.
+    /// The callers use several spellings of each of the eight combinations; they are members with
+    /// equal values. A readout direction names where the image's axes run on the sensor (image x
+    /// first when it runs along the sensor's y). <see cref="Unknown"/> and
+    /// <see cref="Unprocessed"/> lie outside 0..7.
     /// </summary>
     [Flags]
     public enum ImageOrientation
@@ -33,32 +35,39 @@ namespace TorleTo.SensingDevices
         Down = FlipHV,
         YDown_XLeft = FlipHV,
 
+        /// <summary>
+        /// A quarter turn clockwise: pixel (x, y) of a w x h image goes to (h-1-y, x).
+        /// </summary>
         Transposed = 4,
         TransposeFlag = Transposed,
         DiagonalFlip = Transposed,
         Rotate = Transposed,
-        VerticalFlipRotate90 = Transposed,
-        YUp = Transposed,
+        Rotate90 = Transposed,
+        Right = Transposed,
+        XLeft_YUp = Transposed,
 
         /// <summary>
-        /// A quarter turn clockwise.
+        /// A horizontal flip, then a quarter turn clockwise: (x, y) goes to (h-1-y, w-1-x).
         /// </summary>
         RotateFlipH = Transposed | FlipH,
-        Rotate90 = RotateFlipH,
-        Right = RotateFlipH,
-        XLeft_YUp = RotateFlipH,
+        HorizontalFlipRotate90 = RotateFlipH,
+        XLeft_YDown = RotateFlipH,
 
         /// <summary>
-        /// A quarter turn counterclockwise.
+        /// A vertical flip, then a quarter turn clockwise: the transpose, (x, y) goes to (y, x).
         /// </summary>
         RotateFlipV = Transposed | FlipV,
-        Rotate270 = RotateFlipV,
-        Left = RotateFlipV,
-        YUp_XLeft = RotateFlipV,
+        VerticalFlipRotate90 = RotateFlipV,
+        YUp = RotateFlipV,
 
+        /// <summary>
+        /// A half turn, then a quarter turn clockwise: a quarter turn counter-clockwise,
+        /// (x, y) goes to (y, w-1-x).
+        /// </summary>
         RotateFlipHV = Transposed | FlipHV,
-        HorizontalFlipRotate90 = RotateFlipHV,
-        XLeft_YDown = RotateFlipHV,
+        Rotate270 = RotateFlipHV,
+        Left = RotateFlipHV,
+        YUp_XLeft = RotateFlipHV,
 
         /// <summary>
         /// The orientation is not known.
