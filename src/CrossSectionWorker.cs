@@ -475,9 +475,9 @@ namespace TorleTo.DataProcessing
 
             for ( Int32 i = 0; i < item.Frames; ++i )
             {
-                // Results are written back into the same buffer at the input frame stride; the
-                // collapsed output is smaller, so it fits.
-                Int32 offsetFrame = i * item.RouteFormat.FrameFormat.Stride;
+                // Results are written back into the same buffer at the output frame stride; the
+                // collapsed output is smaller, so it never reaches a frame not yet read.
+                Int32 offsetFrame = i * OutputFormat.FrameFormat.Stride;
                 #region Correct all regions of interests
 
                 for ( Int32 roi = selectedRoi; roi < activeRegion; ++roi )

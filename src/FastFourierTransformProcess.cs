@@ -80,11 +80,12 @@ namespace TorleTo.DataProcessing
         /// <param name="region">The region.</param>
         /// <param name="regionOffset">The region offset.</param>
         /// <param name="useSupplement">if set to <c>true</c> [use supplement].</param>
+        /// <param name="supplementOffset">Where the region of this frame starts in the forward supplement.</param>
         /// <returns></returns>
         /// <exception cref="System.InvalidOperationException">
         /// Inverse FFT not possible with out Forward FFT!
         /// </exception>
-        private float[,] CreateArrayFor1DFFT(DataWorkItem workItem, int frame, int region, int regionOffset, bool useSupplement = false)
+        private float[,] CreateArrayFor1DFFT(DataWorkItem workItem, int frame, int region, int regionOffset, bool useSupplement = false, int supplementOffset = 0)
         {
             // Row 0 and row 1 hold the two channels of a one-dimensional transform, with one
             // column per pixel.
@@ -114,9 +115,8 @@ namespace TorleTo.DataProcessing
 
                 for (int i = 0; i < array.GetLength(1); i++)
                 {
-                    // The supplement is read from its start, so only the first region of the first
-                    // frame is taken.
-                    array[channel, i] = BitConverter.ToSingle(forwardFFTSupplement.Data, (i * floatSize_));
+                    // The supplement holds the regions of every frame packed one after another.
+                    array[channel, i] = BitConverter.ToSingle(forwardFFTSupplement.Data, supplementOffset + (i * floatSize_));
                 }
             }
 
@@ -204,13 +204,14 @@ namespace TorleTo.DataProcessing
                                 // read at the matching region offset.
                                 var supplement = FromSupplement(copyWorkItem, workItemOffset + regionOffset,
                                     supplementaryOffset, roi);
+                                workItem.Images[roi].ActiveFrameRange = frame;
                                 results = mcFourierTransform_.Inverse(supplement, workItem.Images[roi]);
                                 supplement.Close();
                                 if (Marshal.IsComObject(supplement)) Marshal.FinalReleaseComObject(supplement);
                             }
                             else
                             {
-                                var array3D = CreateArrayFor1DFFT(copyWorkItem, frame, roi, regionOffset, true);
+                                var array3D = CreateArrayFor1DFFT(copyWorkItem, frame, roi, regionOffset, true, supplementaryOffset);
                                 object result = null;
                                 mcFourierTransform_.Inverse1D(array3D, ref result, mcFFTForwardOutput.mcfoPolar);
                                 var resultsArray = (float[,])result;

@@ -5,13 +5,11 @@ using TorleTo.SensingDevices;
 namespace TorleTo.DataProcessing
 {
     /// <summary>
-    /// Flips and turns every region: the transpose bit swaps the axes first, then the flip bits
-    /// mirror the result (so a quarter turn clockwise is a transpose then a horizontal flip).
+    /// Flips and turns every region: the flip bits mirror it first, then the rotate bit turns the
+    /// result a quarter clockwise.
     /// </summary>
     public sealed class OrientationCorrectionDataProcess : DataProcess
     {
-        private const ImageOrientation flips_ = ImageOrientation.FlipHV;
-
         public OrientationCorrectionDataProcess(ImageOrientation orientationApplied, DataProcessSource source)
             : base("Orientation Correction", source, GetFrameFlow(orientationApplied))
         {
@@ -26,11 +24,11 @@ namespace TorleTo.DataProcessing
         }
 
         /// <summary>
-        /// A transpose swaps each region's width and height.
+        /// A quarter turn swaps each region's width and height.
         /// </summary>
         public static FrameDataFormat GetOutputFrameFormat(ImageOrientation orientationApplied, FrameDataFormat input)
         {
-            if (!IsTransposing(orientationApplied))
+            if (!IsTurning(orientationApplied))
             {
                 return input;
             }
@@ -39,8 +37,8 @@ namespace TorleTo.DataProcessing
 
         /// <summary>
         /// The regions are placed in the image as the sensor format's orientation shows it, so
-        /// they are moved the way the pixels move, and the orientation becomes the current one
-        /// followed by the applied one.
+        /// they are moved the way the pixels move; the sensor keeps its size, and the orientation
+        /// becomes the current one followed by the applied one.
         /// </summary>
         public static SensorDataFormat GetOutputSensorFormat(ImageOrientation orientationApplied, SensorDataFormat input)
         {
@@ -48,16 +46,16 @@ namespace TorleTo.DataProcessing
             {
                 return input;
             }
-            bool transposing = IsTransposing(orientationApplied);
-            bool outputTransposed = IsTransposing(input.Orientation) != transposing;
-            int width = outputTransposed ? input.SensorHeight : input.SensorWidth;
-            int height = outputTransposed ? input.SensorWidth : input.SensorHeight;
+            bool turned = IsTurning(input.Orientation);
+            int width = turned ? input.SensorHeight : input.SensorWidth;
+            int height = turned ? input.SensorWidth : input.SensorHeight;
             var regions = input.Regions.Select(r =>
             {
-                var t = transposing ? new RegionOfInterest(r.Y, r.Height, r.YBinning, r.X, r.Width, r.XBinning) : r;
-                int x = (orientationApplied & ImageOrientation.FlipH) != 0 ? width - t.X - t.Width : t.X;
-                int y = (orientationApplied & ImageOrientation.FlipV) != 0 ? height - t.Y - t.Height : t.Y;
-                return new RegionOfInterest(x, t.Width, t.XBinning, y, t.Height, t.YBinning);
+                int x = (orientationApplied & ImageOrientation.FlipH) != 0 ? width - r.X - r.Width : r.X;
+                int y = (orientationApplied & ImageOrientation.FlipV) != 0 ? height - r.Y - r.Height : r.Y;
+                return IsTurning(orientationApplied)
+                    ? new RegionOfInterest(height - y - r.Height, r.Height, r.YBinning, x, r.Width, r.XBinning)
+                    : new RegionOfInterest(x, r.Width, r.XBinning, y, r.Height, r.YBinning);
             }).ToList();
             return input.With(orientation: Follow(input.Orientation, orientationApplied),
                               renderedRegions: new RegionOfInterestCollection(regions));
@@ -73,15 +71,16 @@ namespace TorleTo.DataProcessing
             return GetOutputSensorFormat(OrientationApplied, inputSensorFormat);
         }
 
-        private static bool IsTransposing(ImageOrientation orientation)
+        private static bool IsTurning(ImageOrientation orientation)
         {
-            return (orientation & ImageOrientation.Transposed) != 0;
+            return (orientation & ImageOrientation.Rotate) != 0;
         }
 
         /// <summary>
-        /// The orientation <paramref name="current"/> then <paramref name="applied"/>: a
-        /// transpose applied after a flip turns a horizontal flip into a vertical one and back.
-        /// An unknown orientation stays unknown.
+        /// The orientation <paramref name="current"/> then <paramref name="applied"/>, composed as
+        /// OutputFilePostProcess.ResultantOrientaion composes them: after a quarter turn, a flip is
+        /// the other flip before it, and a second quarter turn makes both flips. An unknown
+        /// orientation stays unknown.
         /// </summary>
         private static ImageOrientation Follow(ImageOrientation current, ImageOrientation applied)
         {
@@ -89,12 +88,13 @@ namespace TorleTo.DataProcessing
             {
                 return current;
             }
-            var currentFlips = current & flips_;
-            if (IsTransposing(applied) && (currentFlips == ImageOrientation.FlipH || currentFlips == ImageOrientation.FlipV))
+            if (!IsTurning(current))
             {
-                currentFlips ^= flips_;
+                return current ^ applied;
             }
-            return ((current ^ applied) & ImageOrientation.Transposed) | (currentFlips ^ (applied & flips_));
+            var flips = ((applied & ImageOrientation.FlipH) != 0 ? ImageOrientation.FlipV : ImageOrientation.Original) |
+                        ((applied & ImageOrientation.FlipV) != 0 ? ImageOrientation.FlipH : ImageOrientation.Original);
+            return current ^ flips ^ (IsTurning(applied) ? ImageOrientation.RotateFlipHV : ImageOrientation.Original);
         }
     }
 }

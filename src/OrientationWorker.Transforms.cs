@@ -37,31 +37,42 @@ namespace TorleTo.DataProcessing
             FlipH(data, dataOffset, regionFormat);
         }
 
+        /// <summary>
+        /// A quarter turn clockwise.
+        /// </summary>
         static void Rotate(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
-        {
-            Transpose(data, dataOffset, scratch, regionFormat, false, false);
-        }
-
-        static void RotateFlipH(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
         {
             Transpose(data, dataOffset, scratch, regionFormat, true, false);
         }
 
-        static void RotateFlipV(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
-        {
-            Transpose(data, dataOffset, scratch, regionFormat, false, true);
-        }
-
-        static void RotateFlipHV(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
+        /// <summary>
+        /// A horizontal flip then a quarter turn clockwise: the transpose about the other diagonal.
+        /// </summary>
+        static void RotateFlipH(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
         {
             Transpose(data, dataOffset, scratch, regionFormat, true, true);
         }
 
         /// <summary>
+        /// A vertical flip then a quarter turn clockwise: the plain transpose.
+        /// </summary>
+        static void RotateFlipV(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
+        {
+            Transpose(data, dataOffset, scratch, regionFormat, false, false);
+        }
+
+        /// <summary>
+        /// A half turn then a quarter turn clockwise: a quarter turn counter-clockwise.
+        /// </summary>
+        static void RotateFlipHV(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat)
+        {
+            Transpose(data, dataOffset, scratch, regionFormat, false, true);
+        }
+
+        /// <summary>
         /// Swaps the axes of a width x height region in place through the scratch buffer: pixel
         /// (x, y) goes to (y, x) of the height x width result, which is then mirrored horizontally
-        /// and/or vertically. Transposing and mirroring horizontally turns the region a quarter
-        /// clockwise; transposing and mirroring vertically turns it a quarter counter-clockwise.
+        /// and/or vertically.
         /// </summary>
         static void Transpose(byte[] data, int dataOffset, byte[] scratch, RegionDataFormat regionFormat, bool flipH, bool flipV)
         {

@@ -1,6 +1,8 @@
 using System.Linq;
+using System.Reflection;
 using TorleTo.DataStorage;
 using TorleTo.SensingDevices;
+using TorleTo.SupportServices.Utilities;
 using TorleTo.SupportServices.Validation;
 using Xunit;
 
@@ -150,6 +152,57 @@ namespace TorleTo.DataProcessing.Tests
             var output = formula.GetOutputInfo(frame_, sensor_);
             Assert.Equal(frame_.RegionFormats.Select(r => (r.Width, r.Height)), output.Item1.RegionFormats.Select(r => (r.Width, r.Height)));
             Assert.Equal(PixelDataFormat.Float32, output.Item1.PixelFormat);
+        }
+
+        /// <summary>
+        /// For each orientation of the input and each orientation applied after it, the pixels,
+        /// the sensor regions and the orientation recorded are those of the one orientation the
+        /// output file composes from the two; the coordinate converter moves the region alike.
+        /// </summary>
+        [Fact]
+        public void TwoOrientationsInARowAreTheOneTheOutputFileComposes()
+        {
+            // 1 2 3 / 4 5 6 in a 3 x 2 region at (1, 2) of a 5 x 4 sensor
+            var rois = new RegionOfInterestCollection(new[] { new RegionOfInterest(1, 3, 1, 2, 2, 1) });
+            var input = new RouteDataFormat(new FrameDataFormat(PixelDataFormat.UInt16, rois), FrameFlow.Normal, new SensorDataFormat(5, 4, ImageOrientation.Normal, rois));
+            var fromInputFile = typeof(OutputFilePostProcess).GetProperty("OrientationFromInputFile", BindingFlags.Instance | BindingFlags.NonPublic);
+            for (int pair = 0; pair < 64; pair++)
+            {
+                var first = (ImageOrientation)(pair / 8);
+                var then = (ImageOrientation)(pair % 8);
+                var outputFile = new OutputFilePostProcess { OrientationAppliedFromPostProcess = then };
+                fromInputFile.SetValue(outputFile, first);
+                var composed = outputFile.ResultantOrientaion();
+                using var inTwo = Numbered(input);
+                using var inOne = Numbered(input);
+
+                Orient(inTwo, first);
+                var between = inTwo.RouteFormat.SensorFormat.Regions.Single();
+                Orient(inTwo, then);
+                Orient(inOne, composed);
+
+                Assert.Equal(inOne.Data.Take(12), inTwo.Data.Take(12));
+                Assert.Equal(inOne.RouteFormat, inTwo.RouteFormat);
+                Assert.Equal(composed, inTwo.RouteFormat.SensorFormat.Orientation);
+                Assert.Equal(inTwo.RouteFormat.SensorFormat.Regions.Single(), new ImageCoordinateConverter(first, 5, 4, composed).ConvertToRegion(between));
+            }
+        }
+
+        private static DataWorkItem Numbered(RouteDataFormat format)
+        {
+            var item = DataWorkItem.Create(1, format);
+            for (int p = 0; p < 6; p++)
+            {
+                item.Data[2 * p] = (byte)(p + 1);
+            }
+            return item;
+        }
+
+        private static void Orient(DataWorkItem item, ImageOrientation orientation)
+        {
+            var worker = new OrientationWorker { InputFormat = item.RouteFormat, OrientationApplied = orientation };
+            worker.OnPrepareWorkSpace();
+            worker.Process(item);
         }
     }
 }

@@ -208,7 +208,7 @@ namespace TorleTo.DataProcessing.Tests
 
         [Theory]
         [InlineData(ImageOrientation.FlipV, false)]
-        [InlineData(ImageOrientation.RotateFlipH, true)]
+        [InlineData(ImageOrientation.Rotate, true)]
         public void L9_ResultIsFlippedOrRotatedAndItsRegionsFollow(ImageOrientation orientation, bool throughNormalize)
         {
             using (var host = LiveRouteHost.Create())

@@ -59,10 +59,10 @@ namespace TorleTo.DataProcessing.Tests
         [InlineData(ImageOrientation.FlipH, 3, new ushort[] { 3, 2, 1, 6, 5, 4 })]
         [InlineData(ImageOrientation.FlipV, 3, new ushort[] { 4, 5, 6, 1, 2, 3 })]
         [InlineData(ImageOrientation.FlipHV, 3, new ushort[] { 6, 5, 4, 3, 2, 1 })]
-        [InlineData(ImageOrientation.Rotate, 2, new ushort[] { 1, 4, 2, 5, 3, 6 })]
-        [InlineData(ImageOrientation.RotateFlipH, 2, new ushort[] { 4, 1, 5, 2, 6, 3 })]
-        [InlineData(ImageOrientation.RotateFlipV, 2, new ushort[] { 3, 6, 2, 5, 1, 4 })]
-        [InlineData(ImageOrientation.RotateFlipHV, 2, new ushort[] { 6, 3, 5, 2, 4, 1 })]
+        [InlineData(ImageOrientation.Rotate, 2, new ushort[] { 4, 1, 5, 2, 6, 3 })]
+        [InlineData(ImageOrientation.RotateFlipH, 2, new ushort[] { 6, 3, 5, 2, 4, 1 })]
+        [InlineData(ImageOrientation.RotateFlipV, 2, new ushort[] { 1, 4, 2, 5, 3, 6 })]
+        [InlineData(ImageOrientation.RotateFlipHV, 2, new ushort[] { 3, 6, 2, 5, 1, 4 })]
         public void EachOrientationMovesThePixelsOfARegionWhereItSays(ImageOrientation orientation, int width, ushort[] expected)
         {
             var input = Route(PixelDataFormat.Unsigned16, 0, new RegionOfInterest(0, 3, 1, 0, 2, 1));

@@ -108,9 +108,9 @@ namespace TorleTo.DataProcessing.Tests
         [Fact]
         public void OrientationTurnsThePixelsAndTheRegionsAQuarterClockwise()
         {
-            // A quarter turn clockwise is the transpose plus the horizontal flip.
+            // RotatedClockwise alone turns a quarter clockwise (the flips would come before it).
             string input = files_.Make("in.spe", TwoRegions, 1, (f, p) => p);
-            var orientation = new OrientationPostProcess { Orientation = PostProcessOrientation.RotatedClockwise | PostProcessOrientation.FlippedHorizontally };
+            var orientation = new OrientationPostProcess { Orientation = PostProcessOrientation.RotatedClockwise };
             orientation.InputFileToRead = input;
 
             double[][] frames = files_.RunToEnd(orientation, input, out RegionOfInterest[] regions, out XElement history);
@@ -122,10 +122,10 @@ namespace TorleTo.DataProcessing.Tests
             var region1 = Enumerable.Range(0, 12).Select(p => (double)(16 + p / 3 + 4 * (2 - p % 3)));
             Assert.Equal(region0.Concat(region1), frames.Single());
             var info = new FileInfo(orientation.OutputFileToWrite);
-            Assert.Equal(ImageOrientation.RotateFlipH, info.Orientation);
+            Assert.Equal(ImageOrientation.Rotate, info.Orientation);
             info.Close();
             Assert.Equal("OrientationCorrection", history.Name.LocalName);
-            Assert.Equal("FlippedHorizontally, RotatedClockwise", (string)history.Attribute("method"));
+            Assert.Equal("RotatedClockwise", (string)history.Attribute("method"));
         }
 
         [Fact]

@@ -7,9 +7,9 @@ namespace TorleTo.SensingDevices
     /// then turned a quarter clockwise (4). Turning after a flip is turning before the other flip,
     /// and two quarter turns are both flips, which is how the bits of two orientations combine.
     /// The callers use several spellings of each of the eight combinations; they are members with
-    /// equal values. A readout direction names where the image's axes run on the sensor (image x
-    /// first when it runs along the sensor's y). <see cref="Unknown"/> and
-    /// <see cref="Unprocessed"/> lie outside 0..7.
+    /// equal values. The readout names that swap the axes (YUp, XLeft_YUp, YUp_XLeft,
+    /// XLeft_YDown) take the four turned values; their callers fix no more than that.
+    /// <see cref="Unknown"/> and <see cref="Unprocessed"/> lie outside 0..7.
     /// </summary>
     [Flags]
     public enum ImageOrientation

@@ -6,8 +6,8 @@ namespace TorleTo.SupportServices.Utilities
     /// <summary>
     /// Maps pixel coordinates and regions from an image in one orientation of an area to the image
     /// in another orientation of the same area. The area is <c>width</c> by <c>height</c> in the
-    /// normal orientation; an orientation transposes it (pixel (x, y) to (y, x)) and then flips
-    /// the result. The bits of <see cref="ImageOrientation"/> outside 0..7 are ignored.
+    /// normal orientation; an orientation flips it and then turns it a quarter clockwise (pixel
+    /// (x, y) to (height-1-y, x)). The bits of <see cref="ImageOrientation"/> outside 0..7 are ignored.
     /// </summary>
     public class ImageCoordinateConverter
     {
@@ -39,54 +39,57 @@ namespace TorleTo.SupportServices.Utilities
         }
 
         /// <summary>
-        /// The region covering the same pixels in the target image; a change of the transpose
-        /// swaps its width and height with their binning.
+        /// The region covering the same pixels in the target image; a change of the quarter
+        /// turn swaps its width and height with their binning.
         /// </summary>
         public RegionOfInterest ConvertToRegion(RegionOfInterest region)
         {
             int x1, y1, x2, y2;
             Convert(region.X, region.Y, out x1, out y1);
             Convert(region.X + region.Width - 1, region.Y + region.Height - 1, out x2, out y2);
-            if (((source_ ^ target_) & ImageOrientation.Transposed) != 0)
+            if (Turns(source_) != Turns(target_))
                 return new RegionOfInterest(Math.Min(x1, x2), region.Height, region.YBinning, Math.Min(y1, y2), region.Width, region.XBinning);
             return new RegionOfInterest(Math.Min(x1, x2), region.Width, region.XBinning, Math.Min(y1, y2), region.Height, region.YBinning);
         }
 
         /// <summary>
-        /// Source image to the normal area (the flips undone, then the transpose), then the normal
-        /// area to the target image.
+        /// Source image to the normal area (the quarter turn undone, then the flips), then the
+        /// normal area to the target image (the flips, then the quarter turn clockwise).
         /// </summary>
         void Convert(int x, int y, out int u, out int v)
         {
+            if (Turns(source_))
+            {
+                var swap = x;
+                x = y;
+                y = height_ - 1 - swap;
+            }
             Flip(source_, ref x, ref y);
-            Transpose(source_, ref x, ref y);
-            Transpose(target_, ref x, ref y);
             Flip(target_, ref x, ref y);
+            if (Turns(target_))
+            {
+                var swap = x;
+                x = height_ - 1 - y;
+                y = swap;
+            }
             u = x;
             v = y;
         }
 
-        static void Transpose(ImageOrientation orientation, ref int x, ref int y)
+        static bool Turns(ImageOrientation orientation)
         {
-            if ((orientation & ImageOrientation.Transposed) != 0)
-            {
-                var swap = x;
-                x = y;
-                y = swap;
-            }
+            return (orientation & ImageOrientation.Rotate) != 0;
         }
 
         /// <summary>
-        /// Flips a point of the image in the given orientation, whose width and height are the
-        /// area's, swapped when transposed.
+        /// Flips a point of the normal area.
         /// </summary>
         void Flip(ImageOrientation orientation, ref int x, ref int y)
         {
-            var transposed = (orientation & ImageOrientation.Transposed) != 0;
             if ((orientation & ImageOrientation.FlipH) != 0)
-                x = (transposed ? height_ : width_) - 1 - x;
+                x = width_ - 1 - x;
             if ((orientation & ImageOrientation.FlipV) != 0)
-                y = (transposed ? width_ : height_) - 1 - y;
+                y = height_ - 1 - y;
         }
     }
 }
