@@ -190,7 +190,9 @@ namespace TorleTo.DataProcessing.Tests
 
         private static DataWorkItem Numbered(RouteDataFormat format)
         {
+            // A created item may reuse a recycled buffer, so every byte is written.
             var item = DataWorkItem.Create(1, format);
+            System.Array.Clear(item.Data);
             for (int p = 0; p < 6; p++)
             {
                 item.Data[2 * p] = (byte)(p + 1);

@@ -81,20 +81,25 @@ namespace TorleTo.DataProcessing.Tests
         [Fact]
         public void FourierTransformForwardThenInverseGivesTheFrameBack()
         {
-            // a 5x3 region goes through the image transform, an 8x1 row through the 1-D one
-            foreach (var region in new[] { new RegionOfInterest(1, 5, 1, 2, 3, 1), new RegionOfInterest(0, 8, 1, 4, 1, 1) })
+            // a 5x3 region goes through the image transform, an 8x1 row through the 1-D one; the
+            // two frames differ in shape, so each region of each frame must be inverted on its own
+            var format = Format(PixelDataFormat.UInt16, new RegionOfInterest(1, 5, 1, 1, 3, 1), new RegionOfInterest(0, 8, 1, 4, 1, 1));
+            Func<int, int, double> value = (f, p) => 10 + (p * (p + 2 * f)) % 7 + 3 * p;
+
+            var transformed = Step(new FastFourierTransformProcess { Output = FastFourierTransformOutput.InPhase }, Item(format, 2, value));
+            // the output is the magnitude: a region's zero frequency is the sum of its pixels
+            for (int f = 0; f < 2; f++)
             {
-                var format = Format(PixelDataFormat.UInt16, region);
-                Func<int, int, double> value = (f, p) => 10 + (p * p) % 7 + 3 * p;
+                Assert.Equal(Enumerable.Range(0, 15).Sum(p => value(f, p)), Pixels(transformed, f)[0], 3);
+                Assert.Equal(Enumerable.Range(15, 8).Sum(p => value(f, p)), Pixels(transformed, f)[15], 3);
+            }
+            var back = Step(new FastFourierTransformProcess { Output = FastFourierTransformOutput.InverseOnly }, transformed);
 
-                var transformed = Step(new FastFourierTransformProcess { Output = FastFourierTransformOutput.InPhase }, Item(format, 1, value));
-                // the output is the magnitude: its zero frequency is the sum of the pixels
-                Assert.Equal(Enumerable.Range(0, region.Width * region.Height).Sum(p => value(0, p)), Pixels(transformed, 0)[0], 3);
-                var back = Step(new FastFourierTransformProcess { Output = FastFourierTransformOutput.InverseOnly }, transformed);
-
-                var pixels = Pixels(back, 0);
+            for (int f = 0; f < 2; f++)
+            {
+                var pixels = Pixels(back, f);
                 for (int p = 0; p < pixels.Length; p++)
-                    Assert.Equal(value(0, p), pixels[p], 3);
+                    Assert.Equal(value(f, p), pixels[p], 3);
             }
         }
 
@@ -124,11 +129,12 @@ namespace TorleTo.DataProcessing.Tests
             var format = Format(PixelDataFormat.UInt16, FrameFileMaker.TwoRegions);
             var worker = new CrossSectionWorker { Direction = CrossSectionDirection.OverRows, Method = CrossSectionMethod.Average };
 
-            // pixels counted from 0, plus 1 in the second row of region 0
-            var result = Step(worker, Item(format, 1, (f, p) => p / 8 == 1 ? p + 1 : p));
+            // pixels counted from 0, plus 1 in the second row of region 0, plus 10 in frame 1
+            var result = Step(worker, Item(format, 2, (f, p) => (p / 8 == 1 ? p + 1 : p) + 10 * f));
 
             // region 0 (8x2): (x + x + 9) / 2 rounded down; region 1 (4x3 from pixel 16): (3x + 60) / 3
-            Assert.Equal(Enumerable.Range(0, 8).Select(x => x + 4d).Concat(Enumerable.Range(0, 4).Select(x => x + 20d)), Pixels(result, 0));
+            for (int f = 0; f < 2; f++)
+                Assert.Equal(Enumerable.Range(0, 8).Select(x => x + 4d).Concat(Enumerable.Range(0, 4).Select(x => x + 20d)).Select(v => v + 10 * f), Pixels(result, f));
         }
     }
 }
