@@ -3,21 +3,16 @@ using TorleTo.DataStorage;
 namespace TorleTo.DataProcessing
 {
     /// <summary>
-    /// A compiled formula together with the input format it is applied to.
+    /// A compiled formula as the formula information setting hands it on; the input formats it
+    /// is given are not kept, as no reader asks for them.
     /// </summary>
     public sealed class DataProcessFormulaInfo
     {
         public DataProcessFormulaInfo(DataProcessFormula formula, FrameDataFormat inputFrameFormat, SensorDataFormat inputSensorFormat)
         {
             Formula = formula;
-            InputFrameFormat = inputFrameFormat;
-            InputSensorFormat = inputSensorFormat;
         }
 
         public DataProcessFormula Formula { get; private set; }
-
-        public FrameDataFormat InputFrameFormat { get; private set; }
-
-        public SensorDataFormat InputSensorFormat { get; private set; }
     }
 }

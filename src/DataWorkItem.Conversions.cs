@@ -19,22 +19,10 @@ namespace TorleTo.DataProcessing
       /// <param name="allocationFrameFormat">
       /// The frame format used to calculate how much data to allocate for the new instance.
       /// </param>
-      /// 
-      /// <exception cref="ArgumentOutOfRangeException"><paramref name="frames"/> is not positive.</exception>
       public static DataWorkItem CreateFixed(RouteDataFormat routeFormat, long id, int frames, bool allFramesAreIntermediate, FrameDataFormat allocationFrameFormat)
       {
-         if (frames < 1)
-         {
-            throw new ArgumentOutOfRangeException("frames", frames, "Frames must be positive.");
-         }
-
          var size = frames * routeFormat.FrameFormat.Stride;
          var allocationSize = allocationFrameFormat == null ? size : frames * allocationFrameFormat.Stride;
-         if (allocationSize < size)
-         {
-            throw new ArgumentException("The allocation frame format is smaller than the desired route format.", "allocationFrameFormat");
-         }
-
          return new DataWorkItem(id, routeFormat, frames, allFramesAreIntermediate, null, size, allocationSize);
       }
 

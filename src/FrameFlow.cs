@@ -40,8 +40,6 @@ namespace TorleTo.DataProcessing
         /// </summary>
         public FrameFlow Combine(FrameFlow next)
         {
-            if (next == null)
-                throw new ArgumentNullException("next");
             return new FrameFlow(InputFrames * next.InputFrames, InitialSkipFrames + next.InitialSkipFrames * InputFrames,
                 intermediateFrames_ + next.intermediateFrames_ * InputFrames);
         }

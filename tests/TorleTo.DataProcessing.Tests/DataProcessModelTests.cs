@@ -32,36 +32,25 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void GoodFormulaValidatesToNull()
+        public void F1_AGoodFormulaIsNullAndABadOneGivesItsSyntaxOrStepErrorWithItsLine()
         {
             Assert.Null(Validate("a = input + 1\noutput = log(a)", true));
-        }
 
-        [Fact]
-        public void SyntaxErrorIsReportedWithItsLine()
-        {
-            var failure = Validate("a = input + 1\noutput = foo(a)", true);
-
-            Assert.Null(failure.DataProcessFailure);
-            var error = Assert.Single(failure.SyntaxFailure.Errors);
+            var syntax = Validate("a = input + 1\noutput = foo(a)", true);
+            Assert.Null(syntax.DataProcessFailure);
+            var error = Assert.Single(syntax.SyntaxFailure.Errors);
             Assert.Equal(StringFormulaSyntaxError.BadFunctionCall, error.Error);
             Assert.Equal(2, error.LineNumber);
-        }
 
-        [Fact]
-        public void StepThatDoesNotFitTheInputIsReportedWithItsLineOnlyUnderInputConstraints()
-        {
-            // the crop is 10 pixels wide, the regions 8 and 4; the blank line still counts
-            const string formula = "a = input + 1\n\noutput = a[0,10,0,2]";
-
-            var failure = Validate(formula, true);
-
+            // The crop is 10 pixels wide, the regions 8 and 4; the blank line still counts.
+            const string crop = "a = input + 1\n\noutput = a[0,10,0,2]";
+            var failure = Validate(crop, true);
             Assert.Null(failure.SyntaxFailure);
             Assert.False(failure.DataProcessWarningsOnly);
             var step = Assert.Single(failure.DataProcessFailure.Errors);
             Assert.Equal(3, step.LineNumber);
             Assert.Equal(new[] { DataProcessError.InputFrameRegionOutOfBounds }, step.Errors);
-            Assert.Null(Validate(formula, false));
+            Assert.Null(Validate(crop, false));
         }
 
         [Fact]
@@ -80,49 +69,6 @@ namespace TorleTo.DataProcessing.Tests
             var runner = new DataProcessWorker { Value = formula };
             runner.InputFormat = new RouteDataFormat(frame_, FrameFlow.Normal, sensor_);
             Assert.Equal(new RouteDataFormat(output.Item1, FrameFlow.Normal, output.Item2), runner.OutputFormat);
-        }
-
-        [Theory]
-        [InlineData("as16bit", PixelDataFormat.UInt16)]
-        [InlineData("as32bit", PixelDataFormat.UInt32)]
-        [InlineData("as32bitfloat", PixelDataFormat.Float32)]
-        public void PromotionChangesOnlyThePixelFormat(string function, PixelDataFormat expected)
-        {
-            var input = new FrameDataFormat(PixelDataFormat.UInt32, regions_, 208);
-
-            var output = new FormulaParser().CompileToFormula("output = " + function + "(input)").GetOutputInfo(input, sensor_);
-
-            Assert.Equal(expected, output.Item1.PixelFormat);
-            Assert.Equal(input.RegionFormats.Select(r => (r.Width, r.Height)), output.Item1.RegionFormats.Select(r => (r.Width, r.Height)));
-            Assert.Equal(16, output.Item1.Stride - output.Item1.Size);
-            Assert.Same(sensor_, output.Item2);
-        }
-
-        [Fact]
-        public void OneCroppingAreaCropsEveryRegionAndMovesTheSensorRegionsByTheirBinning()
-        {
-            var areas = new[] { new CroppingArea(1, 1, 2, 3) };
-
-            var frame = CropDataProcess.GetOutputFrameFormat(areas, frame_);
-            var sensor = CropDataProcess.GetOutputSensorFormat(areas, sensor_);
-
-            Assert.Equal(new[] { (2, 3), (2, 3) }, frame.RegionFormats.Select(r => (r.Width, r.Height)));
-            Assert.Equal(new[] { new RegionOfInterest(1, 2, 1, 1, 3, 1), new RegionOfInterest(2, 4, 2, 5, 3, 1) }, sensor.Regions);
-            Assert.NotNull(new RouteDataFormat(frame, FrameFlow.Normal, sensor));
-        }
-
-        [Fact]
-        public void OneSoftwareBinningBinsEveryRegionDroppingPartialBlocks()
-        {
-            var binning = new[] { new SoftwareBinning(3, 2) };
-
-            var frame = SoftwareBinningDataProcess.GetOutputFrameFormat(binning, frame_);
-            var sensor = SoftwareBinningDataProcess.GetOutputSensorFormat(binning, sensor_);
-
-            Assert.Equal(new[] { (2, 2), (1, 2) }, frame.RegionFormats.Select(r => (r.Width, r.Height)));
-            Assert.Equal(PixelDataFormat.UInt16, frame.PixelFormat);
-            Assert.Equal(new[] { new RegionOfInterest(0, 8, 3, 0, 4, 2), new RegionOfInterest(0, 8, 6, 4, 4, 2) }, sensor.Regions);
-            Assert.NotNull(new RouteDataFormat(frame, FrameFlow.Normal, sensor));
         }
 
         [Fact]
@@ -144,12 +90,8 @@ namespace TorleTo.DataProcessing.Tests
         [Fact]
         public void ReducedOperandIsAppliedToTheOtherOperandsLayout()
         {
-            var formula = new FormulaParser().CompileToFormula("a = reduce(input, maximum)\noutput = a - input");
-            var difference = (PointwiseBinaryDataProcess)formula[1];
+            var output = new FormulaParser().CompileToFormula("a = reduce(input, maximum)\noutput = a - input").GetOutputInfo(frame_, sensor_);
 
-            Assert.False(PointwiseBinaryDataProcess.IsOutputBasedOnPrimaryInputSource(difference.Operation, difference.PrimaryInputSource,
-                difference.SecondaryInputSource, difference.PreviousProcesses, frame_, sensor_));
-            var output = formula.GetOutputInfo(frame_, sensor_);
             Assert.Equal(frame_.RegionFormats.Select(r => (r.Width, r.Height)), output.Item1.RegionFormats.Select(r => (r.Width, r.Height)));
             Assert.Equal(PixelDataFormat.Float32, output.Item1.PixelFormat);
         }

@@ -11,18 +11,11 @@ namespace TorleTo.DataProcessing.Tests
     /// The image engine's operations as the workers use them: each test runs a worker step on a
     /// work item made through the library and checks its pixels.
     /// </summary>
-    public class EngineStandInTests : IDisposable
+    public class EngineStandInTests
     {
         const int Width = FrameFileMaker.Width, Height = FrameFileMaker.Height;
 
         readonly McEngineClass engine_ = new McEngineClass();
-        readonly FrameFileMaker files_ = new FrameFileMaker();
-
-        public void Dispose()
-        {
-            engine_.Dispose();
-            files_.Dispose();
-        }
 
         static RouteDataFormat Format(PixelDataFormat pixelFormat, params RegionOfInterest[] regions)
         {
@@ -104,20 +97,18 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void DerivativesRunAlongEachRow()
+        public void ReverseAndAverageDerivativesRunAlongEachRow()
         {
+            // the forward derivative is run in the live route's formula test
             var format = Format(PixelDataFormat.UInt16, new RegionOfInterest(0, Width, 1, 0, 2, 1));
             // row 0 is x*x, row 1 is x*x + 100
             Func<int, int, double> value = (f, p) => (p % Width) * (p % Width) + 100 * (p / Width);
 
-            var forward = Pixels(Step(new DerivationWorker { Method = DerivativeMethod.Forward }, Item(format, 1, value)), 0);
             var reverse = Pixels(Step(new DerivationWorker { Method = DerivativeMethod.Reverse }, Item(format, 1, value)), 0);
             var average = Pixels(Step(new DerivationWorker { Method = DerivativeMethod.Average }, Item(format, 1, value)), 0);
 
-            // a row's end repeats its end value, so the last forward and first reverse difference are 0
-            var row = new double[] { 1, 3, 5, 7, 9, 11, 13, 0 };
-            Assert.Equal(row.Concat(row), forward);
-            row = new double[] { 0, 1, 3, 5, 7, 9, 11, 13 };
+            // a row's start repeats its start value, so the first reverse difference is 0
+            var row = new double[] { 0, 1, 3, 5, 7, 9, 11, 13 };
             Assert.Equal(row.Concat(row), reverse);
             // the 7-point smoothed derivative of x*x is 2x wherever the window lies in the row
             Assert.Equal(new double[] { 6, 8, 6, 8 }, new[] { 3, 4, Width + 3, Width + 4 }.Select(p => average[p]));

@@ -97,6 +97,20 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         /// <summary>
+        /// Writes defects.csv, a defect map of the 8x6 sensor with the given cluster, column, row and
+        /// pixel lines, into the folder and returns its path.
+        /// </summary>
+        public static string DefectMap(string folder, string[] clusters, string[] columns, string[] rows, string[] pixels)
+        {
+            string path = Path.Combine(folder, "defects.csv");
+            File.WriteAllLines(path, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length" }
+                .Concat(clusters).Concat(new[] { "Column Defects", "Column,Row,Length" }).Concat(columns)
+                .Concat(new[] { "Row Defects", "Column,Row,Length" }).Concat(rows)
+                .Concat(new[] { "Pixel Defects", "Column,Row" }).Concat(pixels));
+            return path;
+        }
+
+        /// <summary>
         /// Runs DoIt from <paramref name="input"/> into a new output file, waits for
         /// PostProcessCompletedEvent, checks that the run finished and reported progress, and
         /// returns the output's frames, its regions and its last history entry.
@@ -173,12 +187,7 @@ namespace TorleTo.DataProcessing.Tests
 
         private static double Pixel(byte[] data, int index, PixelDataFormat format)
         {
-            switch (format)
-            {
-                case PixelDataFormat.UInt16: return BitConverter.ToUInt16(data, index * 2);
-                case PixelDataFormat.UInt32: return BitConverter.ToUInt32(data, index * 4);
-                default: return BitConverter.ToSingle(data, index * 4);
-            }
+            return DataWorkItem.ReadPixel(data, index * PixelDataFormatInfo.Get(format).Size, format);
         }
 
         /// <summary>The footer of a frame file.</summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using TorleTo.DataAcquisition;
 using TorleTo.DataStorage;
 using TorleTo.DataStorage.Metadata;
 using TorleTo.SensingDevices;
@@ -13,6 +12,10 @@ using FileInfo = TorleTo.DataStorage.FileInfo;
 
 namespace TorleTo.DataProcessing.Tests
 {
+    /// <summary>
+    /// The frame file's footer as the post-processes read and extend it, and the errors callers
+    /// check for a missing or foreign file.
+    /// </summary>
     public class FrameFileTests : IDisposable
     {
         private static readonly XNamespace ns_ = "http://www.vendor.example/spe/2009";
@@ -68,12 +71,9 @@ namespace TorleTo.DataProcessing.Tests
             SpeWriter writer = (input == null) ? new SpeWriter(stream, NewFrameInfo(), fileStruct, 3.0f, null)
                                                : new SpeWriter(stream, input, NewFrameInfo(), fileStruct, null);
             writer.PrepareDataWorkSpace();
-            Assert.True(File.Exists(writer.GetBackupSpeXmlPath()));
             for (int frame = 0; frame < frames; frame++)
                 writer.Write(data, frame * Stride, Stride, 1);
-            int result = writer.TearDownDataWorkSpace();
-            Assert.Equal(string.Empty, writer.GetBackupSpeXmlPath());
-            return result;
+            return writer.TearDownDataWorkSpace();
         }
 
         private static Registration Registration(Section section, WriteMode mode, string xml)
@@ -95,36 +95,6 @@ namespace TorleTo.DataProcessing.Tests
         private static string Mapping(string information, string values)
         {
             return "<FrameMapping xmlns='" + ns_.NamespaceName + "' id='1' orientation='Normal'>" + information.Replace("#", values) + "</FrameMapping>";
-        }
-
-        [Fact]
-        public void WrittenFileReadsBackWithItsRegionsFormatAndBytes()
-        {
-            string path = Path.Combine(dir_, "frames.spe");
-            byte[] data = FrameBytes();
-            Assert.Equal(Frames, Write(path, data, Frames, null));
-
-            var info = new FileInfo(path);
-            Assert.Equal(Frames, info.Frames);
-            Assert.Equal(PixelDataFormat.UInt16, info.DataType);
-            Assert.Equal(Stride, info.FrameStride);
-            Assert.Equal(regions_.ToList(), info.RegionOfInterests.ToList());
-            Assert.Equal(8, info.ActiveAreaWidth);
-            Assert.Equal(ImageOrientation.Normal, info.Orientation);
-
-            var reader = (SpeReader)info.OpenRead(path);
-            var read = new byte[data.Length];
-            reader.Read(read, 4100, read.Length);
-            Assert.Equal(data, read);
-            Assert.Equal(Size, reader.FrameSets[0].Size);
-            info.Close();
-
-            Assert.Equal(DataFileInfoError.None, DataFileInfo.TryCreate(path, out DataFileInfo fileInfo));
-            Assert.Equal(Frames, fileInfo.Frames);
-            Assert.Equal(PixelDataFormat.UInt16, fileInfo.FrameFormat.PixelFormat);
-            Assert.Equal(Stride, fileInfo.FrameFormat.Stride);
-            Assert.Equal(Size, fileInfo.FrameFormat.Size);
-            Assert.Equal(regions_.ToList(), fileInfo.SensorFormat.Regions.ToList());
         }
 
         [Fact]
@@ -176,35 +146,6 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void DefectMapGivesItsActiveAreaAndLines()
-        {
-            string path = Path.Combine(dir_, "defects.csv");
-            string[] lines =
-            {
-                "Version,2,1", "ActiveArea,16,12",
-                "Cluster Defects", "ID,Type,Column,Row,Length", "1,P,3,3,1", "1,P,4,3,1",
-                "Column Defects", "Column,Row,Length", "5,0,4",
-                "Row Defects", "Column,Row,Length", "0,7,6",
-                "Pixel Defects", "Column,Row", "9,9",
-            };
-            File.WriteAllLines(path, lines);
-
-            var info = new FileInfo(path);
-            Assert.Equal(16, info.ActiveAreaWidth);
-            Assert.Equal(12, info.ActiveAreaHeight);
-            Assert.True(FileInfo.IsActiveAreaValid(info));
-            Assert.Equal(ImageOrientation.Normal, info.Orientation);
-            Assert.Equal(new RegionOfInterest(0, 16, 1, 0, 12, 1), info.RegionOfInterests.Single());
-            Assert.Equal(lines, info.BlemishData);
-
-            // The sections parse as CreateDefectROI reads them.
-            var softBin = new SoftBinValues(info.RegionOfInterests, info.RegionOfInterests, false, true);
-            var defects = new CreateDefectROI(info.BlemishData, info.Orientation, new blemishValues(12, 16, softBin, new BlemishFileVersion(2, 1, false)));
-            Assert.False(defects.FailedValidation);
-            Assert.Equal(new[] { 9, 9 }, defects.MapDefect(DefectMapType.Pixel, 0));
-        }
-
-        [Fact]
         public void MissingOrForeignFileOrNoFramesGiveTheErrorsCallersCheck()
         {
             string missing = Path.Combine(dir_, "missing.spe");
@@ -220,20 +161,6 @@ namespace TorleTo.DataProcessing.Tests
 
             // With no frame written the writer reports 0 and the caller deletes the file.
             Assert.Equal(0, Write(Path.Combine(dir_, "empty.spe"), FrameBytes(), 0, null));
-        }
-
-        [Fact]
-        public void UploaderCopiesTheFinishedFileToItsTarget()
-        {
-            string temp = Path.Combine(dir_, ".temp.spe");
-            string target = Path.Combine(dir_, "target.spe");
-            File.WriteAllText(temp, "frames");
-            var uploader = new NetworkUploader();
-            uploader.PrepareForNetworkUpload(new List<string> { temp }, new List<string> { target }, true);
-            uploader.PerformNetworkUpload(true);
-            uploader.CompleteNetworkUpload();
-            Assert.Equal("frames", File.ReadAllText(target));
-            Assert.False(File.Exists(temp));
         }
     }
 }

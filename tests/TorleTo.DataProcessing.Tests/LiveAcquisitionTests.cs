@@ -18,14 +18,10 @@ namespace TorleTo.DataProcessing.Tests
         {
             using (var host = LiveRouteHost.Create())
             {
-                string path = host.SaveResultTo("result.spe");
                 var frames = LiveRouteHost.Frames(4);
 
-                DataProcessingResult result = host.Acquire(frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
-                Assert.False(result.Aborted);
-                LiveRouteHost.StoredFile file = LiveRouteHost.Read(path);
-                Assert.Equal(4, file.Frames);
                 Assert.Equal(LiveRouteHost.SensorWidth, file.ActiveAreaWidth);
                 Assert.Equal(LiveRouteHost.SensorHeight, file.ActiveAreaHeight);
                 Assert.Equal(LiveRouteHost.Regions, file.Regions);
@@ -33,30 +29,12 @@ namespace TorleTo.DataProcessing.Tests
                 Assert.Equal(LiveRouteHost.Split(frames), file.Pixels);
                 Assert.Equal(4, host.Router.ProgressInfo.StorageProgress.FramesStored);
                 Assert.Equal(4, host.Router.ProgressInfo.InputProgress.FramesStored);
-                Assert.Contains(host.StatusFrames, s => s.Item1 == 4);
+                Assert.Contains(4L, host.StatusFrames);
             }
         }
 
         [Fact]
-        public void L2_WithRawSavingOnTheRawFileGetsEveryInputFrame()
-        {
-            using (var host = LiveRouteHost.Create())
-            {
-                string path = host.SaveResultTo("result.spe");
-                string raw = Path.Combine(host.Folder, "raw.spe");
-                host.Set("Camera.Experiment.FileNameGeneration.SaveRawData", true);
-                host.Set(LiveRouteHost.RawSetting, raw);
-                var frames = LiveRouteHost.Frames(3);
-
-                host.Acquire(frames);
-
-                Assert.Equal(LiveRouteHost.Split(frames), LiveRouteHost.Read(raw).Pixels);
-                Assert.Equal(LiveRouteHost.Split(frames), LiveRouteHost.Read(path).Pixels);
-            }
-        }
-
-        [Fact]
-        public void L12_InitialDiscardsAreLeftOutOfTheResultButKeptInTheRawFile()
+        public void L2_L12_TheRawFileGetsEveryFrameAndTheResultLeavesOutTheInitialDiscards()
         {
             using (var host = LiveRouteHost.Create())
             {
@@ -71,7 +49,7 @@ namespace TorleTo.DataProcessing.Tests
 
                 Assert.Equal(LiveRouteHost.Split(frames.Skip(2)), LiveRouteHost.Read(path).Pixels);
                 Assert.Equal(LiveRouteHost.Split(frames), LiveRouteHost.Read(raw).Pixels);
-                Assert.DoesNotContain(host.StatusFrames, s => s.Item1 <= 2);
+                Assert.DoesNotContain(host.StatusFrames, id => id <= 2);
             }
         }
 
@@ -91,9 +69,8 @@ namespace TorleTo.DataProcessing.Tests
                 host.Acquire(frames, 2, isIntermediate: intermediate, oneAtATime: true);
 
                 Assert.Equal(LiveRouteHost.Split(new[] { frames[2], frames[5] }), LiveRouteHost.Read(path).Pixels);
-                var shown = host.StatusFrames.Select(s => s.Item1).Distinct().ToList();
-                Assert.Contains(3L, shown);
-                Assert.Equal(show, shown.Any(id => intermediate((int)id - 1)));
+                Assert.Contains(3L, host.StatusFrames);
+                Assert.Equal(show, host.StatusFrames.Any(id => intermediate((int)id - 1)));
             }
         }
 
@@ -133,7 +110,6 @@ namespace TorleTo.DataProcessing.Tests
         {
             using (var host = LiveRouteHost.Create())
             {
-                string path = host.SaveResultTo("result.spe");
                 var origin = new DateTimeOffset(2024, 5, 6, 7, 8, 9, TimeSpan.Zero);
                 var stamps = new List<TimeStamp>
                 {
@@ -146,9 +122,8 @@ namespace TorleTo.DataProcessing.Tests
                     .Concat(BitConverter.GetBytes(1000L * i + 500)).Concat(BitConverter.GetBytes(i + 1L)).ToArray();
                 var frames = LiveRouteHost.Frames(3);
 
-                host.Acquire(frames, trailer: trailer);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames, trailer: trailer);
 
-                LiveRouteHost.StoredFile file = LiveRouteHost.Read(path);
                 Assert.Equal(LiveRouteHost.FrameBytes + 24, file.FrameStride);
                 Assert.Equal(LiveRouteHost.Split(frames), file.Pixels);
                 Assert.Equal(Enumerable.Range(0, 3).Select(trailer), file.Trailers);

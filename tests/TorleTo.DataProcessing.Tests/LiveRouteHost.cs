@@ -40,40 +40,34 @@ namespace TorleTo.DataProcessing.Tests
         public string Folder { get; private set; }
 
         /// <summary>Trailer layout the manager returned for the last tracking components.</summary>
-        public MetadataBlockFormat Metadata { get; private set; }
+        private MetadataBlockFormat metadata_;
 
         /// <summary>Frame stride (pixels plus trailer) handed to the manager.</summary>
-        public int FrameStride { get; private set; }
+        private int frameStride_;
 
-        /// <summary>ID and a copy of the data of every frame RouteStatusUpdated showed.</summary>
-        public List<Tuple<long, byte[]>> StatusFrames { get; } = new List<Tuple<long, byte[]>>();
+        /// <summary>ID of every frame RouteStatusUpdated showed.</summary>
+        public List<long> StatusFrames { get; } = new List<long>();
 
         /// <summary>
-        /// Builds the system in <paramref name="folder"/> (the working directory; a new temporary
-        /// folder, deleted on Dispose, when null), sets the two-region sensor and tracking components
-        /// without trailer, so that files can be written.
+        /// Builds the system in a new temporary folder (the working directory, deleted on Dispose),
+        /// sets the two-region sensor and tracking components without trailer, so that files can
+        /// be written.
         /// </summary>
-        public static LiveRouteHost Create(string folder = null)
+        public static LiveRouteHost Create()
         {
             var host = new LiveRouteHost();
-            if (folder == null)
-            {
-                folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "live-" + Guid.NewGuid().ToString("N"));
-                System.IO.Directory.CreateDirectory(folder);
-                host.ownsFolder_ = true;
-            }
-            host.Folder = folder;
+            host.Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "live-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(host.Folder);
             Update noRegistrations = regs => { };
             host.Router = new DataRouter(noRegistrations, noRegistrations);
             host.Manager = new DataProcessingSettingManager(host.Router);
-            host.Manager.BuildSystem(folder, noRegistrations);
+            host.Manager.BuildSystem(host.Folder, noRegistrations);
             host.Set("Camera.Sensor.Layout.ActiveArea.Width", SensorWidth);
             host.Set("Camera.Sensor.Layout.ActiveArea.Height", SensorHeight);
             host.Set("Camera.ReadoutControl.RegionsOfInterest.Result", new RegionOfInterestCollection(Regions));
             host.Track(new MetaDataTrackingComponents(new List<TimeStamp>(), new FrameTracking(false, 64),
                 new List<TrackingComponent>(), new List<TrackingComponent>(), FrameBytes));
-            host.Router.RouteStatusUpdated += (s, e) =>
-                host.StatusFrames.Add(Tuple.Create(e.Current.ID, (byte[])e.Current.Data.Clone()));
+            host.Router.RouteStatusUpdated += (s, e) => host.StatusFrames.Add(e.Current.ID);
             return host;
         }
 
@@ -99,19 +93,26 @@ namespace TorleTo.DataProcessing.Tests
             return path;
         }
 
-        /// <summary>Hands tracking components to the manager; their FrameStride sets the input stride.</summary>
-        public MetadataBlockFormat Track(MetaDataTrackingComponents components)
+        /// <summary>A one-frame 16-bit reference file of the host's regions in Folder; pixel i is value(i).</summary>
+        public string Reference(string name, Func<int, int> value)
         {
-            FrameStride = components.FrameStride;
-            Metadata = Manager.SetMetaDataTrackingComponents(components);
-            return Metadata;
+            string path = System.IO.Path.Combine(Folder, name);
+            FrameFileMaker.Write(path, SensorWidth, SensorHeight, Regions, 1, (f, p) => value(p));
+            return path;
+        }
+
+        /// <summary>Hands tracking components to the manager; their FrameStride sets the input stride.</summary>
+        public void Track(MetaDataTrackingComponents components)
+        {
+            frameStride_ = components.FrameStride;
+            metadata_ = Manager.SetMetaDataTrackingComponents(components);
         }
 
         /// <summary>
         /// The route's input format as the host rebuilds it from the settings (the route keeps its
         /// own internal).
         /// </summary>
-        public RouteDataFormat InputFormat
+        private RouteDataFormat InputFormat
         {
             get
             {
@@ -119,22 +120,17 @@ namespace TorleTo.DataProcessing.Tests
                     Get<int>("Camera.Sensor.Layout.ActiveArea.Height"),
                     Get<ImageOrientation>("Acquisition.DataProcessing.OnlineCorrection.InputOrientation"),
                     Get<RegionOfInterestCollection>("Camera.ReadoutControl.RegionsOfInterest.Result"));
-                return new RouteDataFormat(Manager.PixelDataFormat, sensor, FrameStride, Metadata, FrameFlow.Normal);
+                return new RouteDataFormat(Manager.PixelDataFormat, sensor, frameStride_, metadata_, FrameFlow.Normal);
             }
         }
 
         /// <summary>
-        /// Frame <paramref name="index"/> of a synthetic series: pixel i is 1000 * (index + 1) + i.
+        /// Frames 0 .. count - 1: pixel p of frame k is value(k, p), by default 1000 * (k + 1) + p.
         /// </summary>
-        public static ushort[] Frame(int index)
+        public static ushort[][] Frames(int count, Func<int, int, int> value = null)
         {
-            return Enumerable.Range(0, FramePixels).Select(i => (ushort)(1000 * (index + 1) + i)).ToArray();
-        }
-
-        /// <summary>Frames 0 .. count - 1 of the synthetic series.</summary>
-        public static ushort[][] Frames(int count)
-        {
-            return Enumerable.Range(0, count).Select(Frame).ToArray();
+            value = value ?? ((k, p) => 1000 * (k + 1) + p);
+            return Enumerable.Range(0, count).Select(k => Enumerable.Range(0, FramePixels).Select(p => (ushort)value(k, p)).ToArray()).ToArray();
         }
 
         /// <summary>
@@ -170,8 +166,8 @@ namespace TorleTo.DataProcessing.Tests
                 accepted = Router.ProcessAsync(item);
                 if (accepted == false)
                     item.Dispose();
-                else if (oneAtATime)
-                    statusSteps.Wait(TimeSpan.FromSeconds(10));
+                else if (oneAtATime && !statusSteps.Wait(TimeSpan.FromSeconds(30)))
+                    throw new TimeoutException("The route did not take frame " + (i + 1) + ".");
             }
             if (accepted == true)
                 Router.ProcessAsync(null);
@@ -186,6 +182,14 @@ namespace TorleTo.DataProcessing.Tests
             {
                 Router.ProgressInfo.OutputProgress.ProgressUpdated -= stepped;
             }
+        }
+
+        /// <summary>Acquires the frames into result.spe, checks the run was not aborted and reads the file back.</summary>
+        public StoredFile AcquireAndRead(IList<ushort[]> frames, long? framesToStore = null, Func<int, byte[]> trailer = null)
+        {
+            string path = SaveResultTo("result.spe");
+            Xunit.Assert.False(Acquire(frames, framesToStore, trailer).Aborted);
+            return Read(path);
         }
 
         /// <summary>
@@ -237,9 +241,7 @@ namespace TorleTo.DataProcessing.Tests
                     {
                         var pixels = new float[r.Width * r.Height];
                         for (int i = 0; i < pixels.Length; i++, offset += pixelSize)
-                            pixels[i] = file.DataType == PixelDataFormat.Unsigned16 ? BitConverter.ToUInt16(buffer, offset)
-                                : file.DataType == PixelDataFormat.Unsigned32 ? BitConverter.ToUInt32(buffer, offset)
-                                : BitConverter.ToSingle(buffer, offset);
+                            pixels[i] = (float)DataWorkItem.ReadPixel(buffer, offset, file.DataType);
                         return pixels;
                     }).ToArray();
                     file.Trailers[k] = buffer.Skip(pixelBytes).ToArray();
@@ -255,25 +257,35 @@ namespace TorleTo.DataProcessing.Tests
         /// <summary>The frames as the file should hold them: per frame, each region's pixels.</summary>
         public static float[][][] Split(IEnumerable<ushort[]> frames)
         {
-            return frames.Select(f =>
+            var list = frames.ToList();
+            return Split(list.Count, (k, p) => list[k][p]);
+        }
+
+        /// <summary>Frames as the file should hold them, whose pixel p of frame k is value(k, p).</summary>
+        public static float[][][] Split(int frames, Func<int, int, float> value)
+        {
+            return Enumerable.Range(0, frames).Select(k =>
             {
                 int offset = 0;
                 return Regions.Select(r =>
                 {
-                    float[] pixels = f.Skip(offset).Take(r.Width * r.Height).Select(p => (float)p).ToArray();
-                    offset += pixels.Length;
-                    return pixels;
+                    int start = offset;
+                    offset += r.Width * r.Height;
+                    return Enumerable.Range(start, r.Width * r.Height).Select(p => value(k, p)).ToArray();
                 }).ToArray();
             }).ToArray();
         }
 
-        private bool ownsFolder_;
-
         public void Dispose()
         {
-            Manager.Dispose();
-            if (ownsFolder_)
+            try
+            {
+                Manager.Dispose();
+            }
+            finally
+            {
                 System.IO.Directory.Delete(Folder, true);
+            }
         }
     }
 }

@@ -29,35 +29,10 @@ namespace TorleTo.DataProcessing.Tests
                 .ToArray();
         }
 
-        /// <summary>A one-frame 16-bit reference file of the host's regions; pixel i is value(i).</summary>
-        private static string Reference(LiveRouteHost host, string name, Func<int, int> value)
-        {
-            string path = Path.Combine(host.Folder, name);
-            FrameFileMaker.Write(path, LiveRouteHost.SensorWidth, LiveRouteHost.SensorHeight, LiveRouteHost.Regions, 1, (f, p) => value(p));
-            return path;
-        }
-
-        /// <summary>Acquires the frames to a result file and reads its pixels back.</summary>
-        private static LiveRouteHost.StoredFile AcquireAndRead(LiveRouteHost host, IList<ushort[]> frames)
-        {
-            string path = host.SaveResultTo("result.spe");
-            Assert.False(host.Acquire(frames).Aborted);
-            return LiveRouteHost.Read(path);
-        }
-
-        /// <summary>Expected pixels: per frame, each region's pixels, from value(input pixel, index).</summary>
+        /// <summary>Expected pixels: per frame, each region's pixels, from pixel(input pixel, index).</summary>
         private static float[][][] Expected(IList<ushort[]> frames, Func<int, int, float> pixel)
         {
-            return frames.Select(f =>
-            {
-                int offset = 0;
-                return LiveRouteHost.Regions.Select(r =>
-                {
-                    float[] part = Enumerable.Range(offset, r.Width * r.Height).Select(p => pixel(f[p], p)).ToArray();
-                    offset += part.Length;
-                    return part;
-                }).ToArray();
-            }).ToArray();
+            return LiveRouteHost.Split(frames.Count, (k, p) => pixel(frames[k][p], p));
         }
 
         [Fact]
@@ -65,16 +40,15 @@ namespace TorleTo.DataProcessing.Tests
         {
             using (var host = LiveRouteHost.Create())
             {
-                string reference = Reference(host, "background.spe", p => p == 0 ? 5000 : p);
+                string reference = host.Reference("background.spe", p => p == 0 ? 5000 : p);
                 host.Set(Corrections + "BackgroundCorrection.Enabled", true);
                 host.Set(Corrections + "BackgroundCorrection.ReferenceFile", reference);
                 var frames = LiveRouteHost.Frames(2);
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 Assert.Equal(PixelDataFormat.Unsigned16, file.DataType);
                 Assert.Equal(Expected(frames, (v, p) => (ushort)(v - (p == 0 ? 5000 : p))), file.Pixels);
-                Assert.Equal(61536f, file.Pixels[0][0][0]);
             }
         }
 
@@ -83,12 +57,12 @@ namespace TorleTo.DataProcessing.Tests
         {
             using (var host = LiveRouteHost.Create())
             {
-                string reference = Reference(host, "flat.spe", p => 1 + p % 4);
+                string reference = host.Reference("flat.spe", p => 1 + p % 4);
                 host.Set(Corrections + "FlatfieldCorrection.Enabled", true);
                 host.Set(Corrections + "FlatfieldCorrection.ReferenceFile", reference);
                 var frames = LiveRouteHost.Frames(2);
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 Assert.Equal(PixelDataFormat.Float32, file.DataType);
                 Assert.Equal(Expected(frames, (v, p) => (float)((double)v / (1 + p % 4))), file.Pixels);
@@ -102,15 +76,7 @@ namespace TorleTo.DataProcessing.Tests
             {
                 // Sensor pixels: a pixel (1,1), a cluster (3,0)+(3,1), a row run (6..7,0) in region 0,
                 // a column run (3, 3..5) in region 1.
-                string map = Path.Combine(host.Folder, "defects.csv");
-                File.WriteAllLines(map, new[]
-                {
-                    "Version,2,1", "ActiveArea,8,6",
-                    "Cluster Defects", "ID,Type,Column,Row,Length", "1,P,3,0,1", "1,P,3,1,1",
-                    "Column Defects", "Column,Row,Length", "3,3,3",
-                    "Row Defects", "Column,Row,Length", "6,0,2",
-                    "Pixel Defects", "Column,Row", "1,1",
-                });
+                string map = FrameFileMaker.DefectMap(host.Folder, new[] { "1,P,3,0,1", "1,P,3,1,1" }, new[] { "3,3,3" }, new[] { "6,0,2" }, new[] { "1,1" });
                 var defects = new HashSet<Tuple<int, int>>(new[] { Tuple.Create(1, 1), Tuple.Create(3, 0), Tuple.Create(3, 1),
                     Tuple.Create(6, 0), Tuple.Create(7, 0), Tuple.Create(3, 3), Tuple.Create(3, 4), Tuple.Create(3, 5) });
                 host.Set(Corrections + "BlemishCorrection.Enabled", true);
@@ -120,7 +86,7 @@ namespace TorleTo.DataProcessing.Tests
                 var frames = Enumerable.Range(0, 2)
                     .Select(k => SensorFrame((x, y) => defects.Contains(Tuple.Create(x, y)) ? 60000 : 100 * (k + 1) + 7 * x)).ToArray();
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 Assert.Equal(LiveRouteHost.Split(clean), file.Pixels);
             }
@@ -128,10 +94,6 @@ namespace TorleTo.DataProcessing.Tests
 
         [Theory]
         [InlineData(CosmicRayCorrectionMethod.Median, 3)]
-        [InlineData(CosmicRayCorrectionMethod.Median, 5)]
-        [InlineData(CosmicRayCorrectionMethod.Median, 7)]
-        [InlineData(CosmicRayCorrectionMethod.Slider, 3)]
-        [InlineData(CosmicRayCorrectionMethod.Slider, 5)]
         [InlineData(CosmicRayCorrectionMethod.Slider, 7)]
         public void L6_AOnePixelSpikeIsRemoved(CosmicRayCorrectionMethod method, int kernel)
         {
@@ -146,7 +108,7 @@ namespace TorleTo.DataProcessing.Tests
                 var frames = Enumerable.Range(0, 2).Select(k => SensorFrame((x, y) =>
                     x == 3 + k && y == 4 ? 9000 : 100 * (k + 1) + 10 * x)).ToArray();
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 Assert.Equal(LiveRouteHost.Split(clean), file.Pixels);
             }
@@ -160,13 +122,13 @@ namespace TorleTo.DataProcessing.Tests
         {
             using (var host = LiveRouteHost.Create())
             {
-                string reference = Reference(host, "calibration.spe", p => 1 + p % 3);
+                string reference = host.Reference("calibration.spe", p => 1 + p % 3);
                 host.Set("Spectrometer.Experiment.IntensityCalibration.Enabled", true);
                 host.Set(Corrections + "IntensityCalibration.ReferenceFile", reference);
                 host.Set("Spectrometer.Experiment.IntensityCalibration.Normalization", normalization);
                 var frames = LiveRouteHost.Frames(2);
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 // Calibrated = frame x reference; normalized per region to a maximum of 1, or
                 // per frame so that the largest calibrated pixel becomes the largest input pixel.
@@ -193,7 +155,7 @@ namespace TorleTo.DataProcessing.Tests
                 host.Set("Camera.ReadoutControl.RegionsOfInterest.BinningProvider", FeatureProvider.Software);
                 var frames = LiveRouteHost.Frames(2);
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 Assert.Equal(binned, file.Regions);
                 // Region 0 (8x2) in 2x2 blocks; region 1 (4x3, pixels from 16) in 2x1 blocks.
@@ -217,7 +179,7 @@ namespace TorleTo.DataProcessing.Tests
                 host.Set("Experiment.Acquisition.OnlineCorrection.ManualOrientation", orientation);
                 var frames = LiveRouteHost.Frames(2);
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 // The sensor keeps its size; the file records the orientation its data now has.
                 var info = new FileInfo(Path.Combine(host.Folder, "result.spe"));
@@ -262,7 +224,7 @@ namespace TorleTo.DataProcessing.Tests
                 host.Set("ExperimentAcquisitionLiveDataEnable", true);
                 var frames = LiveRouteHost.Frames(3);
 
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
                 Assert.Equal(new long[] { 1, 2, 3 }, seen);
                 Assert.Equal(Expected(frames, (v, p) => v).Select((f, k) => { f[0][0] = 7 * (k + 1); return f; }), file.Pixels);

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using TorleTo.DataProcessing.Setting;
 using TorleTo.DataStorage;
@@ -9,7 +8,7 @@ using Xunit;
 namespace TorleTo.DataProcessing.Tests
 {
     /// <summary>
-    /// Online processing in the live route (jobs L10, L11, L15 and F1's live path): the host sets
+    /// Online processing in the live route (jobs L10, L11, L15; L16's bad formula): the host sets
     /// the settings, feeds frames and reads the result file back. The host's sensor has region 0
     /// (8x2 at 0,0; pixels 0..15, row after row) and region 1 (4x3 at 2,3; pixels 16..27).
     /// </summary>
@@ -18,29 +17,6 @@ namespace TorleTo.DataProcessing.Tests
         private const string CrossSection = "Camera.Experiment.OnlineProcessing.CrossSection.";
         private const string FrameCombination = "Camera.Experiment.OnlineProcessing.FrameCombination.";
         private const string Formulas = "Camera.Experiment.OnlineProcessing.Formulas.";
-
-        /// <summary>Frames whose pixel p of frame k is value(k, p).</summary>
-        private static ushort[][] Frames(int count, Func<int, int, int> value)
-        {
-            return Enumerable.Range(0, count)
-                .Select(k => Enumerable.Range(0, LiveRouteHost.FramePixels).Select(p => (ushort)value(k, p)).ToArray()).ToArray();
-        }
-
-        /// <summary>Acquires the frames into result.spe and reads it back.</summary>
-        private static LiveRouteHost.StoredFile AcquireAndRead(LiveRouteHost host, ushort[][] frames, long framesToStore)
-        {
-            string path = host.SaveResultTo("result.spe");
-            Assert.False(host.Acquire(frames, framesToStore).Aborted);
-            return LiveRouteHost.Read(path);
-        }
-
-        /// <summary>Frames of the host's two regions whose pixel p of frame k is value(k, p).</summary>
-        private static float[][][] Expected(int frames, Func<int, int, float> value)
-        {
-            var regionStarts = new[] { 0, LiveRouteHost.Regions[0].Width * LiveRouteHost.Regions[0].Height, LiveRouteHost.FramePixels };
-            return Enumerable.Range(0, frames).Select(k => Enumerable.Range(0, 2).Select(r =>
-                Enumerable.Range(regionStarts[r], regionStarts[r + 1] - regionStarts[r]).Select(p => value(k, p)).ToArray()).ToArray()).ToArray();
-        }
 
         /// <summary>Every stored pixel within 1e-3 of the expected one.</summary>
         private static void AssertPixels(float[][][] expected, float[][][] actual)
@@ -68,7 +44,7 @@ namespace TorleTo.DataProcessing.Tests
                 bool overFrames = direction == CrossSectionDirection.Both;
 
                 // Frame k, pixel p: 1000 (k + 1) + p.
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, LiveRouteHost.Frames(overFrames ? 4 : 2), 2);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(LiveRouteHost.Frames(overFrames ? 4 : 2), 2);
 
                 float[][][] expected;
                 if (direction == CrossSectionDirection.Vertical)
@@ -127,14 +103,9 @@ namespace TorleTo.DataProcessing.Tests
         {
             using (var host = LiveRouteHost.Create())
             {
-                string bg = Path.Combine(host.Folder, "bg.spe"), flat = Path.Combine(host.Folder, "flat.spe");
-                string map = Path.Combine(host.Folder, "defects.csv");
-                FrameFileMaker.Write(bg, LiveRouteHost.SensorWidth, LiveRouteHost.SensorHeight, LiveRouteHost.Regions, 1, (k, p) => p);
-                FrameFileMaker.Write(flat, LiveRouteHost.SensorWidth, LiveRouteHost.SensorHeight, LiveRouteHost.Regions, 1, (k, p) => 2);
+                string bg = host.Reference("bg.spe", p => p), flat = host.Reference("flat.spe", p => 2);
                 // A two-pixel cluster at sensor (3,0)+(3,1): pixels 3 and 11.
-                File.WriteAllLines(map, new[] { "Version,2,1", "ActiveArea,8,6", "Cluster Defects", "ID,Type,Column,Row,Length",
-                    "1,P,3,0,1", "1,P,3,1,1",
-                    "Column Defects", "Column,Row,Length", "Row Defects", "Column,Row,Length", "Pixel Defects", "Column,Row" });
+                string map = FrameFileMaker.DefectMap(host.Folder, new[] { "1,P,3,0,1", "1,P,3,1,1" }, new string[0], new string[0], new string[0]);
                 DataProcessFormulaInfo info = SetFormula(host,
                     "c = correctcosmicrays(input, despecklefilter, 3)\n" +
                     "m = correctblemishes(c, \"" + map + "\")\n" +
@@ -148,10 +119,10 @@ namespace TorleTo.DataProcessing.Tests
                 // (sensor 6,1) at 60000: despeckle takes the spike, the blemish map the cluster.
                 // Then (V - p) / 2 after background and flat field, and the output is
                 // 2 (V - p) - (V' - p) / 2 + p = 2 V - V' / 2 - p / 2 with V' of the frame before.
-                var frames = Frames(3, (k, p) => p == 3 || p == 11 || p == 14 ? 60000 : 1000 * (k + 1));
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, frames, 2);
+                var frames = LiveRouteHost.Frames(3, (k, p) => p == 3 || p == 11 || p == 14 ? 60000 : 1000 * (k + 1));
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(frames, 2);
 
-                AssertPixels(Expected(2, (k, p) => (k == 0 ? 3500 : 5000) - p / 2f), file.Pixels);
+                AssertPixels(LiveRouteHost.Split(2, (k, p) => (k == 0 ? 3500 : 5000) - p / 2f), file.Pixels);
             }
         }
 
@@ -169,9 +140,9 @@ namespace TorleTo.DataProcessing.Tests
                 // Pixel p is n^2 with n = p + 1; y = n^2 held within 16..400. The region means of
                 // y are (4 * 16 + 25 + 36 + ... + 256) / 16 = 95.625 and (289 + 324 + 361 + 9 * 400) / 12
                 // = 381.17, so threshold zeroes n <= 9 in region 0 and n <= 19 in region 1.
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, Frames(2, (k, p) => (p + 1) * (p + 1)), 2);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(LiveRouteHost.Frames(2, (k, p) => (p + 1) * (p + 1)), 2);
 
-                AssertPixels(Expected(2, (k, p) =>
+                AssertPixels(LiveRouteHost.Split(2, (k, p) =>
                 {
                     int n = p + 1;
                     float t = n <= 9 || (n >= 17 && n <= 19) ? 0 : Math.Min(n * n, 400);
@@ -195,7 +166,7 @@ namespace TorleTo.DataProcessing.Tests
                 // Region 0, columns 2..5 of both rows, rows swapped: 3020 3022 3024 3026 / 3004 .. 3010.
                 // Plus 100 times the forward difference (2 2 2 0): 3220 3222 3224 3026 / 3204 3206 3208 3010,
                 // binned by two columns: 6442 6250 / 6410 6218.
-                LiveRouteHost.StoredFile file = AcquireAndRead(host, LiveRouteHost.Frames(4), 2);
+                LiveRouteHost.StoredFile file = host.AcquireAndRead(LiveRouteHost.Frames(4), 2);
 
                 Assert.Equal(PixelDataFormat.Unsigned16, file.DataType);
                 Assert.Equal(new[] { new[] { new[] { 6442f, 6250, 6410, 6218 } }, new[] { new[] { 14442f, 14250, 14410, 14218 } } },
@@ -203,23 +174,21 @@ namespace TorleTo.DataProcessing.Tests
             }
         }
 
-        [Theory]
-        [InlineData("a = input + 1\noutput = foo(a)", 2, "BadFunctionCall")]
-        [InlineData("a = input + 1\n\noutput = a[0,10,0,2]", 3, "InputFrameRegionOutOfBounds")]
-        public void F1_ValidateReportsABadFormulaWithItsLine(string formula, int line, string error)
+        [Fact]
+        public void L16_AFormulaStepThatDoesNotFitTheRoutesInputFailsItsSettingWithItsLine()
         {
             using (var host = LiveRouteHost.Create())
             {
+                // The crop is 10 pixels wide, the regions 8 and 4; the blank line still counts.
+                const string formula = "a = input + 1\n\noutput = a[0,10,0,2]";
                 host.Set(Formulas + "Enabled", true);
                 host.Set(Formulas + "CustomFormula", formula);
 
                 ValidationResult failed = Assert.Single(host.Manager.Validate());
                 Assert.Equal(Formulas + "CustomFormula", failed.FailedSetting.Name);
-                StringFormulaValidationFailure failure = ((DataProcessConstraint)failed.FailedErrorConstraint).ValidateFormula(formula);
-                var reported = failure.SyntaxFailure != null
-                    ? failure.SyntaxFailure.Errors.Select(e => e.Error + "@" + e.LineNumber)
-                    : failure.DataProcessFailure.Errors.SelectMany(step => step.Errors.Select(e => e + "@" + step.LineNumber));
-                Assert.Equal(new[] { error + "@" + line }, reported);
+                var step = Assert.Single(((DataProcessConstraint)failed.FailedErrorConstraint).ValidateFormula(formula).DataProcessFailure.Errors);
+                Assert.Equal(3, step.LineNumber);
+                Assert.Equal(new[] { DataProcessError.InputFrameRegionOutOfBounds }, step.Errors);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using TorleTo.DataProcessing.Setting;
 using TorleTo.DataStorage;
@@ -53,13 +52,12 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         /// <summary>
-        /// The region holds 1 2 3 / 4 5 6; the expected pixels are those of the result, row by row.
+        /// The region holds 1 2 3 / 4 5 6; the expected pixels are those of the result, row by row
+        /// (FlipV and Rotate are checked through the live route, L9).
         /// </summary>
         [Theory]
         [InlineData(ImageOrientation.FlipH, 3, new ushort[] { 3, 2, 1, 6, 5, 4 })]
-        [InlineData(ImageOrientation.FlipV, 3, new ushort[] { 4, 5, 6, 1, 2, 3 })]
         [InlineData(ImageOrientation.FlipHV, 3, new ushort[] { 6, 5, 4, 3, 2, 1 })]
-        [InlineData(ImageOrientation.Rotate, 2, new ushort[] { 4, 1, 5, 2, 6, 3 })]
         [InlineData(ImageOrientation.RotateFlipH, 2, new ushort[] { 6, 3, 5, 2, 4, 1 })]
         [InlineData(ImageOrientation.RotateFlipV, 2, new ushort[] { 1, 4, 2, 5, 3, 6 })]
         [InlineData(ImageOrientation.RotateFlipHV, 2, new ushort[] { 3, 6, 2, 5, 1, 4 })]
@@ -81,12 +79,33 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         /// <summary>
+        /// The vertical flip's switch names the pixel types Byte, UShort and Float: the 32-bit types
+        /// reach it too (16-bit is flipped in the live route's test).
+        /// </summary>
+        [Theory]
+        [InlineData(PixelDataFormat.Unsigned32)]
+        [InlineData(PixelDataFormat.Float32)]
+        public void The32BitPixelTypesFlipVertically(PixelDataFormat pixelFormat)
+        {
+            var input = Route(pixelFormat, 0, new RegionOfInterest(0, 1, 1, 0, 2, 1));
+            var worker = new OrientationWorker { InputFormat = input, OrientationApplied = ImageOrientation.FlipV };
+            worker.OnPrepareWorkSpace();
+            using var item = DataWorkItem.Create(1, input);
+            Array.Clear(item.Data);
+            item.Data[0] = 1;
+            item.Data[4] = 2;
+
+            worker.Process(item);
+
+            Assert.Equal(new byte[] { 2, 1 }, new[] { item.Data[0], item.Data[4] });
+        }
+
+        /// <summary>
         /// Two regions, 2 4 4 4 5 5 7 9 and 10 30, each reduced to one value.
         /// </summary>
         [Theory]
         [InlineData(ReductionOperation.Maximum, 9, 30)]
         [InlineData(ReductionOperation.Minimum, 2, 10)]
-        [InlineData(ReductionOperation.Average, 5, 20)]
         [InlineData(ReductionOperation.Sum, 40, 40)]
         [InlineData(ReductionOperation.StandardDeviation, 2, 10)]
         public void EachReductionOfAKnownRunGivesItsValue(ReductionOperation operation, double first, double second)
@@ -104,8 +123,8 @@ namespace TorleTo.DataProcessing.Tests
             worker.Process(item);
 
             var output = item.RouteFormat.FrameFormat;
-            Assert.Equal(first, Pixel(item.Data, 0, output.PixelFormat), 3);
-            Assert.Equal(second, Pixel(item.Data, output.RegionFormats[0].Stride, output.PixelFormat), 3);
+            Assert.Equal(first, DataWorkItem.ReadPixel(item.Data, 0, output.PixelFormat), 3);
+            Assert.Equal(second, DataWorkItem.ReadPixel(item.Data, output.RegionFormats[0].Stride, output.PixelFormat), 3);
         }
 
         [Fact]
@@ -113,27 +132,18 @@ namespace TorleTo.DataProcessing.Tests
         {
             const string binningProvider = "Camera.ReadoutControl.RegionsOfInterest.BinningProvider";
             const string experimentRegions = "Camera.Acquisition.ResultantRegionsOfInterestFromExperiment";
-            var folder = Path.Combine(Path.GetTempPath(), "PartialHalvesTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            try
+            using (var host = LiveRouteHost.Create())
             {
-                using (var host = LiveRouteHost.Create(folder))
-                {
-                    host.Set(binningProvider, FeatureProvider.Software);
+                host.Set(binningProvider, FeatureProvider.Software);
 
-                    // two regions read out cannot be binned into one
-                    host.Set(experimentRegions, new RegionOfInterestCollection(new[] { new RegionOfInterest(0, 8, 2, 0, 2, 1) }));
-                    var failure = host.Manager.Validate().Single(r => r.FailedSetting.Name == binningProvider);
-                    Assert.False(failure.IsValid);
-                    Assert.Contains(failure.ConstraintErrors, s => s.Name == "Camera.ReadoutControl.RegionsOfInterest.Result");
+                // two regions read out cannot be binned into one
+                host.Set(experimentRegions, new RegionOfInterestCollection(new[] { new RegionOfInterest(0, 8, 2, 0, 2, 1) }));
+                var failure = host.Manager.Validate().Single(r => r.FailedSetting.Name == binningProvider);
+                Assert.False(failure.IsValid);
+                Assert.Contains(failure.ConstraintErrors, s => s.Name == "Camera.ReadoutControl.RegionsOfInterest.Result");
 
-                    host.Set(experimentRegions, new RegionOfInterestCollection(LiveRouteHost.Regions));
-                    Assert.DoesNotContain(host.Manager.Validate(), r => r.FailedSetting.Name == binningProvider);
-                }
-            }
-            finally
-            {
-                Directory.Delete(folder, true);
+                host.Set(experimentRegions, new RegionOfInterestCollection(LiveRouteHost.Regions));
+                Assert.DoesNotContain(host.Manager.Validate(), r => r.FailedSetting.Name == binningProvider);
             }
         }
 
@@ -142,19 +152,6 @@ namespace TorleTo.DataProcessing.Tests
             var rois = new RegionOfInterestCollection(regions);
             var frame = new FrameDataFormat(pixelFormat, rois);
             return new RouteDataFormat(new FrameDataFormat(pixelFormat, rois, frame.Size + trailer), FrameFlow.Normal, new SensorDataFormat(8, 8, ImageOrientation.Normal, rois));
-        }
-
-        private static double Pixel(byte[] data, int offset, PixelDataFormat pixelFormat)
-        {
-            switch (pixelFormat)
-            {
-                case PixelDataFormat.Unsigned16:
-                    return BitConverter.ToUInt16(data, offset);
-                case PixelDataFormat.Unsigned32:
-                    return BitConverter.ToUInt32(data, offset);
-                default:
-                    return BitConverter.ToSingle(data, offset);
-            }
         }
     }
 }

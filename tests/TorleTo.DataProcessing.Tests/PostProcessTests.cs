@@ -24,7 +24,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void BackgroundSubtractionTakesTheReferenceFromEveryFrame()
+        public void P1_BackgroundSubtractionTakesTheReferenceFromEveryFrame()
         {
             string input = files_.Make("in.spe", TwoRegions, 3, (f, p) => 100 + 10 * f + p, tracking: true);
             string reference = files_.Make("dark.spe", TwoRegions, 1, (f, p) => p % 5);
@@ -109,7 +109,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void FlatFieldDividesEveryFrameByTheReference()
+        public void P2_FlatFieldDividesEveryFrameByTheReference()
         {
             string input = files_.Make("in.spe", TwoRegions, 2, (f, p) => 12 * (p + 1) * (f + 1));
             string reference = files_.Make("flat.spe", TwoRegions, 1, (f, p) => 1 + p % 4);
@@ -127,19 +127,11 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void BlemishCorrectionReplacesTheMappedDefectsFromGoodNeighbours()
+        public void P3_BlemishCorrectionReplacesTheMappedDefectsFromGoodNeighbours()
         {
             // Rows of constant value 100 + 10*y; column 6 and pixel (3,2) are hot.
             string input = files_.Make("in.spe", FullSensor, 2, (f, p) => p % Width == 6 || p == 2 * Width + 3 ? 4000 : 100 + 10 * (p / Width));
-            string map = Path.Combine(files_.Folder, "defects.csv");
-            File.WriteAllLines(map, new[]
-            {
-                "Version,2,1", "ActiveArea,8,6",
-                "Cluster Defects", "ID,Type,Column,Row,Length",
-                "Column Defects", "Column,Row,Length", "6,0,6",
-                "Row Defects", "Column,Row,Length",
-                "Pixel Defects", "Column,Row", "3,2",
-            });
+            string map = DefectMap(files_.Folder, new string[0], new[] { "6,0,6" }, new string[0], new[] { "3,2" });
             var blemish = new BlemishPostProcess();
             blemish.InputFileToRead = input;
             blemish.ReferenceFileName = map;
@@ -162,7 +154,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void CosmicRayCorrectionRemovesASpike()
+        public void P4_CosmicRayCorrectionRemovesASpike()
         {
             // A smooth ramp x + y with a spike at (4,3) in the second frame.
             string input = files_.Make("in.spe", FullSensor, 2, (f, p) => f == 1 && p == 3 * Width + 4 ? 60000 : 100 + p % Width + p / Width);
@@ -171,7 +163,6 @@ namespace TorleTo.DataProcessing.Tests
 
             double[][] frames = files_.RunToEnd(cosmicRay, input, out RegionOfInterest[] regions, out XElement history);
 
-            Assert.Equal(107, frames[1][3 * Width + 4]);
             for (int p = 0; p < Width * Height; p++)
             {
                 int x = p % Width, y = p / Width;

@@ -37,7 +37,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void CrossSectionSumsTheRowsOfTheAreaOverTheFrameRange()
+        public void P5_CrossSectionSumsTheRowsOfTheAreaOverTheFrameRange()
         {
             string input = files_.Make("in.spe", FullSensor, 4, (f, p) => 100 * f + p);
             var crossSection = CrossSection("CrossSection", CrossSectionDirection.Vertical, CrossSectionMethod.Sum, 2, 5, 1, 3, 1, 2, FullSensor[0]);
@@ -60,7 +60,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void FrameCrossSectionMapsTheFramesAndDataExtractionCutsTheMapping()
+        public void P5_FrameCrossSectionMapsTheFramesAndDataExtractionCutsTheMapping()
         {
             // Each of 5 frames collapses to the sum of its pixels; the frame-tracking numbers of
             // the input's trailers become the output's frame mapping, one value per column.
@@ -82,7 +82,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void SoftwareBinningSumsBlocksIntoTheBinnedLayout()
+        public void P6_SoftwareBinningSumsBlocksIntoTheBinnedLayout()
         {
             string input = files_.Make("in.spe", FullSensor, 2, (f, p) => 10 * f + p);
             var binned = new RegionOfInterest(0, Width, 2, 0, Height, 3);
@@ -106,7 +106,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void OrientationTurnsThePixelsAndTheRegionsAQuarterClockwise()
+        public void P7_OrientationTurnsThePixelsAndTheRegionsAQuarterClockwise()
         {
             // RotatedClockwise alone turns a quarter clockwise (the flips would come before it).
             string input = files_.Make("in.spe", TwoRegions, 1, (f, p) => p);
@@ -129,7 +129,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void FrameCombinationSumsEveryThreeFrames()
+        public void P8_FrameCombinationSumsEveryThreeFrames()
         {
             string input = files_.Make("in.spe", TwoRegions, 7, (f, p) => 1000 * f + p);
             var accumulation = new AccumulationPostProcess { FrameCount = 7, Accumulations = 3, FrameCombination = FrameCombinationMethod.Sum };
@@ -151,7 +151,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void FormulaRunsOverTheFrameRange()
+        public void P9_FormulaRunsOverTheFrameRange()
         {
             string input = files_.Make("in.spe", TwoRegions, 4, (f, p) => 10 * f + p);
             var formula = new FormulaPostProcess();
@@ -181,7 +181,7 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
-        public void RegistryHoldsOneReadyInstanceOfEachPostProcessByName()
+        public void P10_RegistryHoldsOneReadyInstanceOfEachPostProcessByName()
         {
             var registry = new AtariPostProcessor();
 

@@ -11,24 +11,13 @@ namespace TorleTo.DataStorage
     {
         public DataFileStruct(FileType type, string path, string fullFileName, string fileName, PixelDataFormat pixelFormat, bool uploadToNetwork, Update regsDelegate, EventHandler<EditSpeXmlEventArgs> editSpeXml)
         {
-            Type = type;
-            Path = path;
             FullFileName = fullFileName;
-            FileName = fileName;
-            PixelFormat = pixelFormat;
-            UploadToNetwork = uploadToNetwork;
             RegsDelegate = regsDelegate;
             EditSpeXml = editSpeXml;
         }
 
-        public FileType Type { get; }
-        /// <summary>Folder of the final file.</summary>
-        public string Path { get; }
         /// <summary>Full path of the file being written (the local temporary file of an upload).</summary>
         public string FullFileName { get; }
-        public string FileName { get; }
-        public PixelDataFormat PixelFormat { get; }
-        public bool UploadToNetwork { get; }
         public Update RegsDelegate { get; }
         public EventHandler<EditSpeXmlEventArgs> EditSpeXml { get; }
     }

@@ -41,18 +41,11 @@ namespace TorleTo.DataStorage
 
         FrameDataFormat(List<RegionDataFormat> regionFormats, int? stride, MetadataBlockFormat metadataFormat)
         {
-            if (regionFormats.Count == 0)
-                throw new ArgumentException("A frame needs at least one region.", "regionFormats");
-            if (metadataFormat == null)
-                throw new ArgumentNullException("metadataFormat");
-
             PixelFormat = regionFormats[0].PixelFormat;
             RegionFormats = regionFormats.AsReadOnly();
             Size = regionFormats.Sum(r => r.Stride);
             Stride = stride ?? Size;
             MetadataFormat = metadataFormat;
-            if (Stride < Size)
-                throw new ArgumentOutOfRangeException("stride", Stride, "The stride is smaller than the frame's pixel data.");
         }
 
         public PixelDataFormat PixelFormat { get; }
@@ -118,8 +111,6 @@ namespace TorleTo.DataStorage
 
         static List<RegionDataFormat> ToRegionFormats(PixelDataFormat pixelFormat, RegionOfInterestCollection regions)
         {
-            if (regions == null)
-                throw new ArgumentNullException("regions");
             return regions.Select(r => new RegionDataFormat(pixelFormat, r)).ToList();
         }
     }

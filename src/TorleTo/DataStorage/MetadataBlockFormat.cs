@@ -14,8 +14,6 @@ namespace TorleTo.DataStorage
 
         public MetadataBlockFormat(IEnumerable<MetadataFormat> formats)
         {
-            if (formats == null)
-                throw new ArgumentNullException("formats");
             formats_ = formats.ToList();
             Size = formats_.Sum(f => f.Size);
         }

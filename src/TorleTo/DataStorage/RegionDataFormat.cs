@@ -75,11 +75,6 @@ namespace TorleTo.DataStorage
             return !(a == b);
         }
 
-        public override string ToString()
-        {
-            return string.Format("{0}x{1} {2}", Width, Height, PixelFormat);
-        }
-
         /// <summary>
         /// Compares by binned width and height; as an IEqualityComparer&lt;object&gt; it also serves
         /// as IEqualityComparer&lt;RegionDataFormat&gt;.

@@ -11,8 +11,6 @@ namespace TorleTo.DataStorage
     {
         public SensorDataFormat(int sensorWidth, int sensorHeight, ImageOrientation orientation, RegionOfInterestCollection regions)
         {
-            if (regions == null)
-                throw new ArgumentNullException("regions");
             SensorWidth = sensorWidth;
             SensorHeight = sensorHeight;
             Orientation = orientation;

@@ -4,12 +4,10 @@ namespace TorleTo.SensingDevices
 {
     /// <summary>
     /// How an image lies relative to the sensor: flipped horizontally (1) and/or vertically (2),
-    /// then turned a quarter clockwise (4). Turning after a flip is turning before the other flip,
-    /// and two quarter turns are both flips, which is how the bits of two orientations combine.
-    /// The callers use several spellings of each of the eight combinations; they are members with
-    /// equal values. The readout names that swap the axes (YUp, XLeft_YUp, YUp_XLeft,
-    /// XLeft_YDown) take the four turned values; their callers fix no more than that.
-    /// <see cref="Unknown"/> and <see cref="Unprocessed"/> lie outside 0..7.
+    /// then turned a quarter clockwise (4). The callers' several spellings of each of the eight
+    /// combinations are members with equal values; the readout names that swap the axes (YUp,
+    /// XLeft_YUp, YUp_XLeft, XLeft_YDown) take turned values. <see cref="Unknown"/> and
+    /// <see cref="Unprocessed"/> lie outside 0..7.
     /// </summary>
     [Flags]
     public enum ImageOrientation

@@ -15,8 +15,6 @@ namespace TorleTo.SensingDevices
 
         public RegionOfInterestCollection(IEnumerable<RegionOfInterest> regions)
         {
-            if (regions == null)
-                throw new ArgumentNullException("regions");
             regions_ = regions.ToArray();
         }
 
@@ -64,7 +62,7 @@ namespace TorleTo.SensingDevices
 
         public override string ToString()
         {
-            return string.Join("; ", regions_.Select(r => r.ToString()));
+            return string.Join("; ", regions_);
         }
     }
 }

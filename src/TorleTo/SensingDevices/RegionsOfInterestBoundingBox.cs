@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 
 namespace TorleTo.SensingDevices
@@ -14,8 +13,6 @@ namespace TorleTo.SensingDevices
         /// <param name="orientation">The orientation the box is seen in: a quarter turn swaps its width and height; <see cref="ImageOrientation.Unknown"/> leaves it as placed.</param>
         public RegionsOfInterestBoundingBox(RegionOfInterestCollection regions, RegionsOfInterestPacking packing, ImageOrientation orientation)
         {
-            if (regions == null)
-                throw new ArgumentNullException("regions");
             if (regions.Count == 0)
                 return;
 

@@ -11,11 +11,9 @@ namespace TorleTo.DataStorage.Metadata
         public MetadataEventArgs(List<Registration> registrations, bool cancel)
         {
             Registrations = registrations;
-            Cancel = cancel;
         }
 
         public List<Registration> Registrations { get; }
-        public bool Cancel { get; set; }
 
         public void Add(Registration registration)
         {

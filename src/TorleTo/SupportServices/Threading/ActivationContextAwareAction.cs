@@ -11,8 +11,6 @@ namespace TorleTo.SupportServices.Threading
 
         public ActivationContextAwareAction(Action action)
         {
-            if (action == null)
-                throw new ArgumentNullException("action");
             action_ = action;
         }
 

@@ -11,8 +11,6 @@ namespace TorleTo.SupportServices.Threading
 
         internal ActivationContextAwareFunc(Func<T> function)
         {
-            if (function == null)
-                throw new ArgumentNullException("function");
             function_ = function;
         }
 

@@ -9,8 +9,8 @@ namespace TorleTo.SupportServices.Validation
     /// <summary>
     /// Checks paths, folders and file names against a set of rules, an extension (with or without
     /// its dot; null or empty for any) and, optionally, that the folder a file path lies in exists
-    /// (and with <see cref="PathValidationRules.FullPath"/> the file). The checks return the errors
-    /// found, or null when there are none.
+    /// (and with <see cref="PathValidationRules.FullPath"/> the file). The checks return null for a
+    /// good path, else one error.
     /// </summary>
     public class PathValidator
     {
@@ -64,14 +64,7 @@ namespace TorleTo.SupportServices.Validation
         /// </summary>
         public IEnumerable<PathError> ValidateFullPath(string path)
         {
-            var errors = new List<PathError>();
-            if (CheckPath(path, errors))
-            {
-                CheckFileName(path, Path.GetFileName(path), errors);
-                if (checkExists_ && errors.Count == 0)
-                    CheckExists(path, errors);
-            }
-            return Result(errors);
+            return Result(IsPathValid(path) && IsFileNameValid(Path.GetFileName(path)) && (!checkExists_ || Exists(path)));
         }
 
         /// <summary>
@@ -80,9 +73,7 @@ namespace TorleTo.SupportServices.Validation
         /// </summary>
         public IEnumerable<PathError> ValidateDirectory(string path)
         {
-            var errors = new List<PathError>();
-            CheckPath(path, errors);
-            return Result(errors);
+            return Result(IsPathValid(path));
         }
 
         /// <summary>
@@ -91,46 +82,33 @@ namespace TorleTo.SupportServices.Validation
         /// </summary>
         public IEnumerable<PathError> ValidateFileName(string fileName)
         {
-            var errors = new List<PathError>();
-            CheckFileName(fileName, fileName, errors);
-            return Result(errors);
+            return Result(IsFileNameValid(fileName));
         }
 
-        bool CheckPath(string path, List<PathError> errors)
+        bool IsPathValid(string path)
         {
-            if (string.IsNullOrWhiteSpace(path))
-                errors.Add(new PathError(path, "The path is empty"));
-            else if (path.IndexOfAny(InvalidVisibleCharacters.Concat(Path.GetInvalidPathChars()).ToArray()) >= 0)
-                errors.Add(new PathError(path, "The path holds a character that is not allowed"));
-            else if ((rules_ & (PathValidationRules.FullPath | PathValidationRules.AllowRelativePath)) == PathValidationRules.FullPath &&
-                     !Path.IsPathRooted(path))
-                errors.Add(new PathError(path, "The path is not a full path"));
-            return errors.Count == 0;
+            return !string.IsNullOrWhiteSpace(path) &&
+                   path.IndexOfAny(InvalidVisibleCharacters.Concat(Path.GetInvalidPathChars()).ToArray()) < 0 &&
+                   ((rules_ & (PathValidationRules.FullPath | PathValidationRules.AllowRelativePath)) != PathValidationRules.FullPath ||
+                    Path.IsPathRooted(path));
         }
 
-        void CheckExists(string path, List<PathError> errors)
+        bool Exists(string path)
         {
             var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-            if (!string.IsNullOrEmpty(folder) && !System.IO.Directory.Exists(folder))
-                errors.Add(new PathError(path, "The folder does not exist"));
-            else if ((rules_ & (PathValidationRules.FullPath | PathValidationRules.Directory)) == PathValidationRules.FullPath && !File.Exists(path))
-                errors.Add(new PathError(path, "The file does not exist"));
+            return (string.IsNullOrEmpty(folder) || System.IO.Directory.Exists(folder)) &&
+                   ((rules_ & (PathValidationRules.FullPath | PathValidationRules.Directory)) != PathValidationRules.FullPath || File.Exists(path));
         }
 
-        void CheckFileName(string path, string fileName, List<PathError> errors)
+        bool IsFileNameValid(string fileName)
         {
-            if (string.IsNullOrWhiteSpace(fileName))
-                errors.Add(new PathError(path, "The file name is empty"));
-            else if (fileName.IndexOfAny(invalidFileNameCharacters_) >= 0)
-                errors.Add(new PathError(path, "The file name holds a character that is not allowed"));
-            else if (!string.IsNullOrEmpty(extension_) &&
-                     !string.Equals(Path.GetExtension(fileName), extension_, StringComparison.OrdinalIgnoreCase))
-                errors.Add(new PathError(path, "The file name does not end in " + extension_));
+            return !string.IsNullOrWhiteSpace(fileName) && fileName.IndexOfAny(invalidFileNameCharacters_) < 0 &&
+                   (string.IsNullOrEmpty(extension_) || string.Equals(Path.GetExtension(fileName), extension_, StringComparison.OrdinalIgnoreCase));
         }
 
-        static IEnumerable<PathError> Result(List<PathError> errors)
+        static IEnumerable<PathError> Result(bool valid)
         {
-            return errors.Count == 0 ? null : errors.AsReadOnly();
+            return valid ? null : new[] { new PathError() };
         }
 
         static string Normalize(string path)

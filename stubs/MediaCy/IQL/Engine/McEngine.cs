@@ -21,10 +21,9 @@ namespace MediaCy.IQL.Engine
     }
 
     /// <summary>
-    /// An engine. Operators it makes put their result images in its <see cref="Images"/>, and
-    /// disposing it closes every image still open there.
+    /// An engine. Operators it makes put their result images in its <see cref="Images"/>.
     /// </summary>
-    public sealed class McEngineClass : McEngine, IDisposable
+    public sealed class McEngineClass : McEngine
     {
         private readonly McImages images_ = new McImages();
 
@@ -54,11 +53,6 @@ namespace MediaCy.IQL.Engine
                 default:
                     throw new ArgumentException("Unknown operator " + name + ".", "name");
             }
-        }
-
-        public void Dispose()
-        {
-            images_.CloseAll();
         }
     }
 }

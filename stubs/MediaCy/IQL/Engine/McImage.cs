@@ -1,7 +1,7 @@
 // Stand-in for the outside image engine: images made of frames, each over its own memory.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using System.Runtime.InteropServices;
 using MediaCy.StandIn;
 
 namespace MediaCy.IQL.Engine
@@ -11,7 +11,7 @@ namespace MediaCy.IQL.Engine
         /// <summary>
         /// The frame operations act on: -1 for all frames (the default), k for frame k only.
         /// </summary>
-        int ActiveFrameRange { get; set; }
+        int ActiveFrameRange { set; }
 
         int Width { get; }
 
@@ -19,9 +19,12 @@ namespace MediaCy.IQL.Engine
 
         int FrameCount { get; }
 
-        double RangeMin { get; set; }
+        /// <summary>
+        /// The display range; float values are never clipped to it, so it is not kept.
+        /// </summary>
+        double RangeMin { set; }
 
-        double RangeMax { get; set; }
+        double RangeMax { set; }
 
         /// <summary>
         /// Inserts a frame over the given memory before index; -1 or FrameCount appends.
@@ -31,7 +34,7 @@ namespace MediaCy.IQL.Engine
         void RemoveFrames(int index, int count);
 
         /// <summary>
-        /// Access to the whole first active frame, all channels; only the defaults are supported.
+        /// Access to the whole first active frame, all channels (the callers pass the defaults).
         /// </summary>
         McRegionAccess CreateRegionAccess(object region = null, int frame = -1, int channel = -2,
                                           int a = -1, int b = -1, int c = -1, int d = -1);
@@ -52,60 +55,46 @@ namespace MediaCy.IQL.Engine
     {
         private readonly McImages owner_;
         private readonly List<IntPtr> frames_ = new List<IntPtr>();
-        private readonly List<byte[]> ownedFrames_ = new List<byte[]>();
-        private int activeFrame_ = -1;
-        private bool closed_;
+        private byte[] ownedFrame_;
 
         /// <summary>
-        /// Over caller memory: frame k starts at pixels + k * FrameBytes.
+        /// One frame over the caller's memory at pixels or, when pixels is zero, a zero-filled
+        /// frame the image owns.
         /// </summary>
-        internal McImageClass(McImages owner, int width, int height, int frames, PixelFrame.Kind kind, int channels, IntPtr pixels)
-            : this(owner, width, height, kind, channels)
+        internal McImageClass(McImages owner, int width, int height, mcImageQuickTypes type, int channels, IntPtr pixels)
         {
-            for (int k = 0; k < frames; k++)
-            {
-                frames_.Add(pixels + k * FrameBytes);
-            }
-        }
-
-        /// <summary>
-        /// Owning zero-filled frames.
-        /// </summary>
-        internal McImageClass(McImages owner, int width, int height, int frames, PixelFrame.Kind kind, int channels)
-            : this(owner, width, height, kind, channels)
-        {
-            for (int k = 0; k < frames; k++)
-            {
-                var memory = GC.AllocateArray<byte>(FrameBytes, pinned: true);
-                ownedFrames_.Add(memory);
-                frames_.Add(System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(memory, 0));
-            }
-        }
-
-        private McImageClass(McImages owner, int width, int height, PixelFrame.Kind kind, int channels)
-        {
-            if (width < 1 || height < 1 || channels < 1)
-            {
-                throw new ArgumentOutOfRangeException("width", "Image sizes must be positive.");
-            }
             owner_ = owner;
             Width = width;
             Height = height;
-            Kind = kind;
+            Type = type;
             Channels = channels;
+            if (pixels == IntPtr.Zero)
+            {
+                ownedFrame_ = GC.AllocateArray<byte>(Count * PixelFrame.BytesPerChannel(type), pinned: true);
+                pixels = Marshal.UnsafeAddrOfPinnedArrayElement(ownedFrame_, 0);
+            }
+            frames_.Add(pixels);
         }
 
-        public int Width { get; private set; }
+        public int Width { get; }
 
-        public int Height { get; private set; }
+        public int Height { get; }
 
-        public double RangeMin { get; set; }
+        public double RangeMin
+        {
+            set { }
+        }
 
-        public double RangeMax { get; set; }
+        public double RangeMax
+        {
+            set { }
+        }
 
-        internal PixelFrame.Kind Kind { get; private set; }
+        public int ActiveFrameRange { private get; set; } = -1;
 
-        internal int Channels { get; private set; }
+        internal mcImageQuickTypes Type { get; }
+
+        internal int Channels { get; }
 
         /// <summary>
         /// Values in one frame: pixels times channels.
@@ -115,33 +104,14 @@ namespace MediaCy.IQL.Engine
             get { return Width * Height * Channels; }
         }
 
-        internal int FrameBytes
-        {
-            get { return Count * PixelFrame.BytesPerChannel(Kind); }
-        }
-
         public int FrameCount
         {
             get
             {
                 lock (frames_)
                 {
-                    CheckOpen();
                     return frames_.Count;
                 }
-            }
-        }
-
-        public int ActiveFrameRange
-        {
-            get { return activeFrame_; }
-            set
-            {
-                if (value < -1 || value >= FrameCount)
-                {
-                    throw new ArgumentOutOfRangeException("value", value, "No such frame.");
-                }
-                activeFrame_ = value;
             }
         }
 
@@ -149,63 +119,53 @@ namespace MediaCy.IQL.Engine
         {
             lock (frames_)
             {
-                CheckOpen();
                 frames_.Insert(index == -1 ? frames_.Count : index, pixels);
-                ResetActiveFrame();
             }
         }
 
+        /// <summary>
+        /// Drops frames over caller memory, which stays the caller's; an active frame that no
+        /// longer exists becomes "all frames".
+        /// </summary>
         public void RemoveFrames(int index, int count)
         {
             lock (frames_)
             {
-                CheckOpen();
-                // Only frames over caller memory are ever removed; the caller keeps its memory.
                 frames_.RemoveRange(index, count);
-                ResetActiveFrame();
+                if (ActiveFrameRange >= frames_.Count)
+                {
+                    ActiveFrameRange = -1;
+                }
             }
         }
 
         public McRegionAccess CreateRegionAccess(object region = null, int frame = -1, int channel = -2,
                                                  int a = -1, int b = -1, int c = -1, int d = -1)
         {
-            if ((region != null && region != Missing.Value) || frame != -1 || channel != -2 ||
-                a != -1 || b != -1 || c != -1 || d != -1)
-            {
-                throw new NotSupportedException("Only access to the whole image is supported.");
-            }
-            return new McRegionAccess(this, FrameAddress(FirstActiveFrame), Width * Channels * PixelFrame.BytesPerChannel(Kind));
+            return new McRegionAccess(FrameAddress(FirstActiveFrame), Width * Channels * PixelFrame.BytesPerChannel(Type));
         }
 
         public void Close()
         {
             lock (frames_)
             {
-                if (closed_)
-                {
-                    return;
-                }
-                closed_ = true;
                 frames_.Clear();
-                ownedFrames_.Clear();
+                ownedFrame_ = null;
             }
             owner_.Forget(this);
         }
 
         /// <summary>
-        /// The frames an operation acts on: the selected one, or all when none (or one that no
-        /// longer exists) is selected.
+        /// The frames an operation acts on: the selected one, or all when none is selected.
         /// </summary>
         internal int[] ActiveFrames()
         {
-            int count = FrameCount;
-            int active = activeFrame_;
-            if (active >= 0 && active < count)
+            if (ActiveFrameRange >= 0)
             {
-                return new[] { active };
+                return new[] { ActiveFrameRange };
             }
-            var all = new int[count];
-            for (int k = 0; k < count; k++)
+            var all = new int[FrameCount];
+            for (int k = 0; k < all.Length; k++)
             {
                 all[k] = k;
             }
@@ -220,27 +180,14 @@ namespace MediaCy.IQL.Engine
             get { return ActiveFrames()[0]; }
         }
 
-        internal IntPtr FrameAddress(int frame)
-        {
-            lock (frames_)
-            {
-                CheckOpen();
-                if (frame < 0 || frame >= frames_.Count)
-                {
-                    throw new ArgumentException("The image has no frame " + frame + ".");
-                }
-                return frames_[frame];
-            }
-        }
-
         internal double[] Load(int frame)
         {
-            return PixelFrame.Load(FrameAddress(frame), Kind, Count);
+            return PixelFrame.Load(FrameAddress(frame), Type, Count);
         }
 
         internal void Store(int frame, double[] values, PixelFrame.Rule rule)
         {
-            PixelFrame.Store(FrameAddress(frame), Kind, values, rule);
+            PixelFrame.Store(FrameAddress(frame), Type, values, rule);
         }
 
         /// <summary>
@@ -258,36 +205,11 @@ namespace MediaCy.IQL.Engine
             return this;
         }
 
-        /// <summary>
-        /// The stand-in image behind an argument that must be an image.
-        /// </summary>
-        internal static McImageClass Of(object image)
+        private IntPtr FrameAddress(int frame)
         {
-            if (image == null)
+            lock (frames_)
             {
-                throw new ArgumentNullException("image");
-            }
-            var result = image as McImageClass;
-            if (result == null)
-            {
-                throw new ArgumentException("Not an image of this engine.", "image");
-            }
-            return result;
-        }
-
-        private void ResetActiveFrame()
-        {
-            if (activeFrame_ >= frames_.Count)
-            {
-                activeFrame_ = -1;
-            }
-        }
-
-        private void CheckOpen()
-        {
-            if (closed_)
-            {
-                throw new ObjectDisposedException("McImage");
+                return frames_[frame];
             }
         }
     }

@@ -4,8 +4,8 @@ using System;
 namespace MediaCy.IQL.Engine
 {
     /// <summary>
-    /// A pixel type for <see cref="McImages.Add"/>: 32-bit float with the given number of
-    /// channels, stored interleaved per pixel.
+    /// A pixel type for <see cref="McImages.Add"/>: 32-bit float (the only type the callers ask
+    /// for) with the given number of channels, stored interleaved per pixel.
     /// </summary>
     public sealed class McImageTypeClass
     {
@@ -14,26 +14,20 @@ namespace MediaCy.IQL.Engine
         public void Initialize(mcOrganization organization, mcPixelDataType pixelDataType,
                                mcInterpretation interpretation, mcBitsPerChannel bitsPerChannel, int channels)
         {
-            if (pixelDataType != mcPixelDataType.mcPDTFloatingPoint || bitsPerChannel != mcBitsPerChannel.mcBPC32 || channels < 1)
-            {
-                throw new NotSupportedException("Only 32-bit floating point image types are supported.");
-            }
             Channels = channels;
         }
     }
 
     /// <summary>
-    /// Row pointers into one frame of an image; keeps the image alive.
+    /// Row pointers into one frame of an image.
     /// </summary>
     public sealed class McRegionAccess
     {
-        private readonly McImage image_;
         private readonly IntPtr frame_;
         private readonly int rowBytes_;
 
-        internal McRegionAccess(McImage image, IntPtr frame, int rowBytes)
+        internal McRegionAccess(IntPtr frame, int rowBytes)
         {
-            image_ = image;
             frame_ = frame;
             rowBytes_ = rowBytes;
         }
@@ -43,10 +37,6 @@ namespace MediaCy.IQL.Engine
         /// </summary>
         public IntPtr GetLinePointer(int line, bool forWrite = true)
         {
-            if (line < 0 || line >= image_.Height)
-            {
-                throw new ArgumentOutOfRangeException("line", line, "No such row.");
-            }
             return frame_ + line * rowBytes_;
         }
     }

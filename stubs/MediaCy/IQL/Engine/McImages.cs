@@ -6,7 +6,8 @@ using MediaCy.StandIn;
 namespace MediaCy.IQL.Engine
 {
     /// <summary>
-    /// Makes images and holds each until it is closed, so that pointers handed out stay valid.
+    /// Makes one-frame images and holds each until it is closed, so that pointers handed out stay
+    /// valid.
     /// </summary>
     public sealed class McImages
     {
@@ -17,57 +18,32 @@ namespace MediaCy.IQL.Engine
         }
 
         /// <summary>
-        /// A new image owning zero-filled frames; the type is an <see cref="McImageTypeClass"/> or
-        /// an <see cref="mcImageQuickTypes"/>.
+        /// A new zero-filled image of the float type (the callers ask for one frame).
         /// </summary>
-        public McImage Add(string name, int width, int height, int frames, object imageType,
-                           mcImageCreateFlags flags = mcImageCreateFlags.mcicfDefault)
+        public McImage Add(string name, int width, int height, int frames, McImageTypeClass imageType,
+                           mcImageCreateFlags flags)
         {
-            var type = imageType as McImageTypeClass;
-            if (type != null)
-            {
-                return Create(width, height, frames, PixelFrame.Kind.F32, type.Channels);
-            }
-            if (imageType is mcImageQuickTypes)
-            {
-                return Create(width, height, frames, KindOf((mcImageQuickTypes)imageType), 1);
-            }
-            throw new ArgumentException("Unknown image type.", "imageType");
+            return Register(new McImageClass(this, width, height, mcImageQuickTypes.mcImageQuick32bitFloating, imageType.Channels, IntPtr.Zero));
         }
 
         /// <summary>
-        /// A new image over the caller's memory, frame k at pixels + k * frame size; nothing is
-        /// copied. The bit depth does not narrow the pixel type's range.
+        /// A new image over the caller's memory (the callers pass one frame); nothing is copied.
+        /// The bit depth does not narrow the pixel type's range.
         /// </summary>
         public McImage AddFromMemory(string name, int width, int height, int frames,
                                      mcImageQuickTypes type, int bitDepth, IntPtr pixels)
         {
-            return Register(new McImageClass(this, width, height, frames, KindOf(type), 1, pixels));
+            return Register(new McImageClass(this, width, height, type, 1, pixels));
         }
 
         /// <summary>
-        /// A new image owning zero-filled frames, registered here.
+        /// A new one-frame image holding the values, stored under the rule, registered here.
         /// </summary>
-        internal McImageClass Create(int width, int height, int frames, PixelFrame.Kind kind, int channels)
+        internal McImage Create(int width, int height, mcImageQuickTypes type, int channels, double[] values, PixelFrame.Rule rule)
         {
-            return Register(new McImageClass(this, width, height, frames, kind, channels));
-        }
-
-        /// <summary>
-        /// Closes every image still registered.
-        /// </summary>
-        internal void CloseAll()
-        {
-            McImageClass[] open;
-            lock (images_)
-            {
-                open = new McImageClass[images_.Count];
-                images_.CopyTo(open);
-            }
-            foreach (var image in open)
-            {
-                image.Close();
-            }
+            var image = Register(new McImageClass(this, width, height, type, channels, IntPtr.Zero));
+            image.Store(0, values, rule);
+            return image;
         }
 
         internal void Forget(McImageClass image)
@@ -85,21 +61,6 @@ namespace MediaCy.IQL.Engine
                 images_.Add(image);
             }
             return image;
-        }
-
-        private static PixelFrame.Kind KindOf(mcImageQuickTypes type)
-        {
-            switch (type)
-            {
-                case mcImageQuickTypes.mcImageQuick16bitNative:
-                    return PixelFrame.Kind.U16;
-                case mcImageQuickTypes.mcImageQuick1_0:
-                    return PixelFrame.Kind.U32;
-                case mcImageQuickTypes.mcImageQuick32bitFloating:
-                    return PixelFrame.Kind.F32;
-                default:
-                    throw new ArgumentException("Unknown image type.", "type");
-            }
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the outside image engine: the Fourier transform, computed by MathNet.Numerics.
 using System;
 using System.Numerics;
-using System.Reflection;
 using MathNet.Numerics.IntegralTransforms;
 using MediaCy.IQL.Engine;
 using MediaCy.StandIn;
@@ -11,8 +10,8 @@ namespace MediaCy.IQL.Filters
     /// <summary>
     /// Discrete Fourier transforms of any size: forward unscaled, F(u,v) = sum f(x,y)
     /// e^(-2 pi i (ux/W + vy/H)), inverse scaled by 1/(W H), the zero frequency at index 0.
-    /// Transforms are held as two channels: magnitude and phase (radians) in the polar form, real
-    /// and imaginary parts otherwise.
+    /// Transforms are held as two channels, magnitude and phase (radians): the polar form, the
+    /// only one the callers ask for.
     /// </summary>
     public sealed class McFFT : IMcFFT
     {
@@ -29,12 +28,7 @@ namespace MediaCy.IQL.Filters
         /// </summary>
         public McImage Forward(mcFFTForwardOutput Output, mcImageCreateFlags Flags, object vSourceImg)
         {
-            bool polar = IsPolar(Output);
-            var image = McImageClass.Of(vSourceImg);
-            if (image.Channels != 1)
-            {
-                throw new ArgumentException("Only one-channel images are transformed.", "vSourceImg");
-            }
+            var image = (McImageClass)vSourceImg;
             var input = image.Load(image.FirstActiveFrame);
             var samples = new Complex[input.Length];
             for (int i = 0; i < input.Length; i++)
@@ -45,39 +39,27 @@ namespace MediaCy.IQL.Filters
             var values = new double[2 * samples.Length];
             for (int i = 0; i < samples.Length; i++)
             {
-                ToPair(samples[i], polar, out values[2 * i], out values[2 * i + 1]);
+                values[2 * i] = samples[i].Magnitude;
+                values[2 * i + 1] = samples[i].Phase;
             }
-            var result = images_.Create(image.Width, image.Height, 1, PixelFrame.Kind.F32, 2);
-            result.Store(0, values, PixelFrame.Rule.Saturate);
-            return result;
+            return images_.Create(image.Width, image.Height, mcImageQuickTypes.mcImageQuick32bitFloating, 2, values, PixelFrame.Rule.Saturate);
         }
 
         /// <summary>
         /// The real part of the inverse of a polar transform image, written into every active
-        /// frame of the destination (a new float image when none is given), which is returned.
+        /// frame of the destination, which is returned.
         /// </summary>
         public McImage Inverse(McImage FFTImage, object vDestImg)
         {
-            var transform = McImageClass.Of(FFTImage);
-            if (transform.Channels != 2)
-            {
-                throw new ArgumentException("A transform image has two channels.", "FFTImage");
-            }
-            var values = transform.Load(transform.FirstActiveFrame);
+            var transform = (McImageClass)FFTImage;
+            var values = transform.Load(0);
             var samples = new Complex[values.Length / 2];
             for (int i = 0; i < samples.Length; i++)
             {
-                samples[i] = FromPair(values[2 * i], values[2 * i + 1], true);
+                samples[i] = Complex.FromPolarCoordinates(values[2 * i], values[2 * i + 1]);
             }
             Transform2D(samples, transform.Width, transform.Height, Fourier.Inverse);
-            var destination = vDestImg == null || vDestImg == Missing.Value
-                ? images_.Create(transform.Width, transform.Height, 1, PixelFrame.Kind.F32, 1)
-                : McImageClass.Of(vDestImg);
-            if (destination.Width != transform.Width || destination.Height != transform.Height || destination.Channels != 1)
-            {
-                throw new ArgumentException("The destination differs in size from the transform.", "vDestImg");
-            }
-            return destination.ForEachActiveFrame((frameValues, frame) =>
+            return ((McImageClass)vDestImg).ForEachActiveFrame((frameValues, frame) =>
             {
                 for (int i = 0; i < samples.Length; i++)
                 {
@@ -87,22 +69,23 @@ namespace MediaCy.IQL.Filters
         }
 
         /// <summary>
-        /// Transforms float[2, N] samples (row 0 real, row 1 imaginary) into a new float[2, N].
+        /// Transforms float[2, N] samples (row 0 real, row 1 imaginary) into a new float[2, N] of
+        /// magnitudes and phases.
         /// </summary>
         public void Forward1D(object vArrayIn, ref object vArrayOut, mcFFTForwardOutput ForwardOutput)
         {
-            bool polar = IsPolar(ForwardOutput);
             var samples = FromRows((float[,])vArrayIn, false);
             Fourier.Forward(samples, FourierOptions.Matlab);
-            vArrayOut = ToRows(samples, polar);
+            vArrayOut = ToRows(samples, true);
         }
 
         /// <summary>
-        /// Inverts a float[2, N] transform into a new float[2, N] (row 0 real, row 1 imaginary).
+        /// Inverts a float[2, N] transform (magnitudes and phases) into a new float[2, N] (row 0
+        /// real, row 1 imaginary).
         /// </summary>
         public void Inverse1D(object vArrayIn, ref object vArrayOut, mcFFTForwardOutput ForwardOutput)
         {
-            var samples = FromRows((float[,])vArrayIn, IsPolar(ForwardOutput));
+            var samples = FromRows((float[,])vArrayIn, true);
             Fourier.Inverse(samples, FourierOptions.Matlab);
             vArrayOut = ToRows(samples, false);
         }
@@ -135,25 +118,12 @@ namespace MediaCy.IQL.Filters
             }
         }
 
-        private static bool IsPolar(mcFFTForwardOutput output)
-        {
-            switch (output)
-            {
-                case mcFFTForwardOutput.mcfoPolar:
-                    return true;
-                case mcFFTForwardOutput.mcfoRealImaginary:
-                    return false;
-                default:
-                    throw new NotSupportedException("Only single precision transforms are supported.");
-            }
-        }
-
         private static Complex[] FromRows(float[,] rows, bool polar)
         {
             var samples = new Complex[rows.GetLength(1)];
             for (int i = 0; i < samples.Length; i++)
             {
-                samples[i] = FromPair(rows[0, i], rows[1, i], polar);
+                samples[i] = polar ? Complex.FromPolarCoordinates(rows[0, i], rows[1, i]) : new Complex(rows[0, i], rows[1, i]);
             }
             return samples;
         }
@@ -163,23 +133,10 @@ namespace MediaCy.IQL.Filters
             var rows = new float[2, samples.Length];
             for (int i = 0; i < samples.Length; i++)
             {
-                double first, second;
-                ToPair(samples[i], polar, out first, out second);
-                rows[0, i] = (float)first;
-                rows[1, i] = (float)second;
+                rows[0, i] = (float)(polar ? samples[i].Magnitude : samples[i].Real);
+                rows[1, i] = (float)(polar ? samples[i].Phase : samples[i].Imaginary);
             }
             return rows;
-        }
-
-        private static Complex FromPair(double first, double second, bool polar)
-        {
-            return polar ? Complex.FromPolarCoordinates(first, second) : new Complex(first, second);
-        }
-
-        private static void ToPair(Complex value, bool polar, out double first, out double second)
-        {
-            first = polar ? value.Magnitude : value.Real;
-            second = polar ? value.Phase : value.Imaginary;
         }
     }
 }

@@ -22,7 +22,7 @@ namespace MediaCy.IQL.Operations
         /// <summary>
         /// The conversion of the operations that take no mode.
         /// </summary>
-        mcConversionMode Conversion { get; set; }
+        mcConversionMode Conversion { set; }
 
         McImage Exp(object scale, object target);
 
@@ -54,7 +54,8 @@ namespace MediaCy.IQL.Operations
     /// Each operation computes in double on every active frame of the target (the last argument)
     /// and writes the result into it. An operand is a number or an image of the target's size:
     /// a one-frame image serves every frame, otherwise frame t of the operand goes with frame t
-    /// of the target. An optional scale s multiplies the unary results (1 when not given).
+    /// of the target. An optional scale s multiplies the unary results (1 when not given). The
+    /// reserved argument is left empty by the callers.
     /// </summary>
     public sealed class McOperationsClass : McOperations
     {
@@ -62,18 +63,16 @@ namespace MediaCy.IQL.Operations
         {
         }
 
-        public mcConversionMode Conversion { get; set; } = mcConversionMode.mcConversionSaturate;
+        public mcConversionMode Conversion { private get; set; }
 
         public McImage Exp(object scale, object target)
         {
-            double s = PixelFrame.Scale(scale);
-            return Unary(target, t => s * Math.Exp(t));
+            return Binary(scale ?? 1d, target, Conversion, (t, s) => s * Math.Exp(t));
         }
 
         public McImage Inverse(object scale, object target)
         {
-            double s = PixelFrame.Scale(scale);
-            return Unary(target, t => s / t);
+            return Binary(scale ?? 1d, target, Conversion, (t, s) => s / t);
         }
 
         /// <summary>
@@ -81,44 +80,36 @@ namespace MediaCy.IQL.Operations
         /// </summary>
         public McImage Log(object scale, object target)
         {
-            double s = PixelFrame.Scale(scale);
-            return Unary(target, t => s * Math.Log(t));
+            return Binary(scale ?? 1d, target, Conversion, (t, s) => s * Math.Log(t));
         }
 
         public McImage Sqrt(object scale, object target)
         {
-            double s = PixelFrame.Scale(scale);
-            return Unary(target, t => s * Math.Sqrt(t));
+            return Binary(scale ?? 1d, target, Conversion, (t, s) => s * Math.Sqrt(t));
         }
 
         public McImage X2Y(object exponent, object reserved, object target)
         {
-            PixelFrame.CheckReserved(reserved);
-            double y = Convert.ToDouble(exponent);
-            return Unary(target, t => Math.Pow(t, y));
+            return Binary(exponent, target, Conversion, Math.Pow);
         }
 
         public McImage AddEx(object operand, object reserved, mcConversionMode mode, object target)
         {
-            PixelFrame.CheckReserved(reserved);
             return Binary(operand, target, mode, (t, o) => t + o);
         }
 
         public McImage SubEx(object operand, object reserved, mcConversionMode mode, object target)
         {
-            PixelFrame.CheckReserved(reserved);
             return Binary(operand, target, mode, (t, o) => t - o);
         }
 
         public McImage MultEx(object operand, object reserved, mcConversionMode mode, object target)
         {
-            PixelFrame.CheckReserved(reserved);
             return Binary(operand, target, mode, (t, o) => t * o);
         }
 
         public McImage DivEx(object operand, object reserved, mcConversionMode mode, object target)
         {
-            PixelFrame.CheckReserved(reserved);
             return Binary(operand, target, mode, (t, o) => t / o);
         }
 
@@ -132,29 +123,14 @@ namespace MediaCy.IQL.Operations
             return Binary(operand, target, Conversion, Math.Min);
         }
 
-        private McImage Unary(object target, Func<double, double> f)
-        {
-            return McImageClass.Of(target).ForEachActiveFrame((values, frame) =>
-            {
-                for (int i = 0; i < values.Length; i++)
-                {
-                    values[i] = f(values[i]);
-                }
-            }, RuleOf(Conversion));
-        }
-
+        /// <summary>
+        /// Each value t of the target's active frames becomes f(t, o), o being the operand's
+        /// value there.
+        /// </summary>
         private static McImage Binary(object operand, object target, mcConversionMode mode, Func<double, double, double> f)
         {
-            if (operand == null)
-            {
-                throw new ArgumentNullException("operand");
-            }
-            var image = McImageClass.Of(target);
+            var image = (McImageClass)target;
             var other = operand as McImageClass;
-            if (other != null && (other.Width != image.Width || other.Height != image.Height || other.Channels != image.Channels))
-            {
-                throw new ArgumentException("The operand image differs in size from the target.", "operand");
-            }
             double constant = other == null ? Convert.ToDouble(operand) : 0d;
             return image.ForEachActiveFrame((values, frame) =>
             {

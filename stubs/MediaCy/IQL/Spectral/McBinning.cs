@@ -13,9 +13,9 @@ namespace MediaCy.IQL.Spectral
             images_ = images;
         }
 
-        public uint DirectionX { get; set; }
+        public uint DirectionX { private get; set; }
 
-        public uint DirectionY { get; set; }
+        public uint DirectionY { private get; set; }
 
         /// <summary>
         /// A new one-frame image of the source's pixel type, floor(Width / xBin) x
@@ -25,23 +25,18 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public object Bin(uint xBin, uint yBin, object source)
         {
-            var image = McImageClass.Of(source);
-            int bx = (int)xBin, by = (int)yBin, width = image.Width / bx, height = image.Height / by, channels = image.Channels;
+            var image = (McImageClass)source;
+            int bx = (int)xBin, by = (int)yBin, width = image.Width / bx, height = image.Height / by;
             var input = image.Load(image.FirstActiveFrame);
-            var sums = new double[width * height * channels];
+            var sums = new double[width * height];
             for (int y = 0; y < height * by; y++)
             {
                 for (int x = 0; x < width * bx; x++)
                 {
-                    for (int c = 0; c < channels; c++)
-                    {
-                        sums[((y / by) * width + x / bx) * channels + c] += input[(y * image.Width + x) * channels + c];
-                    }
+                    sums[(y / by) * width + x / bx] += input[y * image.Width + x];
                 }
             }
-            var result = images_.Create(width, height, 1, image.Kind, channels);
-            result.Store(0, sums, PixelFrame.Rule.Saturate);
-            return result;
+            return images_.Create(width, height, image.Type, 1, sums, PixelFrame.Rule.Saturate);
         }
     }
 }

@@ -36,13 +36,13 @@ namespace MediaCy.IQL.Spectral
 
         public mcCrossSectionsCollapseAxes CollapseAxes { get; set; }
 
-        public mcCrossSectionsResultDataType ResultDataType { get; set; }
+        public mcCrossSectionsResultDataType ResultDataType { private get; set; }
 
         /// <summary>
-        /// The area summed over, inclusive bounds, clipped to the image; z is not used (the source's
-        /// first active frame is read).
+        /// The area summed over, inclusive bounds; z is not used (the source's first active frame
+        /// is read).
         /// </summary>
-        public LONGBOX3D Aoi { get; set; }
+        public LONGBOX3D Aoi { private get; set; }
 
         /// <summary>
         /// A new one-frame image of sums: 1 x h when columns collapse, w x 1 when rows collapse.
@@ -64,57 +64,28 @@ namespace MediaCy.IQL.Spectral
 
         private McImage Sections(object source, bool average)
         {
-            if (CollapseAxes == mcCrossSectionsCollapseAxes.mcCrossSectionsCollapseAxisCollapseFrames)
-            {
-                throw new NotSupportedException("Frames are not collapsed into sections.");
-            }
-            var image = McImageClass.Of(source);
+            var image = (McImageClass)source;
             var aoi = Aoi;
-            int x0 = Math.Max(aoi.xmin, 0), x1 = Math.Min(aoi.xmax, image.Width - 1);
-            int y0 = Math.Max(aoi.ymin, 0), y1 = Math.Min(aoi.ymax, image.Height - 1);
-            if (x1 < x0 || y1 < y0)
-            {
-                throw new ArgumentException("The area lies outside the image.");
-            }
             bool perRow = CollapseAxes == mcCrossSectionsCollapseAxes.mcCrossSectionsCollapseAxisCollapseColumns;
-            int channels = image.Channels, width = x1 - x0 + 1, height = y1 - y0 + 1;
+            int width = aoi.xmax - aoi.xmin + 1, height = aoi.ymax - aoi.ymin + 1;
             var input = image.Load(image.FirstActiveFrame);
-            var sums = new double[(perRow ? height : width) * channels];
-            for (int y = y0; y <= y1; y++)
+            var sums = new double[perRow ? height : width];
+            for (int y = 0; y < height; y++)
             {
-                for (int x = x0; x <= x1; x++)
+                for (int x = 0; x < width; x++)
                 {
-                    for (int c = 0; c < channels; c++)
-                    {
-                        sums[(perRow ? y - y0 : x - x0) * channels + c] += input[(y * image.Width + x) * channels + c];
-                    }
+                    sums[perRow ? y : x] += input[(aoi.ymin + y) * image.Width + aoi.xmin + x];
                 }
             }
-            if (average)
+            for (int i = 0; average && i < sums.Length; i++)
             {
-                for (int i = 0; i < sums.Length; i++)
-                {
-                    sums[i] /= perRow ? width : height;
-                }
+                sums[i] /= perRow ? width : height;
             }
-            var result = images_.Create(perRow ? 1 : width, perRow ? height : 1, 1, KindOf(ResultDataType), channels);
-            result.Store(0, sums, average ? PixelFrame.Rule.Floor : PixelFrame.Rule.Saturate);
-            return result;
-        }
-
-        private static PixelFrame.Kind KindOf(mcCrossSectionsResultDataType type)
-        {
-            switch (type)
-            {
-                case mcCrossSectionsResultDataType.mcCrossSectionsResultByte8:
-                    return PixelFrame.Kind.U8;
-                case mcCrossSectionsResultDataType.mcCrossSectionsResultUInt16:
-                    return PixelFrame.Kind.U16;
-                case mcCrossSectionsResultDataType.mcCrossSectionsResultUInt32:
-                    return PixelFrame.Kind.U32;
-                default:
-                    return PixelFrame.Kind.F32;
-            }
+            var type = ResultDataType == mcCrossSectionsResultDataType.mcCrossSectionsResultUInt16 ? mcImageQuickTypes.mcImageQuick16bitNative
+                : ResultDataType == mcCrossSectionsResultDataType.mcCrossSectionsResultUInt32 ? mcImageQuickTypes.mcImageQuick1_0
+                : ResultDataType == mcCrossSectionsResultDataType.mcCrossSectionsResultFloat32 ? mcImageQuickTypes.mcImageQuick32bitFloating
+                : throw new NotSupportedException("The library asks for no 8-bit results.");
+            return images_.Create(perRow ? 1 : width, perRow ? height : 1, type, 1, sums, average ? PixelFrame.Rule.Floor : PixelFrame.Rule.Saturate);
         }
     }
 }

@@ -8,8 +8,8 @@ namespace MediaCy.IQL.Spectral
 {
     /// <summary>
     /// Filters over a kernelSize x kernelSize window centred on each pixel, coordinates outside the
-    /// image clamped to its edge, on every active frame of the target. Each of the passes reads the
-    /// frame as it was before that pass.
+    /// image clamped to its edge, on every active frame of the target, reading the frame as it was
+    /// (the callers ask for one pass).
     /// </summary>
     public sealed class McFilters
     {
@@ -23,7 +23,7 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public McImage Median(int passes, int kernelSize, int strength, object target)
         {
-            return Filter(passes, kernelSize, target, (centre, window, neighbours) =>
+            return Filter(kernelSize, target, (centre, window, neighbours) =>
             {
                 double median = Middle(window);
                 return Math.Abs(centre - median) > strength ? median : centre;
@@ -36,12 +36,8 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public McImage Despeckle(int passes, int kernelSize, int strength, object target)
         {
-            return Filter(passes, kernelSize, target, (centre, window, neighbours) =>
+            return Filter(kernelSize, target, (centre, window, neighbours) =>
             {
-                if (neighbours.Count == 0)
-                {
-                    return centre;
-                }
                 double lo = double.MaxValue, hi = double.MinValue;
                 foreach (double v in neighbours)
                 {
@@ -55,43 +51,36 @@ namespace MediaCy.IQL.Spectral
         /// <summary>
         /// Applies pick(centre, window values, values of the window's other pixels) to each value.
         /// </summary>
-        private static McImage Filter(int passes, int kernelSize, object target, Func<double, double[], List<double>, double> pick)
+        private static McImage Filter(int kernelSize, object target, Func<double, double[], List<double>, double> pick)
         {
-            var image = McImageClass.Of(target);
-            int width = image.Width, height = image.Height, channels = image.Channels, r = kernelSize / 2;
+            var image = (McImageClass)target;
+            int width = image.Width, height = image.Height, r = kernelSize / 2;
             return image.ForEachActiveFrame((values, frame) =>
             {
                 var window = new double[kernelSize * kernelSize];
                 var neighbours = new List<double>(window.Length);
-                for (int pass = 0; pass < passes; pass++)
+                var before = (double[])values.Clone();
+                for (int y = 0; y < height; y++)
                 {
-                    var before = (double[])values.Clone();
-                    for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
                     {
-                        for (int x = 0; x < width; x++)
+                        int n = 0;
+                        neighbours.Clear();
+                        for (int dy = -r; dy < kernelSize - r; dy++)
                         {
-                            for (int c = 0; c < channels; c++)
+                            int yy = Math.Clamp(y + dy, 0, height - 1);
+                            for (int dx = -r; dx < kernelSize - r; dx++)
                             {
-                                int n = 0;
-                                neighbours.Clear();
-                                for (int dy = -r; dy < kernelSize - r; dy++)
+                                int xx = Math.Clamp(x + dx, 0, width - 1);
+                                double v = before[yy * width + xx];
+                                window[n++] = v;
+                                if (yy != y || xx != x)
                                 {
-                                    int yy = Math.Clamp(y + dy, 0, height - 1);
-                                    for (int dx = -r; dx < kernelSize - r; dx++)
-                                    {
-                                        int xx = Math.Clamp(x + dx, 0, width - 1);
-                                        double v = before[(yy * width + xx) * channels + c];
-                                        window[n++] = v;
-                                        if (yy != y || xx != x)
-                                        {
-                                            neighbours.Add(v);
-                                        }
-                                    }
+                                    neighbours.Add(v);
                                 }
-                                int i = (y * width + x) * channels + c;
-                                values[i] = pick(before[i], window, neighbours);
                             }
                         }
+                        values[y * width + x] = pick(before[y * width + x], window, neighbours);
                     }
                 }
             }, PixelFrame.Rule.Saturate);

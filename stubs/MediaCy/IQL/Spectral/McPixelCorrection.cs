@@ -36,27 +36,22 @@ namespace MediaCy.IQL.Spectral
     /// </summary>
     public sealed class McPixelCorrection
     {
-        private readonly Dictionary<mcDefectMapType, List<int>> maps_ = new Dictionary<mcDefectMapType, List<int>>();
+        /// <summary>
+        /// The entries of each map, indexed by its type.
+        /// </summary>
+        private readonly List<int>[] maps_ = { new List<int>(), new List<int>(), new List<int>(), new List<int>() };
 
         internal McPixelCorrection()
         {
-            foreach (mcDefectMapType type in new[] { mcDefectMapType.mcDefectMapTypePixels, mcDefectMapType.mcDefectMapTypeRows,
-                                                     mcDefectMapType.mcDefectMapTypeColumns, mcDefectMapType.mcDefectMapTypeClusters })
-            {
-                maps_[type] = new List<int>();
-            }
-            DefectMap = new DefectMapIndexer(this);
+            DefectMap = new DefectMapIndexer(maps_);
         }
 
         /// <summary>
-        /// The width of the images corrected; 0 when not set.
+        /// The size of the images corrected (the callers set the size of the image they pass).
         /// </summary>
-        public int DefectMapWidth { get; set; }
+        public int DefectMapWidth { private get; set; }
 
-        /// <summary>
-        /// The height of the images corrected; 0 when not set.
-        /// </summary>
-        public int DefectMapHeight { get; set; }
+        public int DefectMapHeight { private get; set; }
 
         /// <summary>
         /// The current entries of each map, read as DefectMap[type].
@@ -67,7 +62,7 @@ namespace MediaCy.IQL.Spectral
         {
             get
             {
-                var clusters = maps_[mcDefectMapType.mcDefectMapTypeClusters];
+                var clusters = maps_[(int)mcDefectMapType.mcDefectMapTypeClusters];
                 var ids = new HashSet<int>();
                 for (int i = 0; i < clusters.Count; i += 5)
                 {
@@ -79,8 +74,7 @@ namespace MediaCy.IQL.Spectral
 
         public void AddDefectMap(int[] map, mcDefectMapType type)
         {
-            EntryLength(map, type);
-            maps_[type].AddRange(map);
+            maps_[(int)type].AddRange(map);
         }
 
         /// <summary>
@@ -88,8 +82,8 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public void RemoveDefectMap(int[] map, mcDefectMapType type)
         {
-            int n = EntryLength(map, type);
-            var entries = maps_[type];
+            int n = type == mcDefectMapType.mcDefectMapTypePixels ? 2 : type == mcDefectMapType.mcDefectMapTypeClusters ? 5 : 3;
+            var entries = maps_[(int)type];
             for (int i = 0; i < map.Length; i += n)
             {
                 int j = 0;
@@ -114,37 +108,26 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public McImage CorrectPixels(mcPixelCorrectionType mode, mcPixelCorrectionType fill, object target)
         {
-            if (mode != mcPixelCorrectionType.mcPixelCorrectorUseMapsAlways ||
-                fill != mcPixelCorrectionType.mcPixelCorrectorFillPixelMapWithNearestNeighbor)
-            {
-                throw new NotSupportedException("Only maps always, filled from the nearest neighbours, are supported.");
-            }
-            var image = McImageClass.Of(target);
-            int width = image.Width, height = image.Height, channels = image.Channels;
-            if ((DefectMapWidth != 0 && DefectMapWidth != width) || (DefectMapHeight != 0 && DefectMapHeight != height))
-            {
-                throw new ArgumentException("The defect maps are for another image size.", "target");
-            }
+            var image = (McImageClass)target;
+            int width = image.Width, height = image.Height;
             var mask = Mask(width, height);
             Func<int, int, bool> good = (x, y) => x >= 0 && y >= 0 && x < width && y < height && mask[y * width + x] == Defect.None;
             return image.ForEachActiveFrame((values, frame) =>
             {
                 var before = (double[])values.Clone();
+                Func<int, int, double> at = (px, py) => before[py * width + px];
                 for (int y = 0; y < height; y++)
                 {
                     for (int x = 0; x < width; x++)
                     {
                         var defect = mask[y * width + x];
-                        for (int c = 0; defect != Defect.None && c < channels; c++)
+                        double? value = defect == Defect.None ? null
+                            : defect == Defect.Row ? Interpolate(x, y, 0, 1, width, height, good, at)
+                            : defect == Defect.Column ? Interpolate(x, y, 1, 0, width, height, good, at)
+                            : RingMean(x, y, Math.Max(width, height), good, at);
+                        if (value.HasValue)
                         {
-                            Func<int, int, double> at = (px, py) => before[(py * width + px) * channels + c];
-                            double? value = defect == Defect.Row ? Interpolate(x, y, 0, 1, width, height, good, at)
-                                : defect == Defect.Column ? Interpolate(x, y, 1, 0, width, height, good, at)
-                                : RingMean(x, y, Math.Max(width, height), good, at);
-                            if (value.HasValue)
-                            {
-                                values[(y * width + x) * channels + c] = value.Value;
-                            }
+                            values[y * width + x] = value.Value;
                         }
                     }
                 }
@@ -177,22 +160,22 @@ namespace MediaCy.IQL.Spectral
                     }
                 }
             };
-            var pixels = maps_[mcDefectMapType.mcDefectMapTypePixels];
+            var pixels = maps_[(int)mcDefectMapType.mcDefectMapTypePixels];
             for (int i = 0; i < pixels.Count; i += 2)
             {
                 span(pixels[i], pixels[i + 1], 1, true, Defect.Pixel);
             }
-            var rows = maps_[mcDefectMapType.mcDefectMapTypeRows];
+            var rows = maps_[(int)mcDefectMapType.mcDefectMapTypeRows];
             for (int i = 0; i < rows.Count; i += 3)
             {
                 span(rows[i], rows[i + 1], rows[i + 2], true, Defect.Row);
             }
-            var columns = maps_[mcDefectMapType.mcDefectMapTypeColumns];
+            var columns = maps_[(int)mcDefectMapType.mcDefectMapTypeColumns];
             for (int i = 0; i < columns.Count; i += 3)
             {
                 span(columns[i], columns[i + 1], columns[i + 2], false, Defect.Column);
             }
-            var clusters = maps_[mcDefectMapType.mcDefectMapTypeClusters];
+            var clusters = maps_[(int)mcDefectMapType.mcDefectMapTypeClusters];
             for (int i = 0; i < clusters.Count; i += 5)
             {
                 var kind = (mcDefectMapType)clusters[i + 1];
@@ -263,28 +246,18 @@ namespace MediaCy.IQL.Spectral
             return null;
         }
 
-        private static int EntryLength(int[] map, mcDefectMapType type)
-        {
-            int n = type == mcDefectMapType.mcDefectMapTypePixels ? 2 : type == mcDefectMapType.mcDefectMapTypeClusters ? 5 : 3;
-            if (map == null || map.Length % n != 0)
-            {
-                throw new ArgumentException("A defect map holds whole entries of " + n + " values.", "map");
-            }
-            return n;
-        }
-
         public sealed class DefectMapIndexer
         {
-            private readonly McPixelCorrection owner_;
+            private readonly List<int>[] maps_;
 
-            internal DefectMapIndexer(McPixelCorrection owner)
+            internal DefectMapIndexer(List<int>[] maps)
             {
-                owner_ = owner;
+                maps_ = maps;
             }
 
             public int[] this[mcDefectMapType type]
             {
-                get { return owner_.maps_[type].ToArray(); }
+                get { return maps_[(int)type].ToArray(); }
             }
         }
     }

@@ -38,36 +38,18 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public McImage DerivativeWithMode(DerivativeMode mode, object target)
         {
-            var image = McImageClass.Of(target);
-            int width = image.Width, channels = image.Channels;
+            var image = (McImageClass)target;
+            int width = image.Width;
             return image.ForEachActiveFrame((values, frame) =>
             {
                 var before = (double[])values.Clone();
-                for (int y = 0; y < image.Height; y++)
+                for (int i = 0; i < values.Length; i++)
                 {
-                    for (int x = 0; x < width; x++)
-                    {
-                        for (int c = 0; c < channels; c++)
-                        {
-                            Func<int, double> at = dx => before[(y * width + Math.Clamp(x + dx, 0, width - 1)) * channels + c];
-                            double d;
-                            switch (mode)
-                            {
-                                case DerivativeMode.pdmCQuinticSG:
-                                    d = (-at(-3) + 9 * at(-2) - 45 * at(-1) + 45 * at(1) - 9 * at(2) + at(3)) / 60d;
-                                    break;
-                                case DerivativeMode.pdmOneWordFast:
-                                    d = at(1) - at(0);
-                                    break;
-                                case DerivativeMode.pdmOnFly:
-                                    d = at(0) - at(-1);
-                                    break;
-                                default:
-                                    throw new ArgumentException("Unknown derivative mode.", "mode");
-                            }
-                            values[(y * width + x) * channels + c] = d;
-                        }
-                    }
+                    int x = i % width;
+                    Func<int, double> at = dx => before[i - x + Math.Clamp(x + dx, 0, width - 1)];
+                    values[i] = mode == DerivativeMode.pdmCQuinticSG ? (-at(-3) + 9 * at(-2) - 45 * at(-1) + 45 * at(1) - 9 * at(2) + at(3)) / 60d
+                        : mode == DerivativeMode.pdmOneWordFast ? at(1) - at(0)
+                        : at(0) - at(-1);
                 }
             }, PixelFrame.Rule.Saturate);
         }
@@ -77,7 +59,7 @@ namespace MediaCy.IQL.Spectral
         /// </summary>
         public McImage Thresholding(double threshold, object target)
         {
-            return McImageClass.Of(target).ForEachActiveFrame((values, frame) =>
+            return ((McImageClass)target).ForEachActiveFrame((values, frame) =>
             {
                 for (int i = 0; i < values.Length; i++)
                 {
