@@ -165,9 +165,11 @@ namespace TorleTo.DataProcessing {
             files_.Clear();
             processes_.Clear();
 
-            // The compiler is given lower-cased text. For that reason every function name and
-            // keyword compared in this class is lower case.
-            string lowerFormulaString = formulaString.ToLower();
+            // The compiler is given lower-cased text, except between double quotes on a line, so
+            // a file path keeps its case. Every function name and keyword compared in this class
+            // is lower case.
+            string lowerFormulaString = Regex.Replace(formulaString, "\"[^\"\r\n]*\"|[^\"]+",
+                                                      m => m.Value[0] == '"' ? m.Value : m.Value.ToLower());
             int tokenSp;
             List<TOKENS[]> linesOut;
             try {

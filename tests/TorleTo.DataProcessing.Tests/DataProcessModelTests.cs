@@ -54,6 +54,18 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
+        public void AQuotedFilePathKeepsItsCaseAndTheRestIsReadLowerCase()
+        {
+            using (var files = new FrameFileMaker())
+            {
+                string operand = System.IO.Path.Combine(files.Folder, "Mixed", "Operand.spe");
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(operand));
+                FrameFileMaker.Write(operand, 8, 8, regions_.ToArray(), 1, (f, p) => p);
+                Assert.Null(Validate("Output = INPUT - \"" + operand + "\"", true));
+            }
+        }
+
+        [Fact]
         public void CompiledFormulaHoldsItsStepsInOrderAndTheRunnerReachesTheFormatTheyImply()
         {
             var formula = new FormulaParser().CompileToFormula("a = as32bit(input)\nb = a[1,2,1,3]\noutput = reduce(b, maximum)");

@@ -92,6 +92,28 @@ namespace TorleTo.DataProcessing.Tests
             }
         }
 
+        [Fact]
+        public void L16_ADefectMapForAnotherActiveAreaOrForNoneFailsValidation()
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                string map = FrameFileMaker.DefectMap(host.Folder, new string[0], new string[0], new string[0], new[] { "1,1" });
+                host.Set(Corrections + "BlemishCorrection.Enabled", true);
+                host.Set(Corrections + "BlemishCorrection.DefinitionFile", map);
+                Assert.Empty(host.Manager.Validate());
+
+                // A mismatch flags the sensor's size settings; a map without an active area only itself.
+                Func<IEnumerable<string>> flagged = () => Assert.Single(host.Manager.Validate(),
+                    v => v.FailedSetting.Name == Corrections + "BlemishCorrection.DefinitionFile").ConstraintErrors.Select(s => s.Name);
+                var lines = File.ReadAllLines(map);
+                File.WriteAllLines(map, lines.Select(l => l == "ActiveArea,8,6" ? "ActiveArea,8,5" : l));
+                Assert.Contains("Camera.Sensor.Layout.ActiveArea.Height", flagged());
+
+                File.WriteAllLines(map, lines.Where(l => l != "ActiveArea,8,6"));
+                Assert.DoesNotContain("Camera.Sensor.Layout.ActiveArea.Height", flagged());
+            }
+        }
+
         [Theory]
         [InlineData(CosmicRayCorrectionMethod.Median, 3)]
         [InlineData(CosmicRayCorrectionMethod.Slider, 7)]

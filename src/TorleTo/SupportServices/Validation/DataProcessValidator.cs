@@ -156,11 +156,25 @@ namespace TorleTo.SupportServices.Validation
         }
 
         /// <summary>
-        /// A defect map is checked by itself; it does not depend on the input format.
+        /// The defect map's own checks, then with input constraints and a known sensor format its
+        /// active area against the sensor's.
         /// </summary>
         public DataProcessValidationFailure ValidateBlemishCorrection(string defectMapFullPath, bool useInputConstraints)
         {
-            return ValidateBlemishCorrectionDefectMapFullPath(defectMapFullPath);
+            var errors = PathErrors(defectMapFullPath, ".csv", defectMap_).ToList();
+            if (errors.Count == 0 && useInputConstraints && InputSensorFormat != null)
+            {
+                var map = new DataStorage.FileInfo(defectMapFullPath);
+                if (!DataStorage.FileInfo.IsActiveAreaValid(map))
+                {
+                    errors.Add(DataProcessError.BlemishCorrectionDefinitionFileInvalid);
+                }
+                else if (map.ActiveAreaWidth != InputSensorFormat.SensorWidth || map.ActiveAreaHeight != InputSensorFormat.SensorHeight)
+                {
+                    errors.Add(DataProcessError.BlemishCorrectionInputFrameFormatActiveAreaDimensionsMismatch);
+                }
+            }
+            return Failure(errors);
         }
 
         public DataProcessValidationFailure ValidateBlemishCorrectionDefectMapFullPath(string defectMapFullPath)
