@@ -115,7 +115,7 @@ namespace TorleTo.DataProcessing
             Dictionary<string, object> addNodes = new Dictionary<string, object>();
 
             // create DataModified node
-            var dataModified = xmlDoc.CreateElement("DataModified", "http://instruments.example/spe/2009");
+            var dataModified = xmlDoc.CreateElement("DataModified", "http://www.vendor.example/spe/2009");
             // Keeps only the account name after the last backslash; with no backslash, LastIndexOf
             // gives -1 and the whole name is kept.
             string current_user = Environment.UserName;
@@ -126,7 +126,7 @@ namespace TorleTo.DataProcessing
             dataModified.SetAttribute("date", datetime_string);
 
             // create CrossSection node
-            var crossSection = xmlDoc.CreateElement(Name, "http://instruments.example/spe/2009");
+            var crossSection = xmlDoc.CreateElement(Name, "http://www.vendor.example/spe/2009");
             // Gives the inclusive extent whichever bound is larger; ymin 5 and ymax 14 give 10.
             var roiheight = (box.ymax + 1 > box.ymin) ? box.ymax + 1 - box.ymin : box.ymin - (box.ymax + 1);
             var roiwidth = (box.xmax + 1 > box.xmin) ? box.xmax + 1 - box.xmin : box.xmin - (box.xmax + 1);
@@ -142,14 +142,14 @@ namespace TorleTo.DataProcessing
             crossSection.SetAttribute("y", box.ymin.ToString(System.Globalization.CultureInfo.InvariantCulture));
             crossSection.SetAttribute("height", roiheight.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-            var dataSelection = xmlDoc.CreateElement("DataSelection", "http://instruments.example/spe/2009");
+            var dataSelection = xmlDoc.CreateElement("DataSelection", "http://www.vendor.example/spe/2009");
             // Frame indices are zero-based inside but written one-based: zmin 0 to zmax 9 is
             // written as frames 1 to 10.
             dataSelection.SetAttribute("frameStart", (box.zmin + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
             dataSelection.SetAttribute("frameEnd", (box.zmax + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             // create regionOfInterest node
-            var regionOfInterest = xmlDoc.CreateElement("RegionOfInterest", "http://instruments.example/spe/2009");
+            var regionOfInterest = xmlDoc.CreateElement("RegionOfInterest", "http://www.vendor.example/spe/2009");
             regionOfInterest.SetAttribute("x", OutputRegion[0].X.ToString(System.Globalization.CultureInfo.InvariantCulture));
             regionOfInterest.SetAttribute("width", OutputRegion[0].Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
             regionOfInterest.SetAttribute("xBinning", OutputRegion[0].XBinning.ToString(System.Globalization.CultureInfo.InvariantCulture));

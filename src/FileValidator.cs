@@ -9,8 +9,8 @@ namespace TorleTo.DataProcessing
     using TorleTo.DataStorage;
 
     /// <summary>
-    /// Checks post-process file names before a run, and throws on the first rule that fails. Input
-    /// and output names are compared from the stored properties, not from the argument.
+    /// Checks post-process file names before a run, and throws on the first rule that fails. The
+    /// name being set is compared with the stored name of the other file.
     /// </summary>
     internal class FileValidator
     {
@@ -32,9 +32,7 @@ namespace TorleTo.DataProcessing
 
         internal void ValidateInputFile(string fileName)
         {
-            // The same-name check runs before the argument is looked at, so it uses whatever
-            // InputFileName and OutputFileName already hold.
-            InputEqualOutputName();
+            InputEqualOutputName(fileName, OutputFileName);
             IsValidFileName(fileName);
             IsExtensionValid(fileName);
             DoesFileExist(fileName, false);
@@ -42,7 +40,7 @@ namespace TorleTo.DataProcessing
 
         internal void ValidateOutPutFile(string fileName)
         {
-            InputEqualOutputName();
+            InputEqualOutputName(InputFileName, fileName);
             IsValidFileName(fileName);
             IsExtensionValid(fileName);
             // The space check reads the size of InputFileName, so an input file has to exist when
@@ -97,17 +95,17 @@ namespace TorleTo.DataProcessing
             throw new ArgumentNullException("PostProcess: filename not valid " + path);
         }
 
-        private void InputEqualOutputName()
+        private void InputEqualOutputName(string inputFileName, string outputFileName)
         {
             // if both values are empty, there is no way to determine if they are the same, return and let the other rules catch the error.
-            if (string.IsNullOrEmpty(InputFileName) && string.IsNullOrEmpty(OutputFileName))
+            if (string.IsNullOrEmpty(inputFileName) && string.IsNullOrEmpty(outputFileName))
             {
                 return; 
             }
 
             // The comparison is ordinal and case-sensitive, so "a.spe" and "A.SPE" count as
             // different names.
-            if (InputFileName == OutputFileName)
+            if (inputFileName == outputFileName)
             {
                 throw new ArgumentException("PostProcess: Input file name same as output file name");
             }

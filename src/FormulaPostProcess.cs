@@ -187,7 +187,7 @@ namespace TorleTo.DataProcessing
       //formula
     	string[] formulaLines = Variables.FormulaString.Split(new[] { "\\n", "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
       XmlDocument document = new XmlDocument();
-      XmlElement modified = document.CreateElement("DataModified", "http://www.instrument-vendor.example/spe/2009");
+      XmlElement modified = document.CreateElement("DataModified", "http://www.vendor.example/spe/2009");
       string user = Environment.UserName;
       // Strips any domain prefix; with no backslash, LastIndexOf gives -1 and the whole name is
       // kept.
@@ -196,7 +196,7 @@ namespace TorleTo.DataProcessing
       modified.SetAttribute("user", user);
       string date = XmlConvert.ToString(DateTimeOffset.Now);
       modified.SetAttribute("date", date);
-      XmlElement dataProcessNode = document.CreateElement(Name, "http://www.instrument-vendor.example/spe/2009");
+      XmlElement dataProcessNode = document.CreateElement(Name, "http://www.vendor.example/spe/2009");
       XmlElement lineseq = document.CreateElement("Formula", "http://www.instrument-vendor.example/experiment/2009");
       XmlAttribute attr = document.CreateAttribute("count");
       attr.Value = XmlConvert.ToString(formulaLines.Length);
@@ -207,7 +207,7 @@ namespace TorleTo.DataProcessing
         lineElement.InnerText = line;
         lineseq.AppendChild(lineElement);
       }//dataselection
-      XmlElement frameRange = document.CreateElement("DataSelection", "http://www.instrument-vendor.example/spe/2009");
+      XmlElement frameRange = document.CreateElement("DataSelection", "http://www.vendor.example/spe/2009");
       // The stored frame numbers are one-based, while the variables are zero-based.
       frameRange.SetAttribute("frameStart", XmlConvert.ToString(Variables.StartingFrame+1));
       frameRange.SetAttribute("frameEnd", XmlConvert.ToString(Variables.EndingFrame+1));

@@ -173,10 +173,12 @@ namespace TorleTo.DataProcessing
                 // FramesToStore.
                 numberOfFramesToRead = router.SingleFrameWorkItemsRequired ? 1 : EnumerableUtils.NumberOfFramesToRead(totalSize, this.FramesToStore - frameNumber);
 
-                // Listen for cancel
+                // Listen for cancel; the token stops the router, which still waits for the frames
+                // not read.
                 if (this.worker_.CancellationPending)
                 {
                     e.Cancel = true;
+                    this.cancellationTokenSource_.Cancel();
                     break;
                 }
             }
@@ -345,7 +347,7 @@ namespace TorleTo.DataProcessing
             for (long accumulationFrame = 0; accumulationFrame < this.Accumulations + this.InitialSkips; accumulationFrame++)
             {
                 var workItem = DataWorkItem.Create(accumulationFrame + 1, router.Route.InputFormat, 1, false);
-                ReadSingleFrame(workItem.Data, frame + accumulationFrame);
+                ReadSingleFrame(workItem, frame + accumulationFrame);
                 router.ProcessAsync(workItem);
             }
 
@@ -367,12 +369,14 @@ namespace TorleTo.DataProcessing
         /// since synchronous call ,dont read file asynchronously,
         /// reads single frame from the file
         /// </summary>
-        private void ReadSingleFrame(byte[] data, long frame)
+        private void ReadSingleFrame(DataWorkItem workItem, long frame)
         {
             ValidateFileAndFrame(frame);
             // Frames are packed back to back after a fixed header of dataOffset bytes.
             long fileOffset = (frame * this.FrameStride) + dataOffset;
-            this.SpeReader_.Read(data, fileOffset, this.FrameStride);
+            byte[] frameData = new byte[this.FrameStride];
+            this.SpeReader_.Read(frameData, fileOffset, this.FrameStride);
+            CopySelectedRegion(frameData, workItem);
         }
 
         /// <summary>
@@ -457,45 +461,27 @@ namespace TorleTo.DataProcessing
             long totalFrames = this.FramesToStore - StartFrame;
             Task<DataProcessingResult> result = router.Start(this.cancellationTokenSource_.Token, totalFrames / this.Accumulations, true, 0);
             router.ProgressInfo.StorageProgress.ProgressUpdated += this.StorageProgressCrossSection;
-            int size = PixelDataFormatInfo.Get(this.InDataType).Size;
-            int rowOffset = 0;
-            // Regions are stored one after another in a frame; this sums the binned sizes of those
-            // before SelectedRoi, e.g. one 100x50 region with 2x1 binning at 2 bytes each gives
-            // 5000.
-            for (int count = 0; count < this.SelectedRoi; count++)
-            {
-                int sr = this.Regions[count].Width / this.Regions[count].XBinning;
-                int er = this.Regions[count].Height / this.Regions[count].YBinning;
-                rowOffset = rowOffset + (sr * er * size);
-            }
 
             byte[] rowContainingData = new byte[FrameStride];
             long filePosition = (this.FrameStride * this.StartFrame) + dataOffset;
-            // Size of the first frame set, used as the source of the bytes that follow the region
-            // data in a frame.
-            int offset = this.SpeReader_.FrameSets[0].Size; // get the in-image offset here
 
             for (long frameNumber = this.StartFrame; frameNumber < this.FramesToStore; frameNumber++)
             {
                 long actualFrameNumber = frameNumber + 1; // Frame number always on base 1
                 var workItem = DataWorkItem.Create(actualFrameNumber, router.Route.InputFormat, 1, false);
                 this.SpeReader_.Read(rowContainingData, filePosition, this.FrameStride);
-                // Copies only the selected region from the whole frame into the work item.
-                Buffer.BlockCopy(rowContainingData, rowOffset, workItem.Data, 0, workItem.RouteFormat.FrameFormat.Size);
-                int remaining = workItem.RouteFormat.FrameFormat.Stride - workItem.RouteFormat.FrameFormat.Size;
-                if (remaining > 0)
-                {
-                    Buffer.BlockCopy(rowContainingData, offset, workItem.Data, workItem.RouteFormat.FrameFormat.Size, remaining);
-                }
+                CopySelectedRegion(rowContainingData, workItem);
 
                 // Steps one frame at a time, since each frame is a separate work item.
                 filePosition = (this.FrameStride * (frameNumber + 1)) + dataOffset; // always move by one to adjust for accumulation
                 router.ProcessAsync(workItem);
 
-                // Listen for cancel
+                // Listen for cancel; the token stops the router, which still waits for the frames
+                // not read.
                 if (this.worker_.CancellationPending)
                 {
                     e.Cancel = true;
+                    this.cancellationTokenSource_.Cancel();
                     break;
                 }
             }
@@ -517,6 +503,35 @@ namespace TorleTo.DataProcessing
                 }
 
                 router.ProgressInfo.StorageProgress.ProgressUpdated -= this.StorageProgressCrossSection;
+            }
+        }
+
+        /// <summary>
+        /// Copies only the selected region from a whole frame into the work item, which holds the
+        /// route's input format, then the bytes that follow the region data.
+        /// </summary>
+        private void CopySelectedRegion(byte[] rowContainingData, DataWorkItem workItem)
+        {
+            int size = PixelDataFormatInfo.Get(this.InDataType).Size;
+            int rowOffset = 0;
+            // Regions are stored one after another in a frame; this sums the binned sizes of those
+            // before SelectedRoi, e.g. one 100x50 region with 2x1 binning at 2 bytes each gives
+            // 5000.
+            for (int count = 0; count < this.SelectedRoi; count++)
+            {
+                int sr = this.Regions[count].Width / this.Regions[count].XBinning;
+                int er = this.Regions[count].Height / this.Regions[count].YBinning;
+                rowOffset = rowOffset + (sr * er * size);
+            }
+
+            // Size of the first frame set, used as the source of the bytes that follow the region
+            // data in a frame.
+            int offset = this.SpeReader_.FrameSets[0].Size; // get the in-image offset here
+            Buffer.BlockCopy(rowContainingData, rowOffset, workItem.Data, 0, workItem.RouteFormat.FrameFormat.Size);
+            int remaining = workItem.RouteFormat.FrameFormat.Stride - workItem.RouteFormat.FrameFormat.Size;
+            if (remaining > 0)
+            {
+                Buffer.BlockCopy(rowContainingData, offset, workItem.Data, workItem.RouteFormat.FrameFormat.Size, remaining);
             }
         }
 

@@ -201,11 +201,12 @@ namespace TorleTo.DataProcessing.Tests
 
         /// <summary>
         /// The post-process element of the file's last DataModified history entry (the entry's
-        /// single child, named after the post-process).
+        /// single child, named after the post-process), both in the footer's namespace.
         /// </summary>
         public static XElement History(string path)
         {
-            return Footer(path).Descendants().Last(e => e.Name.LocalName == "DataModified").Elements().Single();
+            XElement footer = Footer(path);
+            return footer.Descendants(footer.Name.Namespace + "DataModified").Last().Elements().Single(e => e.Name.Namespace == footer.Name.Namespace);
         }
     }
 }

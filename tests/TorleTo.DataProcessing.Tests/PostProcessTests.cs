@@ -78,10 +78,13 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal(Errors.FileDoesNotExist, result.FailedError);
         }
 
-        [Fact]
-        public void CancelledRunLeavesNoOutputFile()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CancelledRunLeavesNoOutputFile(bool atOnce)
         {
-            // Enough 1 MB frames that the run is still busy when the first frame is stored.
+            // Enough 1 MB frames that the run is still busy when the first frame is stored; the
+            // cancel comes from the first progress report or right after DoIt.
             var large = new[] { new RegionOfInterest(0, 1024, 1, 0, 512, 1) };
             string input = Path.Combine(files_.Folder, "large.spe");
             FrameFileMaker.Write(input, 1024, 512, large, 40, (f, p) => p);
@@ -98,6 +101,7 @@ namespace TorleTo.DataProcessing.Tests
             background.PostProcessCompletedEvent += (s, e) => { completion = e; done.Set(); };
 
             Assert.True(background.DoIt());
+            cancelled |= atOnce && background.CancelIt();
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
 
             Assert.True(cancelled);
@@ -106,6 +110,19 @@ namespace TorleTo.DataProcessing.Tests
             // is deleted.
             Assert.True(SpinWait.SpinUntil(() => background.PostProcessState == PostProcessingState.CancelDone
                 && !File.Exists(background.OutputFileToWrite), TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void AnOutputNamedLikeTheInputIsRefusedAndAnotherIsTaken()
+        {
+            string input = files_.Make("in.spe", TwoRegions, 1, (f, p) => p);
+            var background = new BackGroundPostProcess();
+            background.InputFileToRead = input;
+
+            Assert.Throws<ArgumentException>(() => background.OutputFileToWrite = input);
+            string output = Path.Combine(files_.Folder, "out.spe");
+            background.OutputFileToWrite = output;
+            Assert.Equal(output, background.OutputFileToWrite);
         }
 
         [Fact]

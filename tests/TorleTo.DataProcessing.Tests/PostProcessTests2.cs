@@ -22,14 +22,14 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         private static CrossSectionPostProcess CrossSection(string name, CrossSectionDirection axes, CrossSectionMethod method,
-            int xmin, int xmax, int ymin, int ymax, long zmin, long zmax, RegionOfInterest region)
+            int xmin, int xmax, int ymin, int ymax, long zmin, long zmax, RegionOfInterest region, int selectedRoi = 0)
         {
             var crossSection = new CrossSectionPostProcess(name)
             {
                 AreaOfInterestBox = new LongBox3D { xmin = xmin, xmax = xmax, ymin = ymin, ymax = ymax, zmin = zmin, zmax = zmax },
                 OperationAxes = axes,
                 FrameCombination = method,
-                SelectedRoi = 0,
+                SelectedRoi = selectedRoi,
                 OutputRegion = new RegionOfInterestCollection(new[] { region }),
             };
             crossSection.Setup();
@@ -54,7 +54,7 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal("CrossSection", history.Name.LocalName);
             Assert.Equal("Vertical", (string)history.Attribute("type"));
             Assert.Equal("Sum", (string)history.Attribute("method"));
-            XElement selection = history.Elements().Single();
+            XElement selection = history.Element(history.Name.Namespace + "DataSelection");
             Assert.Equal("2", (string)selection.Attribute("frameStart"));
             Assert.Equal("3", (string)selection.Attribute("frameEnd"));
         }
@@ -79,6 +79,22 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal("2,3,4", Mapping(extract.OutputFileToWrite));
             Assert.Equal(PostProcessBase.DataExtract, history.Name.LocalName);
             Assert.Null(history.Attribute("type"));
+        }
+
+        [Fact]
+        public void P5_APreviewOfTheSecondRegionIsTheMatchingFrameOfTheRun()
+        {
+            // Rows 1..2 of region 1 (4x3, pixels 16..27), with the frame-tracking trailer.
+            string input = files_.Make("in.spe", TwoRegions, 3, (f, p) => 100 * f + p, tracking: true);
+            var extract = CrossSection(PostProcessBase.DataExtract, CrossSectionDirection.Filter, CrossSectionMethod.Sum, 0, 3, 1, 2, 0, 2, TwoRegions[1], 1);
+            extract.InputFileToRead = input;
+            extract.TryFrame = 1;
+
+            double[] tried = Pixels(extract.TryIt());
+            double[][] frames = files_.RunToEnd(extract, input, out RegionOfInterest[] regions, out XElement history);
+
+            Assert.Equal(Enumerable.Range(20, 8).Select(p => 100.0 + p), frames[1]);
+            Assert.Equal(frames[1], tried);
         }
 
         [Fact]
@@ -175,7 +191,7 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal(TwoRegions, regions);
             Assert.Equal("FormulaCalculation", history.Name.LocalName);
             Assert.Equal("output = input * 2 + 1", history.Descendants().Single(e => e.Name.LocalName == "FormulaLine").Value);
-            XElement selection = history.Elements().Single(e => e.Name.LocalName == "DataSelection");
+            XElement selection = history.Element(history.Name.Namespace + "DataSelection");
             Assert.Equal("2", (string)selection.Attribute("frameStart"));
             Assert.Equal("3", (string)selection.Attribute("frameEnd"));
         }
