@@ -24,8 +24,8 @@ namespace TorleTo.DataProcessing
 
         internal void ClearWorkPlace()
         {
-            // A single space counts as non-empty, so the equality check in InputEqualOutputName
-            // still runs and throws when both names are left cleared.
+            // A single space counts as non-empty, so InputEqualOutputName compares a name set
+            // afterwards with it instead of skipping the check.
             InputFileName = " ";
             OutputFileName = " ";
         }
