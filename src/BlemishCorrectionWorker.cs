@@ -197,7 +197,7 @@ namespace TorleTo.DataProcessing
                 mcPixelCorrect.DefectMapHeight = reg.Height;
                 mcPixelCorrect.DefectMapWidth = reg.Width;
 
-                if ( SetPixelCorrectionMap( mcPixelCorrect, cnt ) )
+                if ( CreateDefectROI_ != null && SetPixelCorrectionMap( mcPixelCorrect, cnt ) )
                 {
                     McPixelCorrectionList_.Add( (int)cnt, mcPixelCorrect );
                 }
@@ -289,8 +289,8 @@ namespace TorleTo.DataProcessing
             // split it
             String[] parsedVersion = verString.Split( new Char[] {','}, StringSplitOptions.RemoveEmptyEntries );
 
-            // More than three fields is rejected.
-            if ( parsedVersion.Count() > 3 )
+            // Any count other than three fields is rejected.
+            if ( parsedVersion.Count() != 3 )
             {
                 return new BlemishFileVersion( -1, -1, true );
             }
