@@ -382,10 +382,14 @@ namespace TorleTo.DataProcessing
             {
                 Ope = m_token;
                 Scan();
-                // A minus right after *, / or ^ is parsed as a full expression, so "a*-b+c" binds
-                // the +c into the right operand.
+                // A minus right after *, / or ^ negates only the next factor, so "a*-b+c" keeps
+                // the +c outside the right operand.
                 if (m_token == TOKENS.TKN_MINUS)
-                    Parser_E();
+                {
+                    Scan();
+                    Parser_F();
+                    m_PS[m_pc++] = TOKENS.TKN_UMINUS;
+                }
                 else
                     Parser_F();
                 m_PS[m_pc++] = Ope;
@@ -693,7 +697,7 @@ namespace TorleTo.DataProcessing
                     if (cntExps > 1)
                         SyntaxError(CMPLR_ERROR.CMPLR_ERR_ILGL_NUMBER, m_LineNumber);
                     // A sign right after 'e' belongs to the exponent, as in "1e-3".
-                    if (m_pLnBuf[1] == '-' || m_pLnBuf[1] == '+')
+                    if (m_pLnBuf.Length > 1 && (m_pLnBuf[1] == '-' || m_pLnBuf[1] == '+'))
                     {
                         AsciiTxtToInterpret += m_pLnBuf[1];
                         m_pLnBuf = m_pLnBuf.Remove(0, 1);
@@ -1294,6 +1298,11 @@ namespace TorleTo.DataProcessing
                             m_Temp[m_tmp++] = (Math.Pow(T1, T2));
                             break;
                     }
+                }
+                else if (m_tmp > 1)
+                {
+                    m_tmp -= 2;
+                    m_Temp[m_tmp++] = VAR_FRAME;
                 }
             }
             return calcNoErr;

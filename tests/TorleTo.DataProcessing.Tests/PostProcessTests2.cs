@@ -194,6 +194,10 @@ namespace TorleTo.DataProcessing.Tests
             XElement selection = history.Element(history.Name.Namespace + "DataSelection");
             Assert.Equal("2", (string)selection.Attribute("frameStart"));
             Assert.Equal("3", (string)selection.Attribute("frameEnd"));
+
+            // A minus after * negates only the next factor: 2 * -3 + 10 is 4.
+            formula.Variables.FormulaString = "output = input + 2 * -3 + 10";
+            Assert.Equal(Enumerable.Range(0, 28).Select(p => 10.0 * 2 + p + 4), Pixels(formula.TryIt()));
         }
 
         [Fact]
