@@ -36,12 +36,11 @@ namespace TorleTo.DataProcessing
             }
 
             // An empty field makes this index throw rather than fail quietly.
-            if (!char.IsDigit(defectValues[0][0]))
+            if (!char.IsDigit(defectValues[0][0]) || !CreateDefectROI.TryParseField(defectValues[0], out _))
             {
                 return;
             }
 
-            // XmlConvert throws on text that starts with a digit but is not a valid integer.
             this.ID = XmlConvert.ToInt32(defectValues[0]);
 
             if (this.ID < 1)
@@ -56,14 +55,14 @@ namespace TorleTo.DataProcessing
 
             this.DefectType = XmlConvert.ToChar(defectValues[1]);
 
-            if (!char.IsDigit(defectValues[2][0]))
+            if (!char.IsDigit(defectValues[2][0]) || !CreateDefectROI.TryParseField(defectValues[2], out _))
             {
                 return;
             }
 
             this.Column = XmlConvert.ToInt32(defectValues[2]);
 
-            if (!char.IsDigit(defectValues[3][0]))
+            if (!char.IsDigit(defectValues[3][0]) || !CreateDefectROI.TryParseField(defectValues[3], out _))
             {
                 return;
             }
@@ -74,7 +73,7 @@ namespace TorleTo.DataProcessing
             // failed.
             if (defectValues.Count() >= 5)
             {
-                if (!char.IsDigit(defectValues[4][0]))
+                if (!char.IsDigit(defectValues[4][0]) || !CreateDefectROI.TryParseField(defectValues[4], out _))
                 {
                     return;
                 }

@@ -1,8 +1,8 @@
 using System;
-using System.Xml;
 using TorleTo.SensingDevices;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 
 namespace TorleTo.DataProcessing
@@ -212,14 +212,13 @@ namespace TorleTo.DataProcessing
                     FailureType |= Failure.Error;
                     break;
                 }
-                // Only the first character of each field is checked, so a field like "1a" still
-                // reaches XmlConvert.ToInt32, which throws FormatException rather than setting a
-                // warning.
-                if (char.IsDigit(separatorValues[0][0]) && char.IsDigit(separatorValues[1][0]) && char.IsDigit(separatorValues[2][0]))
+                // Each field must start with a digit and parse fully as an int; otherwise the line
+                // is recorded as a warning.
+                int column, row, clusterHeight;
+                if (char.IsDigit(separatorValues[0][0]) && char.IsDigit(separatorValues[1][0]) && char.IsDigit(separatorValues[2][0])
+                    && TryParseField(separatorValues[0], out column) && TryParseField(separatorValues[1], out row)
+                    && TryParseField(separatorValues[2], out clusterHeight))
                 {
-                    int column = XmlConvert.ToInt32(separatorValues[0]);
-                    int row = XmlConvert.ToInt32(separatorValues[1]);
-                    int clusterHeight = XmlConvert.ToInt32(separatorValues[2]);
                     TryAddColumnPoint(column, row, clusterHeight, columnDefects);
                 }
                 else
@@ -229,6 +228,12 @@ namespace TorleTo.DataProcessing
                 }
             }
             return columnDefects;
+        }
+
+        internal static bool TryParseField(string value, out int result)
+        {
+            return int.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign,
+                NumberFormatInfo.InvariantInfo, out result);
         }
 
         private bool isColumnPointsValid(int x, int y, int height)
@@ -294,11 +299,11 @@ namespace TorleTo.DataProcessing
                     FailureType |= Failure.Error;
                     break;
                 }
-                if (char.IsDigit(separatorValues[0][0]) && char.IsDigit(separatorValues[1][0]) && char.IsDigit(separatorValues[2][0]))
+                int column, row, clusterWidth;
+                if (char.IsDigit(separatorValues[0][0]) && char.IsDigit(separatorValues[1][0]) && char.IsDigit(separatorValues[2][0])
+                    && TryParseField(separatorValues[0], out column) && TryParseField(separatorValues[1], out row)
+                    && TryParseField(separatorValues[2], out clusterWidth))
                 {
-                    int column = XmlConvert.ToInt32(separatorValues[0]);
-                    int row = XmlConvert.ToInt32(separatorValues[1]);
-                    int clusterWidth = XmlConvert.ToInt32(separatorValues[2]);
                     TryAddRowPoint(column, row, clusterWidth, rowDefects);
                 }
                 else
@@ -383,10 +388,10 @@ namespace TorleTo.DataProcessing
                     FailureType |= Failure.Error;
                     break;
                 }
-                if (char.IsDigit(separatorValues[0][0]) && char.IsDigit(separatorValues[1][0]))
+                int column, row;
+                if (char.IsDigit(separatorValues[0][0]) && char.IsDigit(separatorValues[1][0])
+                    && TryParseField(separatorValues[0], out column) && TryParseField(separatorValues[1], out row))
                 {
-                    int column = XmlConvert.ToInt32(separatorValues[0]);
-                    int row = XmlConvert.ToInt32(separatorValues[1]);
                     TryAddPixelPoint(column, row, pixelDefects);
                 }
                 else
