@@ -12,7 +12,7 @@ namespace TorleTo.DataProcessing
     internal class DataProcessWorker : DataWorker
     {
         private DataProcessFormula formula_ = DataProcessFormula.Empty;
-        private List<DataWorker> formulaRoute_;
+        private List<DataWorker> formulaRoute_ = new List<DataWorker>();
         /// <summary>
         /// Per child worker, the reference-file sources feeding its primary and its secondary
         /// input; both are rebuilt in OnPrepareWorkSpace.

@@ -175,6 +175,18 @@ namespace TorleTo.DataProcessing.Tests
         }
 
         [Fact]
+        public void L15_FormulasSwitchedOnBeforeAnyFormulaIsSetPassTheFramesThrough()
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                host.Set(Formulas + "Enabled", true);
+                var frames = LiveRouteHost.Frames(2);
+
+                Assert.Equal(LiveRouteHost.Split(frames), host.AcquireAndRead(frames).Pixels);
+            }
+        }
+
+        [Fact]
         public void L16_AFormulaStepThatDoesNotFitTheRoutesInputFailsItsSettingWithItsLine()
         {
             using (var host = LiveRouteHost.Create())
