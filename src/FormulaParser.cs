@@ -762,9 +762,9 @@ namespace TorleTo.DataProcessing {
                     int dataIndex = function.Parameters-1;
                     int binningParams = function.Parameters - 3;
                     bool isValidNumParams = true;
-                    // With more than one pair, Parameters - 3 must be even. For example, 5
-                    // parameters give 2, which passes, while 4 give 1, which is rejected.
-                    if (binningParams > 0 && binningParams%2!=0) {
+                    // Parameters - 3 must be even. For example, 5 parameters give 2, which
+                    // passes, while 4 give 1 and 2 give -1, which are rejected.
+                    if (binningParams%2!=0) {
                         isValidNumParams = false;
                     }
                     int goodConstants = 0;
@@ -773,7 +773,7 @@ namespace TorleTo.DataProcessing {
                     // errors below.
                     for(int i=0; i<function.Parameters-1; i++){
                         if(IsConstant(operands[i])){
-                            if(((CompiledConstant)operands[i]).Value>0){
+                            if(GetOperandValueFloat(operands[i])>0){
                                 goodConstants++;
                             }
                         }
@@ -793,7 +793,7 @@ namespace TorleTo.DataProcessing {
                         if(!IsConstant(operands[i])){
                             formulaProblems_.Add(new StringFormulaSyntaxErrorDetails(StringFormulaSyntaxError.InvalidConstantParameter,currentLineNumber_,function.Name,function.Parameters-i));
                         } else {
-                            if(((CompiledConstant)operands[i]).Value<=0){
+                            if(GetOperandValueFloat(operands[i])<=0){
                                 if(i%2==0){
                                     formulaProblems_.Add(new StringFormulaSyntaxErrorDetails(StringFormulaSyntaxError.InvalidBinningStatement, currentLineNumber_, function.Name, function.Parameters-i));
                                 } else {

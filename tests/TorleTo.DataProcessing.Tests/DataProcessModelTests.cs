@@ -51,6 +51,11 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal(3, step.LineNumber);
             Assert.Equal(new[] { DataProcessError.InputFrameRegionOutOfBounds }, step.Errors);
             Assert.Null(Validate(crop, false));
+
+            // softwarebin takes its constants in pairs, a variable holding a value among them; one
+            // alone is too few.
+            Assert.Null(Validate("b = 2\noutput = softwarebin(input, b, 1)", true));
+            Assert.Equal(StringFormulaSyntaxError.InvalidParameterCount, Assert.Single(Validate("output = softwarebin(input, 2)", true).SyntaxFailure.Errors).Error);
         }
 
         [Fact]
