@@ -161,9 +161,9 @@ namespace TorleTo.DataProcessing
       {
         // Preview starts early enough to cover skips and accumulations ending at PreviewFrame,
         // clamped to 0: preview 10, skips 2 and inputs 3 give start 6 and 11 stored.
-        startAt_ = Math.Max( variables_.PreviewFrame - (outLoopFrameFLow.InitialSkipFrames.Value) - (outLoopFrameFLow.InputFrames.Value - 1), 0);
+        startAt_ = Math.Max( variables_.PreviewFrame - (outLoopFrameFLow.InitialSkipFrames ?? 0) - ((outLoopFrameFLow.InputFrames ?? 1) - 1), 0);
         inputFilePostProcess_.StartFrame = startAt_;
-        inputFilePostProcess_.FramesToStore = startAt_+ (outLoopFrameFLow.InitialSkipFrames.Value) + (outLoopFrameFLow.InputFrames.Value);
+        inputFilePostProcess_.FramesToStore = startAt_+ (outLoopFrameFLow.InitialSkipFrames ?? 0) + (outLoopFrameFLow.InputFrames ?? 1);
       }
       // Step 5: ---
       // Nothing needs to be done in this post process for the output block.
