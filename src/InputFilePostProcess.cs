@@ -197,9 +197,9 @@ namespace TorleTo.DataProcessing
             }
             finally
             {
-                // Touching Result on a faulted task throws again, so this check runs only when the
-                // task finished or was cancelled.
-                if (result.Result == null || result.Result.Aborted)
+                // Touching Result on a faulted or cancelled task throws again, so those states are
+                // checked first.
+                if (result.IsCanceled || result.IsFaulted || result.Result == null || result.Result.Aborted)
                 {
                     e.Cancel = true;
                 }
@@ -392,6 +392,11 @@ namespace TorleTo.DataProcessing
             {
                 ReadInputFileInfo(this.FileName);
             }
+            else if (this.DataReader_ == null)
+            {
+                this.DataReader_ = this.ReadFileInfo.OpenRead(this.FileName);
+                this.SpeReader_ = this.DataReader_ as SpeReader;
+            }
             // Frames are numbered from 0, so the last valid index is FramesToStore - 1.
             if (frame > (this.FramesToStore - 1))
             {
@@ -497,7 +502,7 @@ namespace TorleTo.DataProcessing
             }
             finally
             {
-                if (result.Result == null || result.Result.Aborted)
+                if (result.IsCanceled || result.IsFaulted || result.Result == null || result.Result.Aborted)
                 {
                     e.Cancel = true;
                 }
