@@ -242,15 +242,15 @@ namespace TorleTo.DataProcessing
                 }
             try
             {
-                // metaLoc is never set true here, so the timestamp values are not read in this
-                // method.
+                // The timestamp values are read when either exposure timestamp is declared.
+                metaLoc = Start || End;
                 if (metaLoc)
                 {
                     if (Start) StartStamp.value = br.ReadUInt64();
                     if (End) EndStamp.value = br.ReadUInt64();
                 }
                 // The frame number is read as an 8-byte unsigned value from the position reached
-                // past the pixel data.
+                // past the pixel data and any timestamps.
                 if (FrameTrack)
                 {
                     FrameTag.value = br.ReadUInt64();
