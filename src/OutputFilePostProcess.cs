@@ -609,8 +609,8 @@ namespace TorleTo.DataProcessing
 
     private void InitializeBlobMetaData(LFMetaData lfm)
     {
-      // This resets the accumulated strings and write mode before a new read. The Is* flags are
-      // not cleared here, so values from a previous file persist unless they are set again.
+      // This resets the accumulated strings and write mode before a new read; every tracking flag
+      // is then set again from this file's metadata.
       ClearMetaData();
 
       IsGateTracking = lfm.GateTracking;
@@ -618,6 +618,7 @@ namespace TorleTo.DataProcessing
       InitializeTrackingInformation(lfm);
 
       frameTrackingNumberRelativeOffset_ = 0;
+      IsFrameTracking = lfm.FrameTrack;
 
       if (lfm.FrameTrack == true)
       {
@@ -627,6 +628,7 @@ namespace TorleTo.DataProcessing
       }
 
       exposureEndedTimeStampRelativeOffset_ = 0;
+      IsEndExposure = lfm.End;
       if (lfm.End == true)
       {
         IsEndExposure = true;
@@ -645,6 +647,7 @@ namespace TorleTo.DataProcessing
       }
 
       exposureStartedTimeStampRelativeOffset_ = 0;
+      IsStartExposure = lfm.Start;
       if (lfm.Start == true)
       {
         IsStartExposure = true;
@@ -679,11 +682,13 @@ namespace TorleTo.DataProcessing
       gateTrackingWidthRelativeOffset_ = 0;
       gateTrackingDelayRelativeOffset_ = 0;
       modulationTrackingRelativeOffset_ = 0;
+      IsGateTrackingDelay = false;
+      IsGateTrackingWidth = false;
 
       if (IsModulationTracking)
       {
         // Modulation phase is an 8-byte double placed in the last 8 bytes of the frame stride. The
-        // gate offsets set below assign directly and do not stack under it.
+        // gate offsets set below stack under it.
         modulationTrackingRelativeOffset_ = (int)(-sizeof(double));
         lastMetadataRelativeOffset_ = (int)(-sizeof(double));
       }
@@ -698,25 +703,25 @@ namespace TorleTo.DataProcessing
         IsGateTrackingDelay = true;
         IsGateTrackingWidth = true;
 
-        gateTrackingWidthRelativeOffset_ = (int)(-sizeof(double));
-        // With both gate components present, width sits in the last 8 bytes and delay in the 8
-        // before it (-16). Any later field must start below -16.
-        gateTrackingDelayRelativeOffset_ = (int)(-sizeof(double)) - (int)(sizeof(double));
-        lastMetadataRelativeOffset_ = (int)(-(2 * sizeof(double)));
+        gateTrackingWidthRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
+        // With both gate components present, width sits in the 8 bytes below any modulation phase
+        // and delay in the 8 before it. Any later field must start below the delay.
+        gateTrackingDelayRelativeOffset_ = gateTrackingWidthRelativeOffset_ - (int)(sizeof(double));
+        lastMetadataRelativeOffset_ = gateTrackingDelayRelativeOffset_;
       }
       else
       {
         if (lfm.GateTrackingComponents[0].Tag.ToLower() == "width")
         {
           IsGateTrackingWidth = true;
-          gateTrackingWidthRelativeOffset_ = (int)(-sizeof(double));
+          gateTrackingWidthRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
         }
         else
         {
           IsGateTrackingDelay = true;
-          gateTrackingDelayRelativeOffset_ = (int)(-sizeof(double));
+          gateTrackingDelayRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
         }
-        lastMetadataRelativeOffset_ = (int)(-sizeof(double));
+        lastMetadataRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
       }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using TorleTo.DataStorage;
@@ -79,6 +80,32 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal("2,3,4", Mapping(extract.OutputFileToWrite));
             Assert.Equal(PostProcessBase.DataExtract, history.Name.LocalName);
             Assert.Null(history.Attribute("type"));
+        }
+
+        [Fact]
+        public void P5_FrameCrossSectionMapsGateAndModulationValuesAndThenRunsOnAFileWithoutThem()
+        {
+            using (var host = LiveRouteHost.Create())
+            {
+                // The live route writes 3 frames whose trailers hold gate delay, gate width and
+                // modulation phase, 8 bytes each, in that order.
+                host.Track(new MetaDataTrackingComponents(new List<TimeStamp>(), new FrameTracking(false, 64),
+                    new List<TrackingComponent> { new TrackingComponent("Delay", 64, true, -24, "Double"), new TrackingComponent("Width", 64, true, -16, "Double") },
+                    new List<TrackingComponent> { new TrackingComponent("Phase", 64, true, -8, "Double") }, LiveRouteHost.FrameBytes + 24));
+                string input = host.SaveResultTo("gated.spe");
+                host.Acquire(LiveRouteHost.Frames(3), trailer: i => new[] { 10.0 + i, 20.0 + i, 30.0 + i }.SelectMany(BitConverter.GetBytes).ToArray());
+                var frameSection = CrossSection("CrossSection", CrossSectionDirection.Frame, CrossSectionMethod.Sum, 0, 7, 0, 1, 0, 2, LiveRouteHost.Regions[0]);
+                files_.RunToEnd(frameSection, input, out _, out _);
+
+                var mapped = Footer(frameSection.OutputFileToWrite).Descendants().Where(e => e.Name.LocalName.EndsWith("TrackingInformation"))
+                    .ToDictionary(e => (string)e.Attribute("component"), e => e.Value);
+                Assert.Equal(new[] { "10,11,12", "20,21,22", "30,31,32" }, new[] { mapped["Delay"], mapped["Width"], mapped["Phase"] });
+
+                // The same post-process then reads a file without a trailer.
+                string plain = files_.Make("plain.spe", new[] { LiveRouteHost.Regions[0] }, 3, (f, p) => p);
+                Assert.Equal(120.0, files_.RunToEnd(frameSection, plain, out _, out _).Single()[0]);
+                Assert.DoesNotContain(Footer(frameSection.OutputFileToWrite).Descendants(), e => e.Name.LocalName.EndsWith("TrackingInformation"));
+            }
         }
 
         [Fact]
