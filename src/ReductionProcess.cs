@@ -52,8 +52,8 @@ namespace TorleTo.DataProcessing
         private double ComputeStatistics(DataWorkItem workItem, int frame, int region, int regionOffset)
         {
             // Byte offset of the region: the frame's start plus the strides of the input regions
-            // before it (regionOffset counts output regions).
-            int startFramePixelIndex = (frame * workItem.RouteFormat.FrameFormat.Stride) + workItem.RouteFormat.FrameFormat.RegionFormats.Take(region).Sum(r => r.Stride);
+            // before it (regionOffset).
+            int startFramePixelIndex = (frame * workItem.RouteFormat.FrameFormat.Stride) + regionOffset;
             int totalPixels = workItem.RouteFormat.FrameFormat.RegionFormats[region].Height * 
                                     workItem.RouteFormat.FrameFormat.RegionFormats[region].Width;
 
@@ -115,14 +115,17 @@ namespace TorleTo.DataProcessing
             for (Int32 i = 0; i < workItem.Frames; i++)                  // for frame
             {
                 int regionOffset = 0;                                   // for region
-                // Loops over the input region count but advances by the output region strides, so
-                // input and output must have the same number of regions.
+                int inputRegionOffset = 0;                              // for input region
+                // Loops over the input region count, advancing the input offset by the input region
+                // strides and the output offset by the output region strides, so input and output
+                // must have the same number of regions.
                 for (Int32 j = 0; j < workItem.RouteFormat.FrameFormat.RegionFormats.Count; //for region
-                    regionOffset += OutputFormat.FrameFormat.RegionFormats[j].Stride, j++)
+                    regionOffset += OutputFormat.FrameFormat.RegionFormats[j].Stride,
+                    inputRegionOffset += workItem.RouteFormat.FrameFormat.RegionFormats[j].Stride, j++)
                 {
                     // ComputeStatistics() returns double to cover all possibilities and we have
                     // to cast to appropriate type based on outputFormat.PixelDataFormat.
-                    var bitValue = ComputeStatistics(workItem, i, j, regionOffset);
+                    var bitValue = ComputeStatistics(workItem, i, j, inputRegionOffset);
                     // The double is cast to the output width. Integer formats are cast to unsigned
                     // types, so values outside their range wrap or are cut.
                     switch (OutputFormat.FrameFormat.PixelFormat)
