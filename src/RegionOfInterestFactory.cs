@@ -195,17 +195,17 @@ namespace TorleTo.DataProcessing
         }
 
         /// <summary>
-        /// Emits one tuple per pixel. Both loops use &lt;=, so they cover Width+1 by Height+1
-        /// positions. Example: a 2x2 region gives 9 points.
+        /// Emits one tuple per pixel. Both loops use &lt;, so they cover Width by Height
+        /// positions. Example: a 2x2 region gives 4 points.
         /// </summary>
         public static List<int> TransformRoisToPoints(List<RegionOfInterest> Rois, DefectMapType type)
         {
             List<int> result = new List<int>();
             foreach (RegionOfInterest roi in Rois)
             {
-                for (int index1 = roi.X; index1 <= (roi.Width + roi.X); index1++)
+                for (int index1 = roi.X; index1 < (roi.Width + roi.X); index1++)
                 {
-                    for (int index2 = roi.Y; index2 <= (roi.Height + roi.Y); index2++)
+                    for (int index2 = roi.Y; index2 < (roi.Height + roi.Y); index2++)
                     {
                         result.Add(index1);
                         result.Add(index2);
