@@ -272,7 +272,7 @@ namespace TorleTo.DataProcessing
                         displayIntermediates_ = value;
                         // The sentinel wakes the consumer, so the display mode change is shown
                         // without waiting for a new frame.
-                        if (dataWorkItemCollection_ != null && !dataWorkItemCollection_.IsCompleted)
+                        if (dataWorkItemCollection_ != null && !dataWorkItemCollection_.IsAddingCompleted)
                             dataWorkItemCollection_.Add(BufferedItem.UpdateOnlyItem);
                     }
                 }
@@ -609,7 +609,8 @@ namespace TorleTo.DataProcessing
                         {
                             if (currentItem.rawItem != null)
                                 currentItem.rawItem.Dispose();
-                            currentItem.resultItem.Dispose();
+                            if (currentItem.resultItem != null)
+                                currentItem.resultItem.Dispose();
                             break;
                         }
 
@@ -641,7 +642,8 @@ namespace TorleTo.DataProcessing
                     {
                         if (currentItem.rawItem != null)
                             currentItem.rawItem.Dispose();
-                        currentItem.resultItem.Dispose();
+                        if (currentItem.resultItem != null)
+                            currentItem.resultItem.Dispose();
                     }
 
                     // The remaining pending items may still be in use by the workers until their
