@@ -55,6 +55,7 @@ namespace TorleTo.DataProcessing.Setting
 			{
 				OnValueChanged(value);
 				TempFilename_ = value;
+				OnRelevantEnableAndCorrection(null);
 				if (TypedValueChangedForDependence != null)
 				{
 					TypedValueChangedForDependence(this, new PropertyChangedEventArgs<string>(value));
