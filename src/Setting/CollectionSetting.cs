@@ -188,21 +188,21 @@ namespace TorleTo.DataProcessing.Setting
 
         /// <summary>
         /// Called by the base class when its boxed listeners appear or disappear. If typed
-        /// listeners already exist, the subscription is left untouched and the flag stays as it is.
+        /// listeners already exist, the subscription is left untouched and only the flag is updated.
         /// </summary>
         protected sealed override void ValueChangedListenersPresent(bool present)
         {
             if ((valueChanged_ == null) && (present == true))
             {
                 implementor_.TypedValueChanged += OnValueChanged;
-                objectBaseClassListening_ = true;
             }
 
             else if ((valueChanged_ == null) && (present == false))
             {
                 implementor_.TypedValueChanged -= OnValueChanged;
-                objectBaseClassListening_ = false;
             }
+
+            objectBaseClassListening_ = present;
         }
 
         protected sealed override void ConstraintChangedListenersPresent(bool present)
@@ -210,14 +210,14 @@ namespace TorleTo.DataProcessing.Setting
             if ((constraintChanged_ == null) && (present == true))
             {
                 constraintManager_.ConstraintChanged += OnConstraintChanged;
-                constraintBaseClassListening_ = true;
             }
 
             else if ((constraintChanged_ == null) && (present == false))
             {
                 constraintManager_.ConstraintChanged -= OnConstraintChanged;
-                constraintBaseClassListening_ = false;
             }
+
+            constraintBaseClassListening_ = present;
         }
 
         #endregion
