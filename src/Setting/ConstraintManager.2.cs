@@ -31,24 +31,24 @@ namespace TorleTo.DataProcessing.Setting
         }
 
         /// <summary>
-        /// Only acts while the typed event has no subscribers; otherwise the implementor
-        /// subscription already exists and is owned by the typed event's add and remove.
+        /// Only acts while neither the typed event nor the other base path holds the implementor
+        /// subscription; the flag always records whether this path listens.
         /// </summary>
         protected sealed override void ConstraintChangedListenersPresent(bool present)
         {
-            if (ConstraintDependentTypedConstraintChanged == null)
+            if (ConstraintDependentTypedConstraintChanged == null
+                && !dependentTypedConstraintBaseClassListening_)
             {
                 if (present)
                 {
                     implementor_.DependentConstraintChanged += OnConstraintChanged;
-                    dependentConstraintBaseClassListening_ = true;
                 }
                 else if (!present)
                 {
                     implementor_.DependentConstraintChanged -= OnConstraintChanged;
-                    dependentConstraintBaseClassListening_ = false;
                 }
             }
+            dependentConstraintBaseClassListening_ = present;
         }
 
         /// <summary>
@@ -57,19 +57,19 @@ namespace TorleTo.DataProcessing.Setting
         /// </summary>
         protected sealed override void TypedConstraintChangedListenersPresent(bool present)
         {
-            if (ConstraintDependentTypedConstraintChanged == null)
+            if (ConstraintDependentTypedConstraintChanged == null
+                && !dependentConstraintBaseClassListening_)
             {
                 if (present)
                 {
                     implementor_.DependentConstraintChanged += OnConstraintChanged;
-                    dependentTypedConstraintBaseClassListening_ = true;
                 }
                 else if (!present)
                 {
                     implementor_.DependentConstraintChanged -= OnConstraintChanged;
-                    dependentTypedConstraintBaseClassListening_ = false;
                 }
             }
+            dependentTypedConstraintBaseClassListening_ = present;
         }
 
         public ReadOnlyCollection<C> ConstraintCollection
