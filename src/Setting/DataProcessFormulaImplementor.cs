@@ -101,10 +101,11 @@ namespace TorleTo.DataProcessing.Setting
                     return;
                 }
 
+                // The string is compiled before it is stored, so if compiling throws, value_
+                // keeps the old text that matches the worker's formula.
+                var formula = parser_.CompileToFormula(value);
                 this.value_ = value;
-                // The string is stored before compiling, so if compiling throws, value_ already
-                // holds the new text while the worker keeps the old formula.
-                OnValueChanged(parser_.CompileToFormula(value_));
+                OnValueChanged(formula);
             }
         }
 
