@@ -29,7 +29,10 @@ namespace TorleTo.DataProcessing.Setting
             dataRoute_ = dataRoute;
             dataRoute.OutputFormatChanged += DataRouteOutputFormatChanged;
             // Bits per pixel is the byte size times 8; a 2-byte format gives 16.
-            Value = PixelDataFormatInfo.Get(dataRoute.OutputFormat.FrameFormat.PixelFormat).Size * 8;
+            if (dataRoute.OutputFormat != null && dataRoute.OutputFormat.FrameFormat != null)
+            {
+                Value = PixelDataFormatInfo.Get(dataRoute.OutputFormat.FrameFormat.PixelFormat).Size * 8;
+            }
         }
 
         private void DataRouteOutputFormatChanged(object sender, EventArgs e)
