@@ -58,6 +58,8 @@ namespace TorleTo.DataProcessing.Setting
         implementor_.TypedValueChanged -= OnValueChanged;
         objectBaseClassListening_ = false;
       }
+      else
+        objectBaseClassListening_ = present;
     }
 
     private bool constraintBaseClassListening_;
@@ -78,6 +80,8 @@ namespace TorleTo.DataProcessing.Setting
         constraintManager_.ConstraintChanged -= OnConstraintChanged;
         constraintBaseClassListening_ = false;
       }
+      else
+        constraintBaseClassListening_ = present;
     }
 
     public ConstraintManager<RangeConstraint<T>, T> ConstraintManager
