@@ -28,13 +28,12 @@ namespace TorleTo.DataProcessing.Setting
             if ((valueChanged_ == null) && present)
             {
                 Implementor_.ValueChanged += OnValueChanged;
-                objectBaseClassListening_ = true;
             }
             else if ((valueChanged_ == null) && !present)
             {
                 Implementor_.ValueChanged -= OnValueChanged;
-                objectBaseClassListening_ = false;
             }
+            objectBaseClassListening_ = present;
         }
 
         public override sealed ConstraintManager GetConstraintManager()
