@@ -57,8 +57,8 @@ namespace TorleTo.DataProcessing.Setting
                         !roi.Equals(TargetRegions[idx]) &&
 							roi.Width / roi.XBinning != TargetRegions[idx].Width / TargetRegions[idx].XBinning ||
 							roi.Height / roi.YBinning != TargetRegions[idx].Height / TargetRegions[idx].YBinning);
-            // With rotation errors enabled, a mismatch is reported but the method still returns
-            // true and adds no error setting.
+            // With rotation errors enabled, a mismatch is reported with a rotation-specific error
+            // type when it applies.
             if (ErrorFromRotation && rois1.Count() > 0)
             {
                 // A region whose binned width matches the target's binned height and the other way
@@ -67,6 +67,8 @@ namespace TorleTo.DataProcessing.Setting
                     roi.Height / roi.YBinning == TargetRegions[idx].Width / TargetRegions[idx].XBinning));
 
                 ErrorType = (rois.Count() > 0) ? Errors.RegionBetweenDirectionNotMatch : Errors.RegionNotEqual;
+                AddErrorSetting(sourceRegions_);
+                return false;
             }
             else if (rois1.Count() > 0)
             {
