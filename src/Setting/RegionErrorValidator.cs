@@ -81,7 +81,7 @@ namespace TorleTo.DataProcessing.Setting
         }
         internal void RegionsChanged(object sender, TorleTo.DataProcessing.PropertyChangedEventArgs<RegionOfInterestCollection> e)
         {
-            if (!sourceRegions_.Value.Equals(e.Value))
+            if (!object.Equals(sourceRegions_.Value, e.Value))
             {
                 sourceRegions_.Value = e.Value;
 

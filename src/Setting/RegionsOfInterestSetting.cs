@@ -327,8 +327,9 @@ namespace TorleTo.DataProcessing.Setting
         {
             // Writes only when the incoming collection differs from the current one. An equal
             // value is not set again, so it causes no further device write or change notification.
-            // The cast to object makes this call the virtual Equals(object) overload.
-            if (!((object)Value).Equals(e.Value))
+            // The static object.Equals accepts a null current value and otherwise calls the
+            // virtual Equals(object) overload.
+            if (!object.Equals(Value, e.Value))
             {
                 Value = e.Value;
             }
