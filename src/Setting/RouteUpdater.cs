@@ -71,13 +71,13 @@ namespace TorleTo.DataProcessing.Setting
                     return false;
                 }
 
-                // The new worker goes before the first route entry that is unregistered or has a
+                // A registered new worker goes before the first route entry that is unregistered or has a
                 // larger priority index, so registered workers stay in priority order. Example:
                 // registered indices 0,1,2, route holds 0 and 2, adding 1 inserts at position 1.
                 foreach (DataWorker w in dataRoute_)
                 {
                     int indexOfRight = workers_.IndexOfValue(w);
-                    if (indexOfRight == -1 || indexOfRight > indexOfWorker)
+                    if (indexOfWorker != -1 && (indexOfRight == -1 || indexOfRight > indexOfWorker))
                     {
                         // Inserting while enumerating is safe only because the method returns at
                         // once, before the enumerator moves on.
@@ -121,7 +121,7 @@ namespace TorleTo.DataProcessing.Setting
                 foreach (DataWorker w in dataRoute_)
                 {
                     int indexOfRight = workers_.IndexOfValue(w);
-                    if (indexOfRight == -1 || indexOfRight > indexOfWorker)
+                    if (indexOfWorker != -1 && (indexOfRight == -1 || indexOfRight > indexOfWorker))
                     {
                         dataRoute_.Insert(insertIndex, worker);
                         return;
