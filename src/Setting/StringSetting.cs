@@ -26,11 +26,12 @@ namespace TorleTo.DataProcessing.Setting
 		{
 			if (valueChanged_ == null)
 			{
-				if (present) { implementor_.TypedValueChanged += OnValueChanged; objectBaseClassListening_ = true; return; }
+				if (present) { implementor_.TypedValueChanged += OnValueChanged; }
 			}
 			// Unsubscribes only when no local handler remains, so local subscribers keep receiving
 			// changes after the base class stops listening.
-			if ((valueChanged_ == null) && !present) { implementor_.TypedValueChanged -= OnValueChanged; objectBaseClassListening_ = false; }
+			if ((valueChanged_ == null) && !present) { implementor_.TypedValueChanged -= OnValueChanged; }
+			objectBaseClassListening_ = present;
 
 		}
 		/// <summary>
@@ -41,10 +42,11 @@ namespace TorleTo.DataProcessing.Setting
 			if (constraintChanged_ == null)
 			{
 
-				if (present) { constraintManager_.ConstraintChanged += OnConstraintChanged; constraintBaseClassListening_ = true; return; }
+				if (present) { constraintManager_.ConstraintChanged += OnConstraintChanged; }
 
 			}
-			if ((constraintChanged_ == null) && !present) { constraintManager_.ConstraintChanged -= OnConstraintChanged; constraintBaseClassListening_ = false; }
+			if ((constraintChanged_ == null) && !present) { constraintManager_.ConstraintChanged -= OnConstraintChanged; }
+			constraintBaseClassListening_ = present;
 		}
 		/// <summary>
 		/// Read/Write Constraint Manager on String Setting
