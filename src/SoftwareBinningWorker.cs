@@ -196,7 +196,7 @@ namespace TorleTo.DataProcessing
         {
             // Without sensor information each output region needs its own binning entry, unless
             // the check below applies.
-            if (OutputFormat.SensorFormat == null && regionFormatsCount_ != Binning.Count)
+            if (OutputFormat.SensorFormat == null && regionFormatsCount_ != Binning.Count && Binning.Count != 1)
                 throw new InvalidOperationException("It is not possible to before binning with the current setup!");
 
             int itemOffset = 0;
