@@ -45,6 +45,12 @@ namespace TorleTo.DataProcessing
             // Repeated calls do nothing. Once Data is null, Copy, Recycle and ResizeData throw
             // through AssertAlive.
             if (disposed_) return;
+            lock (recyclingLock_)
+            {
+                List<DataWorkItemSupplement> bin = null;
+                if (recycled_ && recyclingBins_.TryGetValue(GetType(), out bin))
+                    bin.Remove(this);
+            }
             disposed_ = true;
             Data = null;
         }
