@@ -52,10 +52,10 @@ namespace TorleTo.DataProcessing
                 {
                     DataFileDataSource dataSource = (DataFileDataSource) process.PrimaryInputSource;
                     DataFileInfo info;
-                    DataFileInfoError exceptionRose = DataFileInfo.TryGet(dataSource.DataFileFullPath, out info);
+                    DataFileInfoError fileInfoError = DataFileInfo.TryGet(dataSource.DataFileFullPath, out info);
                     // If the reference file cannot be read, its format is replaced by this
                     // worker's input format rather than failing.
-                    inDataFormat = exceptionRose == DataFileInfoError.None ? new RouteDataFormat(info.FrameFormat, FrameFlow.Normal, info.SensorFormat) : formats;
+                    inDataFormat = fileInfoError == DataFileInfoError.None ? new RouteDataFormat(info.FrameFormat, FrameFlow.Normal, info.SensorFormat) : formats;
 
                 }
                 else

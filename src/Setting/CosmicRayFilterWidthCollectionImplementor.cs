@@ -145,10 +145,10 @@ namespace TorleTo.DataProcessing.Setting
         /// </summary>
         private void PropertyChangeNotifier(int filterWidth)
         {
-            PropertyChangedEventArgs<int> dollOptionsArgs = new PropertyChangedEventArgs<int>(filterWidth);
-            EventHandler<PropertyChangedEventArgs<int>> dolloptionHandler = TypedValueChangedForDependence;
-            if (dolloptionHandler != null)
-                dolloptionHandler(this, dollOptionsArgs);
+            PropertyChangedEventArgs<int> dependenceArgs = new PropertyChangedEventArgs<int>(filterWidth);
+            EventHandler<PropertyChangedEventArgs<int>> dependenceHandler = TypedValueChangedForDependence;
+            if (dependenceHandler != null)
+                dependenceHandler(this, dependenceArgs);
             PropertyChangedEventArgs<int> args = new PropertyChangedEventArgs<int>(filterWidth);
             EventHandler<PropertyChangedEventArgs<int>> handler = TypedValueChanged;
             if (handler != null)
