@@ -532,7 +532,7 @@ namespace TorleTo.DataProcessing
           // The trailer read for 1-based frame i sits at Stride*(i) plus a negative offset, i.e.
           // at the end of frame i, just before the next frame begins. Example: Stride 1040 and a
           // start-stamp offset of -24 gives byte 1016 for the first frame.
-          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * ((int)frame)) + exposureStartedTimeStampRelativeOffset_;
+          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * frame) + exposureStartedTimeStampRelativeOffset_;
           this.exposureStartedTimeStamp_ = BitConverter.ToInt64(workItem.Data, relativeOffSet);
           // Values are appended with a trailing comma on every call. SaveFrameMapping strips the
           // final comma before writing.
@@ -541,35 +541,35 @@ namespace TorleTo.DataProcessing
 
         if (IsEndExposure)
         {
-          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * ((int)frame)) + exposureEndedTimeStampRelativeOffset_;
+          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * frame) + exposureEndedTimeStampRelativeOffset_;
           this.exposureEndedTimeStamp_ = BitConverter.ToInt64(workItem.Data, relativeOffSet);
           this.ExposureEnded = this.ExposureEnded + Convert.ToString(this.exposureEndedTimeStamp_, CultureInfo.InvariantCulture) + ",";
         }
 
         if (IsFrameTracking)
         {
-          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * ((int)frame)) + frameTrackingNumberRelativeOffset_;
+          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * frame) + frameTrackingNumberRelativeOffset_;
           this.frameTrackingNumber_ = BitConverter.ToInt64(workItem.Data, relativeOffSet);
           this.FrameTrackingNumberInformation = this.FrameTrackingNumberInformation + Convert.ToString(this.frameTrackingNumber_, CultureInfo.InvariantCulture) + ",";
         }
 
         if (IsGateTrackingWidth)
         {
-          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * ((int)frame)) + gateTrackingWidthRelativeOffset_;
+          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * frame) + gateTrackingWidthRelativeOffset_;
           this.gateTrackingWidth_ = BitConverter.ToDouble(workItem.Data, relativeOffSet);
           this.GateTrackingWidth = this.GateTrackingWidth + Convert.ToString(this.gateTrackingWidth_, CultureInfo.InvariantCulture) + ",";
         }
 
         if (IsGateTrackingDelay)
         {
-          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * ((int)frame)) + gateTrackingDelayRelativeOffset_;
+          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * frame) + gateTrackingDelayRelativeOffset_;
           this.gateTrackingDelay_ = BitConverter.ToDouble(workItem.Data, relativeOffSet);
           this.GateTrackingDelay = this.GateTrackingDelay + Convert.ToString(this.gateTrackingDelay_, CultureInfo.InvariantCulture) + ",";
         }
 
         if (IsModulationTracking)
         {
-          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * ((int)frame)) + modulationTrackingRelativeOffset_;
+          int relativeOffSet = (workItem.RouteFormat.FrameFormat.Stride * frame) + modulationTrackingRelativeOffset_;
           this.modulationTrackingPhase_ = BitConverter.ToDouble(workItem.Data, relativeOffSet);
           this.ModulationTrackingPhase = this.ModulationTrackingPhase +
             Convert.ToString(this.modulationTrackingPhase_, CultureInfo.InvariantCulture) + ",";
@@ -689,8 +689,8 @@ namespace TorleTo.DataProcessing
       {
         // Modulation phase is an 8-byte double placed in the last 8 bytes of the frame stride. The
         // gate offsets set below stack under it.
-        modulationTrackingRelativeOffset_ = (int)(-sizeof(double));
-        lastMetadataRelativeOffset_ = (int)(-sizeof(double));
+        modulationTrackingRelativeOffset_ = -sizeof(double);
+        lastMetadataRelativeOffset_ = -sizeof(double);
       }
 
       if (IsGateTracking == false)
@@ -703,10 +703,10 @@ namespace TorleTo.DataProcessing
         IsGateTrackingDelay = true;
         IsGateTrackingWidth = true;
 
-        gateTrackingWidthRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
+        gateTrackingWidthRelativeOffset_ = lastMetadataRelativeOffset_ - sizeof(double);
         // With both gate components present, width sits in the 8 bytes below any modulation phase
         // and delay in the 8 before it. Any later field must start below the delay.
-        gateTrackingDelayRelativeOffset_ = gateTrackingWidthRelativeOffset_ - (int)(sizeof(double));
+        gateTrackingDelayRelativeOffset_ = gateTrackingWidthRelativeOffset_ - sizeof(double);
         lastMetadataRelativeOffset_ = gateTrackingDelayRelativeOffset_;
       }
       else
@@ -714,14 +714,14 @@ namespace TorleTo.DataProcessing
         if (lfm.GateTrackingComponents[0].Tag.ToLower() == "width")
         {
           IsGateTrackingWidth = true;
-          gateTrackingWidthRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
+          gateTrackingWidthRelativeOffset_ = lastMetadataRelativeOffset_ - sizeof(double);
         }
         else
         {
           IsGateTrackingDelay = true;
-          gateTrackingDelayRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
+          gateTrackingDelayRelativeOffset_ = lastMetadataRelativeOffset_ - sizeof(double);
         }
-        lastMetadataRelativeOffset_ = lastMetadataRelativeOffset_ - (int)(sizeof(double));
+        lastMetadataRelativeOffset_ = lastMetadataRelativeOffset_ - sizeof(double);
       }
     }
 
