@@ -50,7 +50,7 @@ namespace TorleTo.DataProcessing
                 // Frames sit back to back after a fixed 4100-byte header; frame 2 with a 1000-byte
                 // stride starts at byte 6100.
                 long offset = frameNumber * refDataFormat.FrameFormat.Stride;
-                speReferenceStream.Seek(4100 + offset, SeekOrigin.Begin);
+                speReferenceStream.Seek(SpeDocument.DataOffset + offset, SeekOrigin.Begin);
                 speReferenceStream.Read(refDataWorkItem.Data, 0, refDataWorkItem.Data.Length);
             }
             return refDataWorkItem;
