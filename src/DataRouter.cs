@@ -85,6 +85,12 @@ namespace TorleTo.DataProcessing
         }
         public Task<DataProcessingResult> Start(CancellationToken cancelToken, long framesToStore, bool intermediatesDeterministic = true, long frameLimit = 0)
         {
+            // Checked first, so a Start on a running router leaves the running run as it is.
+            if (IsBusy)
+            {
+                throw new InvalidOperationException("Can't start a router that is running!");
+            }
+
             // Any DataProcessWorker in the route means each work item must carry at most one
             // frame; ProcessAsync enforces this.
             if( Route.Any(w => w is DataProcessWorker) )
@@ -100,14 +106,7 @@ namespace TorleTo.DataProcessing
             FrameLimit = frameLimit;
 
             FramesToStore = framesToStore;
-            // PrepareRoute resets the status worker before the IsBusy check, so calling Start on a
-            // running router has already reset its counters when the exception is thrown.
             PrepareRoute(framesToStore, frameLimit);
-
-            if (IsBusy)
-            {
-                throw new InvalidOperationException("Can't start a router that is running!");
-            }
 
             // The recycling bin is prepared here and emptied in the task's finally block, so every
             // started run both opens and releases it.

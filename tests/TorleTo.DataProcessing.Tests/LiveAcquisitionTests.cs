@@ -19,6 +19,10 @@ namespace TorleTo.DataProcessing.Tests
             using (var host = LiveRouteHost.Create())
             {
                 var frames = LiveRouteHost.Frames(4);
+                // A second Start while the run is busy is refused and leaves the run's counters as they are.
+                Exception restart = null;
+                host.Router.ProgressInfo.OutputProgress.ProgressUpdated += (s, e) =>
+                    restart = restart ?? Record.Exception(() => { host.Router.Start(System.Threading.CancellationToken.None, 1); });
 
                 LiveRouteHost.StoredFile file = host.AcquireAndRead(frames);
 
@@ -30,6 +34,7 @@ namespace TorleTo.DataProcessing.Tests
                 Assert.Equal(4, host.Router.ProgressInfo.StorageProgress.FramesStored);
                 Assert.Equal(4, host.Router.ProgressInfo.InputProgress.FramesStored);
                 Assert.Contains(4L, host.StatusFrames);
+                Assert.IsType<InvalidOperationException>(restart);
             }
         }
 
