@@ -84,16 +84,9 @@ namespace TorleTo.DataProcessing.Setting
             if (!object.Equals(sourceRegions_.Value, e.Value))
             {
                 sourceRegions_.Value = e.Value;
-
-                // InputRegions is taken from the source only on the first change; later changes
-                // update the setting but not InputRegions.
-                if (!sourceRegionsOnce_)
-                {
-                    sourceRegionsOnce_ = true;
-                    InputRegions = sourceRegions_.Value;
-                }
-
             }
+            // InputRegions follows the source on every change.
+            InputRegions = sourceRegions_.Value;
         }
 		/// <summary>
 		/// This function releases instance
@@ -111,7 +104,6 @@ namespace TorleTo.DataProcessing.Setting
         public ImageOrientation InputOrientation { get; set; }
         public bool ErrorFromRotation { get; set; }
         private RegionsOfInterestSetting sourceRegions_;
-        private bool sourceRegionsOnce_ = false;
         public RegionOfInterestCollection InputRegions { get; set; }
         /// <summary>
         /// Keeps ErrorSettings free of duplicates when the same setting fails more than once.

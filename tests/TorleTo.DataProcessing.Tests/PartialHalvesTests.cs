@@ -144,6 +144,12 @@ namespace TorleTo.DataProcessing.Tests
 
                 host.Set(experimentRegions, new RegionOfInterestCollection(LiveRouteHost.Regions));
                 Assert.DoesNotContain(host.Manager.Validate(), r => r.FailedSetting.Name == binningProvider);
+
+                // The readout changes to one region after the build, and the same experiment region fits it.
+                var one = new RegionOfInterestCollection(new[] { new RegionOfInterest(0, 8, 1, 0, 2, 1) });
+                host.Set("Camera.ReadoutControl.RegionsOfInterest.Result", one);
+                host.Set(experimentRegions, one);
+                Assert.DoesNotContain(host.Manager.Validate(), r => r.FailedSetting.Name == binningProvider);
             }
         }
 
