@@ -193,7 +193,9 @@ namespace TorleTo.DataProcessing
                 resultWorker.FileName = "";
             }
             
-            // The handler is added each time this runs; nothing here removes it.
+            // Removed before it is added, so the handler is on the worker once, whatever the number
+            // of runs.
+            resultWorker.EditSpeXml -= OnOutputFilePostProcessEditSpeXml;
             resultWorker.EditSpeXml += OnOutputFilePostProcessEditSpeXml;
 
             MetaDataTrackingComponents trackingComponents = outputFilePostProcess_.GetMetaDataTrackingComponents(needObjective);

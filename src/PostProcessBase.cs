@@ -323,8 +323,8 @@ namespace TorleTo.DataProcessing
 
                 PostProcessState = PostProcessingState.BusyDoIt;
 
-            // Added on every DoIt call and never removed, so repeated runs notify the output file
-            // once per earlier call.
+            // Removed before it is added, so repeated runs notify the output file once.
+            PostProcessCompletedEvent -= new System.ComponentModel.AsyncCompletedEventHandler(outputFilePostProcess_.PostProcessCompletedEvent);
             PostProcessCompletedEvent += new System.ComponentModel.AsyncCompletedEventHandler(outputFilePostProcess_.PostProcessCompletedEvent); 
             try
             {
@@ -373,10 +373,9 @@ namespace TorleTo.DataProcessing
                     }
 
                     inputFilePostProcess_.CancelPostProcess();
-                    // Passes through Cancel so the final state is CancelDone. Polling threads may
-                    // briefly see Cancel.
-                    PostProcessState = PostProcessingState.Cancel;
-                    PostProcessState = PostProcessingState.CancelDone;
+                    // The run's completion moves the state on to CancelDone once its worker has
+                    // stopped, so no new run starts before that.
+                    PostProcessState = PostProcessingState.CancelRequest;
                     return Cancelled;
                 }
 
@@ -465,7 +464,8 @@ namespace TorleTo.DataProcessing
         /// <summary>
         /// A preview gets an empty file name, so the result worker writes nothing. Every
         /// orientation step except OrientationCorrection passes the input orientation through
-        /// unchanged. Each call adds another EditSpeXml handler to the shared result worker.
+        /// unchanged. The EditSpeXml handler is added to the shared result worker once, whatever
+        /// the number of runs.
         /// </summary>
         protected virtual MetaDataTrackingComponents AddFileStuff(bool AddFile)
         {
@@ -478,6 +478,7 @@ namespace TorleTo.DataProcessing
             resultantWorker.ReadInputFilename = readInputFilename_;
             if (AddFile) resultantWorker.FileName = outputFilePostProcess_.FileName;
             else resultantWorker.FileName = String.Empty;
+            resultantWorker.EditSpeXml -= new EventHandler<EditSpeXmlEventArgs>(OnOutputFilePostProcessEditSpeXml);
             resultantWorker.EditSpeXml += new EventHandler<EditSpeXmlEventArgs>(OnOutputFilePostProcessEditSpeXml);
             MetaDataTrackingComponents metadata = outputFilePostProcess_.GetMetaDataTrackingComponents(true);
             resultantWorker.SetMetaDataTrackingComponents(metadata);

@@ -31,6 +31,8 @@ namespace TorleTo.DataProcessing.Tests
             var background = new BackGroundPostProcess();
             background.InputFileToRead = input;
             background.ReferenceFileName = reference;
+            int edits = 0;
+            background.EditSpeXml += (s, e) => edits++;
 
             Assert.True(background.Validate().IsValid);
             double[] tried = Pixels(background.TryIt());
@@ -44,6 +46,8 @@ namespace TorleTo.DataProcessing.Tests
             Assert.Equal(new long[] { 1, 2, 3 }, TrackingNumbers(background.OutputFileToWrite));
             Assert.Equal("BackgroundCorrection", history.Name.LocalName);
             Assert.Equal(reference, (string)history.Attribute("reference"));
+            // The output file's XML is offered for editing once, after a preview and a run.
+            Assert.Equal(1, edits);
         }
 
         [Fact]
@@ -97,7 +101,15 @@ namespace TorleTo.DataProcessing.Tests
             var done = new ManualResetEventSlim();
             AsyncCompletedEventArgs completion = null;
             bool cancelled = false;
-            background.ProgressChanged += (s, e) => cancelled |= background.CancelIt();
+            PostProcessingState? stateAtCancel = null;
+            background.ProgressChanged += (s, e) =>
+            {
+                if (background.CancelIt())
+                {
+                    cancelled = true;
+                    stateAtCancel = background.PostProcessState;
+                }
+            };
             background.PostProcessCompletedEvent += (s, e) => { completion = e; done.Set(); };
 
             Assert.True(background.DoIt());
@@ -106,6 +118,9 @@ namespace TorleTo.DataProcessing.Tests
 
             Assert.True(cancelled);
             Assert.True(completion.Cancelled);
+            // While the worker still ran, the run was not reported done, so no new run could start over it.
+            if (!atOnce)
+                Assert.Equal(PostProcessingState.CancelRequest, stateAtCancel);
             // Right after the completion event the run ends as cancelled and its partial output
             // is deleted.
             Assert.True(SpinWait.SpinUntil(() => background.PostProcessState == PostProcessingState.CancelDone
