@@ -145,6 +145,9 @@ namespace TorleTo.DataProcessing
                 && (reduction != Reduction.Secondary))
                 secondaryItem.ChangePixelFormat(OutputFormat.FrameFormat.PixelFormat);
 
+            // The 1x1 primary of a primary reduction, kept aside once the other item is the
+            // destination.
+            DataWorkItem reducedPrimary = null;
             for (int f = 0; f < primaryItem.Frames; ++f)
             {
                 var isPrimaryFrameIntermediate = primaryItem.IsIntermediateFrame(f);
@@ -178,9 +181,9 @@ namespace TorleTo.DataProcessing
                             // destination from here on.
                             case Reduction.Primary:
                                 {
-                                    var i2 = primaryItem;
+                                    reducedPrimary = reducedPrimary ?? primaryItem;
                                     primaryItem = ((DataWorkItem)source2);
-                                    source2Region = this.ReduceToValue(i2, f, j);
+                                    source2Region = this.ReduceToValue(reducedPrimary, f, j);
                                 }
                                 break;
                         }
@@ -246,9 +249,9 @@ namespace TorleTo.DataProcessing
             }
 
             primaryItem.ReinterpretIntermediateFrames(IntermediateFramePredicates.NormalIsAdHoc(adhocFrames));
-            // The second input is recycled once its data has been combined into the result.
+            // The input that is not the result is recycled once its data has been combined into it.
             if (secondaryItem != null)
-                secondaryItem.Recycle();
+                (reducedPrimary ?? secondaryItem).Recycle();
 
             return primaryItem;
         }
