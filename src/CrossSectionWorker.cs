@@ -324,8 +324,9 @@ namespace TorleTo.DataProcessing
             // process all frames
             for ( Int32 i = 0; i < item.Frames; ++i )
             {
-                Int32 offset = 0; // offset inside outframe
-                Int32 offsetSrc = 0; // offset inside inframe
+                // Both offsets start at the selected region, after the strides of the ones before it.
+                Int32 offset = OutputFormat.FrameFormat.RegionFormats.Take( selectedRoi ).Sum( r => r.Stride ); // offset inside outframe
+                Int32 offsetSrc = item.RouteFormat.FrameFormat.RegionFormats.Take( selectedRoi ).Sum( r => r.Stride ); // offset inside inframe
 
                 isIntermediateFrame = item.IsIntermediateFrame( i );
 
@@ -477,7 +478,7 @@ namespace TorleTo.DataProcessing
             {
                 // Results are written back into the same buffer at the output frame stride; the
                 // collapsed output is smaller, so it never reaches a frame not yet read.
-                Int32 offsetFrame = i * OutputFormat.FrameFormat.Stride;
+                Int32 offsetFrame = i * OutputFormat.FrameFormat.Stride + OutputFormat.FrameFormat.RegionFormats.Take( selectedRoi ).Sum( r => r.Stride );
                 #region Correct all regions of interests
 
                 for ( Int32 roi = selectedRoi; roi < activeRegion; ++roi )
