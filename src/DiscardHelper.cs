@@ -86,10 +86,11 @@ namespace TorleTo.DataProcessing
             // Track the last frame ID so that the supplemental can be reshaped accordingly.
             long lastDiscarded = 0L;
             // A boundary ID is set only once the full discard count is reached, and is then
-            // recomputed for every later item.
+            // recomputed for every later item; an item wholly after it passes through unchanged.
             if (framesDiscarded_ == initialDiscards)
                 lastDiscarded = (framesDiscarded_ * route_.InputFormat.FrameFlow.InputFrames.Value) + route_.InputFormat.FrameFlow.InitialSkipFrames.Value;
-            HandleSupplemental(workItem, lastDiscarded);
+            if ((lastDiscarded == 0L) || (lastDiscarded > workItem.ID - workItem.Frames))
+                HandleSupplemental(workItem, lastDiscarded);
         }
 
         /// <summary>
