@@ -36,6 +36,7 @@ namespace TorleTo.DataProcessing.Setting
 
 			EnableSetting_ = enableSetting;
 			EnableSetting_.TypedValueChangedForDependence += OnRelevantChanged;
+			cachedIsRelevant_ = IsRelevant;
 
 			DataWorker_ = resultantWorker;
 			RouteUpdater_ = updater;
