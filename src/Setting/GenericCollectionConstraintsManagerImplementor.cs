@@ -123,17 +123,18 @@ namespace TorleTo.DataProcessing.Setting
       Constraint erroringConstraint = null;
       Constraint conflictingConstraint = null;
 
-      // Validate each Generic Constraint
-      foreach (GenericCollectionConstraint<T> c in Constraints_)
+      // Validate each constraint; only the generic ones carry error and warning settings
+      foreach (CollectionConstraint<T> constraint in Constraints_)
       {
+        var c = constraint as GenericCollectionConstraint<T>;
         // A failing constraint adds its error and warning settings; duplicates across constraints
         // are kept.
-        if (!c.IsValid(Setting_.Value))
+        if (!constraint.IsValid(Setting_.Value))
         {
           result = true; //failed
-          if (c.ErrorSettings.Count > 0)
+          if (c != null && c.ErrorSettings.Count > 0)
             errorSettings.AddRange(c.ErrorSettings);
-          if (c.WarningSettings.Count > 0)
+          if (c != null && c.WarningSettings.Count > 0)
             warningSettings.AddRange(c.WarningSettings);
         }
       }
